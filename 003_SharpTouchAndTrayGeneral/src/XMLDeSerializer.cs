@@ -1,0 +1,70 @@
+/*
+ * Reads a settings file written by XMLSerializer. Each Get gives the stored value, or the given
+ * default when the value is not in the file.
+ */
+using System;
+using System.IO;
+using System.Windows;
+using System.Xml;
+
+namespace Sharp.TouchAndTray.General
+{
+    public class XMLDeSerializer
+    {
+        private readonly XmlElement root;
+
+        private XMLDeSerializer(XmlElement root)
+        {
+            this.root = root;
+        }
+
+        /// <summary>
+        /// The settings in path, or null when there is no such file or its root is not rootName.
+        /// </summary>
+        public static XMLDeSerializer Load(string path, string rootName)
+        {
+            if (File.Exists(path) == false)
+            {
+                return null;
+            }
+            XmlDocument document = new XmlDocument();
+            document.Load(path);
+            return document.DocumentElement.Name == rootName ? new XMLDeSerializer(document.DocumentElement) : null;
+        }
+
+        /// <summary>
+        /// The group of values of that name, or null.
+        /// </summary>
+        public XmlElement GetFeature(string name)
+        {
+            return root[name];
+        }
+
+        public Rect GetValue(string name, Rect defaultValue, XmlElement feature)
+        {
+            string text = feature[name]?.InnerText;
+            return text == null ? defaultValue : Rect.Parse(text);
+        }
+
+        public double GetDoubleValue(string name, double defaultValue, XmlElement feature)
+        {
+            string text = feature[name]?.InnerText;
+            return text == null ? defaultValue : XmlConvert.ToDouble(text);
+        }
+
+        public bool GetBoolValue(string name, bool defaultValue, XmlElement feature)
+        {
+            string text = feature[name]?.InnerText;
+            return text == null ? defaultValue : XmlConvert.ToBoolean(text);
+        }
+
+        /// <summary>
+        /// An enum value stored directly under the root by its name.
+        /// </summary>
+        public T GetEnumTypeValue<T>(string name, T defaultValue) where T : struct, Enum
+        {
+            string text = root[name]?.InnerText;
+            return text == null ? defaultValue : Enum.Parse<T>(text);
+        }
+    }
+}

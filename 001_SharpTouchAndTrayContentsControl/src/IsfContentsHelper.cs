@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Sharp.TouchAndTray.General;
-using Sharp.TouchAndTray.General.CanvasDataLib;
 using System.Xml.Serialization;
 
 
@@ -576,9 +575,9 @@ namespace Sharp.TouchAndTray.ContentsControl
             switch (docType)
             {
                 case FileUtility.DocumentType.Image:
-                case FileUtility.DocumentType.Document:
-                case FileUtility.DocumentType.ISF:
-                case FileUtility.DocumentType.ISFDocument:
+                case FileUtility.DocumentType.PDF:
+                case FileUtility.DocumentType.MSOffice:
+                case FileUtility.DocumentType.Tiff:
                     // ドキュメントの場合
                     bool isCreateContents = ContentsManager.IsCreated(documentPath, ContentsManager.ContentsType.PageImage);
 
@@ -604,9 +603,8 @@ namespace Sharp.TouchAndTray.ContentsControl
 
                     }
                     break;
-                case FileUtility.DocumentType.Photo:
-                case FileUtility.DocumentType.Text:
-                    // 写真、テキストファイルの場合
+                case FileUtility.DocumentType.Memo:
+                    // Memo: the file itself is the page image
                     imgList.Add(documentPath);
 
                     // ISFファイルのファイルリストを取得

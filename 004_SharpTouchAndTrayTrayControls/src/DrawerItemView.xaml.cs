@@ -195,7 +195,7 @@ namespace Sharp.TouchAndTray.TrayControls {
 			}
 			// .note Don't Save ノート保存.note などの中身が空のnoteも存在するのでそこからIsfキャッシュ作ってしまうとその後 magickThumbnailできて更新できなくなってしまう。
 			// 中身をわざわざ開いて確認する処理でも入れておく
-			if(FileUtility.DocumentType.NOTE == FileUtility.GetDocumentType(FilePath)) {
+			if(FileUtility.DocumentType.Note == FileUtility.GetDocumentType(FilePath)) {
 				NoteReaderWriter nrw = new NoteReaderWriter();
 				nrw.Load(FilePath, true);
 				// Page number 1 is used because a note has a single page.

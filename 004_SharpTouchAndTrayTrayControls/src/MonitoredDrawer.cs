@@ -256,7 +256,7 @@ namespace Sharp.TouchAndTray.TrayControls
         {
             // Names that FileUtility classifies as an Invalid document type are dropped before any
             // counting.
-            if (FileUtility.GetDocumentType(e.Name) == FileUtility.DocumentType.Invalid)
+            if (FileUtility.GetDocumentType(e.Name) == FileUtility.DocumentType.None)
             {
                 return;
             }
@@ -270,7 +270,7 @@ namespace Sharp.TouchAndTray.TrayControls
 
         private void Watcher_Created(object source, FileSystemEventArgs e)
         {
-            if (FileUtility.GetDocumentType(e.Name) == FileUtility.DocumentType.Invalid)
+            if (FileUtility.GetDocumentType(e.Name) == FileUtility.DocumentType.None)
             {
                 return;
             }

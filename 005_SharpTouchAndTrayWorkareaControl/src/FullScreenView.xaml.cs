@@ -54,7 +54,7 @@ namespace Sharp.TouchAndTray.WorkareaControls
 
         /// <summary>
         /// Does nothing while an item is already shown, so a second call before Close cannot stack
-        /// two sheets. Unknown document types return before anything is shown, and Drawing builds
+        /// two sheets. Unknown document types return before anything is shown, and a memo builds
         /// nothing, so both leave the view hidden.
         /// </summary>
         public void Show(string filePath, int pageNum)
@@ -77,10 +77,9 @@ namespace Sharp.TouchAndTray.WorkareaControls
             var type = FileUtility.GetDocumentType(filePath);
             switch (type)
             {
-                case FileUtility.DocumentType.Pdf:
-                case FileUtility.DocumentType.JPG:
-                case FileUtility.DocumentType.Office:
-                case FileUtility.DocumentType.Office2007:
+                case FileUtility.DocumentType.PDF:
+                case FileUtility.DocumentType.Image:
+                case FileUtility.DocumentType.MSOffice:
                     {
                         // The page size is fitted into WorkAreaViewItem.MaxSize before the
                         // document is sized, so large pages shrink to fit the item limit.
@@ -122,7 +121,7 @@ namespace Sharp.TouchAndTray.WorkareaControls
 
                         break;
                     }
-                case FileUtility.DocumentType.Drawing:
+                case FileUtility.DocumentType.Memo:
                     {
                         break;
                     }

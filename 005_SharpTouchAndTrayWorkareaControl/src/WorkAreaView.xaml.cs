@@ -861,9 +861,9 @@ namespace Sharp.TouchAndTray.WorkareaControls
 			try
 			{
 				FileUtility.DocumentType newType = FileUtility.GetDocumentType(e.Name);
-				// Renames to unknown types or to the MFP folder type are ignored. Exceptions are
+				// Renames to unknown types are ignored. Exceptions are
 				// logged rather than left to escape the watcher thread.
-				if (newType == FileUtility.DocumentType.UNKNOWN || newType == FileUtility.DocumentType.MFP_FOLDER)
+				if (newType == FileUtility.DocumentType.None)
 				{
 					//認識対象外のファイルタイプ
 					return;

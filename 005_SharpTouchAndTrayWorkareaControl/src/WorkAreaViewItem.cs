@@ -12,7 +12,6 @@ using System.Windows.Media.Effects;
 using System.Collections;
 using Sharp.TouchAndTray.General;
 using Sharp.TouchAndTray.WorkareaControls.Sheets;
-using Sharp.TouchAndTray.General.GeneralPurpose;
 
 namespace Sharp.TouchAndTray.WorkareaControls
 {

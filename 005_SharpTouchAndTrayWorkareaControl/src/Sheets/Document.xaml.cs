@@ -775,7 +775,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
             if (IsPageImageCreated(remainingPages) == false)
             {
                 // 中途ファイルが存在する
-                if (FileUtility.GetDocumentType(Path) == FileUtility.DocumentType.UNKNOWN)
+                if (FileUtility.GetDocumentType(Path) == FileUtility.DocumentType.None)
                 {
                     throw new InvalidDataException("file not found");
                 }

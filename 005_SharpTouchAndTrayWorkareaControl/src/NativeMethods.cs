@@ -31,6 +31,16 @@ namespace Sharp.TouchAndTray.WorkareaControls
             GW_ENABLEDPOPUP = 0x0006
         }
 
+        /// <summary>
+        /// Window messages WebBrowserEx watches for: a child window's WM_DESTROY arrives wrapped
+        /// in WM_PARENTNOTIFY.
+        /// </summary>
+        public enum WINDOW_MESSAGE : int
+        {
+            WM_DESTROY = 0x0002,
+            WM_PARENTNOTIFY = 0x0210
+        }
+
         [DllImport("USER32.DLL", EntryPoint = "GetWindow")]
         public static extern IntPtr GetWindow(
             IntPtr hWnd,

@@ -2126,7 +2126,7 @@ namespace Sharp.TouchAndTray.WorkareaControls
                 {
                     eventArgs.IsMoveOperation = mutliTouchJudge.CurrentOperation == TouchOperation.Move;
                 }
-                eventArgs.Device = type == TabletDeviceType.Touch ? DragDropedEventArgs.DeviceType.Touch : DragDropedEventArgs.DeviceType.Pen;
+                eventArgs.Device = type == TabletDeviceType.Touch ? DragDropedEventArgs.DeviceType.Touch : DragDropedEventArgs.DeviceType.Stylus;
                 eventArgs.IsEmulateMode = this.isEmulateMode;
                 OnDragDroped(this, eventArgs);
             }

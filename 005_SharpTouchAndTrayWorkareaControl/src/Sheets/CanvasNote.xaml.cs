@@ -5,7 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Sharp.TouchAndTray.WorkareaControls.ViewModel;
 using Sharp.TouchAndTray.General;
 using System.Windows.Media.Animation;
 

@@ -611,10 +611,10 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                         case IsfContentsHelper.InsertStrokeResult.Cancel:
                             ret = ToPdfResult.Cancel;
                             break;
-                        case IsfContentsHelper.InsertStrokeResult.EditPasswordError:
+                        case IsfContentsHelper.InsertStrokeResult.EditPasswordErr:
                             ret = ToPdfResult.EditPasswordError;
                             break;
-                        case IsfContentsHelper.InsertStrokeResult.RefPasswordError:
+                        case IsfContentsHelper.InsertStrokeResult.RefPasswordErr:
                             ret = ToPdfResult.RefPasswordError;
                             break;
                         default:

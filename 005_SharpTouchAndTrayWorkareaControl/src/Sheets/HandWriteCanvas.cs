@@ -322,7 +322,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                     e.Cancel = true;
                 }
             }
-            else if (this._eraserMode == SheetBase.EraserMode.OpaqueOnly)
+            else if (this._eraserMode == SheetBase.EraserMode.PenOnly)
             {
                 if (e.Stroke.DrawingAttributes.Color.A == MarkerAlpha)
                 {

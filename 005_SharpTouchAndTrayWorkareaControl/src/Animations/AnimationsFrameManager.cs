@@ -104,7 +104,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Animations
         {
             if (currentAnimation != null)
             {
-                // This raises AnimationStarted, not AnimationStopped, as do Resume and Stop.
+                // This raises AnimationStarted, not AnimationStopped, as does Resume.
                 AnimationStarted();
                 currentAnimation.PauseAnimations();
             }
@@ -123,7 +123,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Animations
         {
             if (currentAnimation != null)
             {
-                AnimationStarted();
+                AnimationStopped();
                 currentAnimation.StopAnimations();
             }
         }

@@ -163,7 +163,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
 
             if (ColorMarkerObj != null)
             {
-                ColorMarkerObj.Click -= ColorMaker_Click;
+                ColorMarkerObj.Click += ColorMaker_Click;
             }
 
             if (HWCanvas != null)
@@ -1179,11 +1179,11 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                     ColorMarkerObj.Visibility = Visibility.Collapsed;
                 }
                 element.Visibility = Visibility.Visible;
-                System.Windows.Media.Animation.Storyboard sb = (System.Windows.Media.Animation.Storyboard)this.TryFindResource("CaptureAnimation");
+                System.Windows.Media.Animation.Storyboard sb = (System.Windows.Media.Animation.Storyboard)this.TryFindResource("CaptureAnime");
                 if (sb != null)
                 {
                     _captureImage = GetCapture();
-                    sb.Begin();
+                    sb.Begin(this);
                     this.IsEnabled = false;
                 }
             }

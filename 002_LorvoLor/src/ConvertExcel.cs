@@ -24,6 +24,7 @@ using System.Runtime.InteropServices;
 
 using Microsoft.Office.Interop.Excel;
 using excelcore = Microsoft.Office.Core;
+using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace LorvoLor
 {
@@ -1679,7 +1680,7 @@ namespace LorvoLor
                 // The page is requested at param.Dpi; only when that succeeds does ResizeImage get
                 // the bitmap, the file name and param, and its result becomes the page's
                 // ProgressResult.
-                if (GetPdfPagetoBitmapData(h, sourcePageNum, param.Dpi, out srcBitmap))
+                if (GetPdfPagetoBitmapData(h, sourcePageNum, param.Dpi, ref srcBitmap))
                 {
                     progressChangedEvent.ProgressResult = ResizeImage(srcBitmap, destPictureName, param);
 
@@ -2034,7 +2035,7 @@ namespace LorvoLor
 
                 BitmapImage srcBitmap = new BitmapImage();
 
-                if (GetPdfPagetoBitmapData(h, sourcePageNum, param.Dpi, out srcBitmap))
+                if (GetPdfPagetoBitmapData(h, sourcePageNum, param.Dpi, ref srcBitmap))
                 {
                     progressChangedEvent.ProgressResult = ResizeImage(srcBitmap, destPictureName, param);
 
@@ -2372,7 +2373,7 @@ namespace LorvoLor
                 BitmapImage srcBitmap = new BitmapImage();
 
                 // Renders the page at param.Dpi; a false return leaves the page reported as Error.
-                if (GetPdfPagetoBitmapData(h, sourcePageNum, param.Dpi, out srcBitmap))
+                if (GetPdfPagetoBitmapData(h, sourcePageNum, param.Dpi, ref srcBitmap))
                 {
 
                     BitmapImage destBitMap = new BitmapImage();
@@ -2725,7 +2726,7 @@ namespace LorvoLor
 
                 BitmapImage srcBitmap = new BitmapImage();
 
-                if (GetPdfPagetoBitmapData(h, sourcePageNum, param.Dpi, out srcBitmap))
+                if (GetPdfPagetoBitmapData(h, sourcePageNum, param.Dpi, ref srcBitmap))
                 {
                     BitmapImage destBitMap = new BitmapImage();
                     ret = ResizeImage(srcBitmap, ref destBitMap, param);

@@ -4,6 +4,7 @@ using System.Text;
 using System.Drawing;
 using System.Reflection;
 using Microsoft.Office.Interop.Word;
+using Range = Microsoft.Office.Interop.Word.Range;
 using System.Windows.Media.Imaging;
 using System.IO;
 

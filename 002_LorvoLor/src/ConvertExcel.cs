@@ -2566,7 +2566,7 @@ namespace LorvoLor
                                 {
                                     progressChangedEvent.Exception = new ShPageNumberOutOfRangeException();
                                     e.Exception = progressChangedEvent.Exception;
-                                    InterFace.DoPageBitmapCompleted(this, progressChangedEvent);
+                                    InterFace.DoPageBitmapProgress(this, progressChangedEvent);
                                     break;
                                 }
                                 else

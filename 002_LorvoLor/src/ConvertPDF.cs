@@ -240,7 +240,8 @@ namespace LorvoLor
         }
         /// <summary>
         /// Renders the listed pages to numbered files. The completed event is raised exactly once
-        /// on every path: directly on the early returns, otherwise from the finally block.
+        /// on every path: directly on the returns before the file is open, otherwise from the
+        /// finally block.
         /// </summary>
         public override Result CreatePageFiles(String src, List<int> pages, String outRootFolder, String fileFirstString, CreateImageParam param)
         {
@@ -294,7 +295,6 @@ namespace LorvoLor
                     if (sizeResult != 0)
                     {
                         completedEventArgs.CompleteResult = Result.Error;
-                        InterFace.DoPageFilesCompleted(this, completedEventArgs);
                         return Result.Error;
                     }
 
@@ -433,7 +433,6 @@ namespace LorvoLor
                 if (PageCount == 0)
                 {
                     completedEventArgs.CompleteResult = Result.Error;
-                    InterFace.DoPageFilesCompleted(this, completedEventArgs);
                     return Result.Error;
                 }
                 if (param.OutSize.Width == -1 && param.OutSize.Height == -1) //compare with DemoSize(-1,-1)
@@ -445,7 +444,6 @@ namespace LorvoLor
                     if (sizeResult != 0)
                     {
                         completedEventArgs.CompleteResult = Result.Error;
-                        InterFace.DoPageFilesCompleted(this, completedEventArgs);
                         return Result.Error;
                     }
 
@@ -565,7 +563,6 @@ namespace LorvoLor
                     if (sizeResult != 0)
                     {
                         completedEventArgs.CompleteResult = Result.Error;
-                        InterFace.DoPageFilesCompleted(this, completedEventArgs);
                         return;
                     }
 
@@ -677,7 +674,6 @@ namespace LorvoLor
                 if (PageCount == 0)
                 {
                     completedEventArgs.CompleteResult = Result.Error;
-                    InterFace.DoPageFilesCompleted(this, completedEventArgs);
                     return;
                 }
                 if (param.OutSize.Width == -1 && param.OutSize.Height == -1) //compare with DemoSize(-1,-1)
@@ -689,7 +685,6 @@ namespace LorvoLor
                     if (sizeResult != 0)
                     {
                         completedEventArgs.CompleteResult = Result.Error;
-                        InterFace.DoPageFilesCompleted(this, completedEventArgs);
                         return;
                     }
 
@@ -801,7 +796,6 @@ namespace LorvoLor
                     if (sizeResult != 0)
                     {
                         completedEventArgs.CompleteResult = Result.Error;
-                        InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return Result.Error;
                     }
 
@@ -932,7 +926,6 @@ namespace LorvoLor
                 if (PageCount == 0)
                 {
                     // An empty document sends the completed event with its initial Error result.
-                    InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                     return Result.Error;
                 }
                 if (param.OutSize.Width == -1 && param.OutSize.Height == -1) //compare with DemoSize(-1,-1)
@@ -944,7 +937,6 @@ namespace LorvoLor
                     if (sizeResult != 0)
                     {
                         completedEventArgs.CompleteResult = Result.Error;
-                        InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return Result.Error;
                     }
 
@@ -1071,7 +1063,6 @@ namespace LorvoLor
                     if (sizeResult != 0)
                     {
                         completedEventArgs.CompleteResult = Result.Error;
-                        InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return;
                     }
 
@@ -1193,7 +1184,6 @@ namespace LorvoLor
                 // An empty document sends the completed event with its initial Error result.
                 if (PageCount == 0)
                 {
-                    InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                     return;
                 }
                 if (param.OutSize.Width == -1 && param.OutSize.Height == -1) //compare with DemoSize(-1,-1)
@@ -1205,7 +1195,6 @@ namespace LorvoLor
                     if (sizeResult != 0)
                     {
                         completedEventArgs.CompleteResult = Result.Error;
-                        InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return;
                     }
 
@@ -1507,7 +1496,7 @@ namespace LorvoLor
         /// </summary>
         public override Result AttachISFtoDocument(int pdfhandle, List<String> lstISF, int ISFWidth, int ISFHeight, bool bInsertImage)
         {
-            Result result = Result.Error;
+            Result result = Result.Success;
             //cont page
             int pageCount = GetTotalPageCount(pdfhandle);
 
@@ -1648,8 +1637,11 @@ namespace LorvoLor
                     if (bInsertImage)
                     {
                         String imgpath = s + ".png";
-                        // The PNG is written and deleted without being added to the document.
                         cv.SavePng(imgpath, 100, 100);
+                        // Placed at the strokes' bounds; raw ISF units are page points, as for the ink.
+                        double cx = 0, cy = 0;
+                        ((nsGetPageSize)_dll.Invoke("nsGetPageSize", typeof(nsGetPageSize)))(handle, i + 1, ref cx, ref cy);
+                        AddPicture(handle, imgpath, cv.m_oObj.Strokes.GetBounds(), cx, cy, i + 1);
 
                         File.Delete(imgpath);
 
@@ -1828,6 +1820,7 @@ namespace LorvoLor
                     colorBkground = (bit1 << 16) | bit2 << 8 | bit3;
                 }
                 createAnnotation(phandle, texttype, page, tmpRc1_bytes, tmpRc_bytes, fontname, fontSize, colorfont, bShowBorder, colorBorder, colorBkground);
+                result = Result.Success;
             }
             catch (Exception x)
             {

@@ -1931,6 +1931,7 @@ namespace LorvoLor
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing,
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing,
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing);
+                    return Result.Success;
                 }
             }
             catch (Exception ex)

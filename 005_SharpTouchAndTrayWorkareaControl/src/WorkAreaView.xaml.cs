@@ -951,10 +951,9 @@ namespace Sharp.TouchAndTray.WorkareaControls
 							args.Type = item.Content.GetType().ToString();
 							args.Item = item;
 							args.IsProceed = false;
-							args.ItemLayout = item.LayoutInfo;
-							// ConvartToFullHD is applied to the stored LayoutInfo object itself,
-							// not a copy, so the item's kept layout is converted in place on each
-							// save.
+							// A copy is converted, so the layout the item keeps for leaving the
+							// stack stays in display units.
+							args.ItemLayout = new ItemLayoutInfo { Size = item.LayoutInfo.Size, Center = item.LayoutInfo.Center, Matrix = item.LayoutInfo.Matrix, Orientation = item.LayoutInfo.Orientation };
 							args.ItemLayout.ConvartToFullHD();
 
 							args.StackLayout = new StackLayoutInfo()

@@ -5,7 +5,7 @@ namespace mshtml
 {
     // Expose the IHTMLEventObj Interface
 
-    [ComImport, TypeIdentifier, Guid("3050F32D-98B5-11CF-BB82-00AA00BDCE0B")]
+    [ComImport, TypeIdentifier, Guid("3050F32D-98B5-11CF-BB82-00AA00BDCE0B"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IHTMLEventObj
     {
         /// <summary>

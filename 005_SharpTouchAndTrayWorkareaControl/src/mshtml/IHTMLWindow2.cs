@@ -6,7 +6,7 @@ namespace mshtml
 {
     // IHTMLWindow2 Interface
 
-    [ComImport, DefaultMember("item"), Guid("332C4427-26CB-11D0-B483-00C04FD90119"), TypeIdentifier]
+    [ComImport, DefaultMember("item"), Guid("332C4427-26CB-11D0-B483-00C04FD90119"), TypeIdentifier, InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IHTMLWindow2 : IHTMLFramesCollection2
     {
         /// <summary>

@@ -379,7 +379,7 @@ namespace Sharp.TouchAndTray.ContentsControl
         protected ContentsManager.Result ConvertThumbnail(DoWorkEventArgs e, ref Size pageSize)
         {
             //画像化ライブラリにて変換完了・中断・ページ数通知された場合のResult値
-            LorvoLor.Result result = LorvoLor.Result.COMMONERROR;
+            LorvoLor.Result result = LorvoLor.Result.Error;
 
             ContentsManager.Result setResult = ContentsManager.Result.Error;
 
@@ -395,25 +395,25 @@ namespace Sharp.TouchAndTray.ContentsControl
                 List<int> pageNums = new List<int>() { 1 };
 
                 createImageParam.BackgroundColor = Colors.White;
-                createImageParam.Format = LorvoLor.ImageFormat.PNG;
+                createImageParam.Format = LorvoLor.ImageFormat.Png;
                 createImageParam.Dpi = 96;
                 createImageParam.OutSize = new System.Drawing.Size(-1, -1);
-                createImageParam.OutputType = LorvoLor.OutputType.SeparateFile;
+                createImageParam.OutputType = LorvoLor.OutputType.Normal;
                 createImageParam.IsConvertedDirectly = true;
 
                 // The library writes the page straight into the thumbnail folder, not into
                 // ImageFolderPath.
                 result = imageConvertClass.CreatePageFiles(DocumentPath, pageNums, ThumbFolderPath, "P", createImageParam);
-                if (result == LorvoLor.Result.COMMONERROR)
+                if (result == LorvoLor.Result.Error)
                 {
                     Logger.Error("画像化ライブラリのCreatePageFiles でエラー");
                 }
 
                 // For these password results the key icon is written in place of a page picture.
                 // pageSize is not changed, and the job ends as Success instead of Protected.
-                if ((result == LorvoLor.Result.UnKnownPassword) ||
-                    (result == LorvoLor.Result.NotPasswordMatch) ||
-                    (result == LorvoLor.Result.EncryptType))
+                if ((result == LorvoLor.Result.ReferenceProtected) ||
+                    (result == LorvoLor.Result.Protected) ||
+                    (result == LorvoLor.Result.EditProtected))
                 {
                     //パスワードつきファイルは、キー画像を出す
                     BitmapImage bmp = ImageUtility.BmpToBitmapImage(Resources.key_s);
@@ -425,14 +425,14 @@ namespace Sharp.TouchAndTray.ContentsControl
                         encoder.Frames.Add(BitmapFrame.Create(bmp));
                         encoder.Save(fileStream);
                     }
-                    result = LorvoLor.Result.SUCCESS;             //パスワード付きファイルは成功扱いとして処理しない限りエラー扱いになって表示されない
+                    result = LorvoLor.Result.Success;             //パスワード付きファイルは成功扱いとして処理しない限りエラー扱いになって表示されない
                 }
                 else
                 {
                     // The library's own return code is discarded from here on. Success depends
                     // only on whether the page file can be loaded and saved as a thumbnail, so a
                     // canceled or failed call without a file ends as Error.
-                    result = LorvoLor.Result.COMMONERROR;             //縮小画像が正常に取れていない場合は、後で出す
+                    result = LorvoLor.Result.Error;             //縮小画像が正常に取れていない場合は、後で出す
 
                     BitmapImage tempBmp = ImageUtility.GetBitmapForFile(binaryPath, 0);
 
@@ -445,12 +445,12 @@ namespace Sharp.TouchAndTray.ContentsControl
                         //一番上だけ縮小画像作る
                         if (SaveTopThumbnail(tempBmp))
                         {
-                            result = LorvoLor.Result.SUCCESS;           //縮小画像が正常に作られていたら、SUCCESSだったとして処理する
+                            result = LorvoLor.Result.Success;           //縮小画像が正常に作られていたら、SUCCESSだったとして処理する
                         }
                     }
                 }
 
-                // Through ResultConvert, SUCCESS maps to Success and COMMONERROR maps to Error.
+                // Through ResultConvert, Success maps to Success and Error maps to Error.
                 setResult = ResultConvert(result);
             }
             catch (OperationCanceledException)
@@ -536,7 +536,7 @@ namespace Sharp.TouchAndTray.ContentsControl
 
                 try
                 {
-                    if (ev.ProgressResult == LorvoLor.Result.SUCCESS)
+                    if (ev.ProgressResult == LorvoLor.Result.Success)
                     {
                         BitmapImage tempBmp = ImageUtility.GetBitmapForFile(ev.Destination, 400);
 
@@ -596,21 +596,21 @@ namespace Sharp.TouchAndTray.ContentsControl
                     var result = ContentsManager.Result.Error;
                     if (ex == null)
                     {
-                        // Codes not listed here, such as EncryptType, stay Error. That differs
-                        // from ResultConvert, which maps EncryptType to Protected.
+                        // Codes not listed here, such as EditProtected, stay Error. That differs
+                        // from ResultConvert, which maps EditProtected to Protected.
                         switch (ev.ProgressResult)
                         {
-                            case LorvoLor.Result.COMMONCANCELED:
+                            case LorvoLor.Result.Cancel:
                                 result = ContentsManager.Result.Cancel;
                                 break;
-                            case LorvoLor.Result.SUCCESS:
+                            case LorvoLor.Result.Success:
                                 result = ContentsManager.Result.Success;
                                 break;
-                            case LorvoLor.Result.COMMONERROR:
+                            case LorvoLor.Result.Error:
                                 result = ContentsManager.Result.Error;
                                 break;
-                            case LorvoLor.Result.UnKnownPassword:
-                            case LorvoLor.Result.NotPasswordMatch:
+                            case LorvoLor.Result.ReferenceProtected:
+                            case LorvoLor.Result.Protected:
                                 result = ContentsManager.Result.Protected;
                                 break;
                         }
@@ -670,9 +670,9 @@ namespace Sharp.TouchAndTray.ContentsControl
                     bool flag = true;
 
                     //パスワード関連の結果の場合は失敗になる。
-                    if (result == LorvoLor.Result.UnKnownPassword ||      //パスワードファイルで、かつ、
-                        result == LorvoLor.Result.NotPasswordMatch ||     //開くパスワード違い or
-                        result == LorvoLor.Result.EncryptType)            //→暗号化オブジェクトでもOK？
+                    if (result == LorvoLor.Result.ReferenceProtected ||      //パスワードファイルで、かつ、
+                        result == LorvoLor.Result.Protected ||     //開くパスワード違い or
+                        result == LorvoLor.Result.EditProtected)            //→暗号化オブジェクトでもOK？
                         flag = false;
 
                     cb.MsOfficePasswordDialogNotify(this.DocumentPath, isVisible, flag);
@@ -761,19 +761,19 @@ namespace Sharp.TouchAndTray.ContentsControl
 
             switch (val)
             {
-                case LorvoLor.Result.COMMONCANCELED:   //中断された場合
+                case LorvoLor.Result.Cancel:   //中断された場合
                     result = ContentsManager.Result.Cancel;
                     break;
-                case LorvoLor.Result.COMMONERROR:  //エラー・FILE IO エラー
+                case LorvoLor.Result.Error:  //エラー・FILE IO エラー
                     result = ContentsManager.Result.Error;
                     break;
-                case LorvoLor.Result.UnKnownPassword:  //パスワードなしファイルはダメ
-                case LorvoLor.Result.NotPasswordMatch: //開くパスワードが間違って入力された
-                case LorvoLor.Result.EncryptType:  //要調査 開くパスワードの違うやり方で保護された開くパスワードがない場合　おそらく、暗号化。
+                case LorvoLor.Result.ReferenceProtected:  //パスワードなしファイルはダメ
+                case LorvoLor.Result.Protected: //開くパスワードが間違って入力された
+                case LorvoLor.Result.EditProtected:  //要調査 開くパスワードの違うやり方で保護された開くパスワードがない場合　おそらく、暗号化。
                     result = ContentsManager.Result.Protected;
                     break;
-                case LorvoLor.Result.SUCCESS:  //画像化成功
-                // Any code not listed above, not only SUCCESS, is treated as Success.
+                case LorvoLor.Result.Success:  //画像化成功
+                // Any code not listed above, not only Success, is treated as Success.
                 default:
                     result = ContentsManager.Result.Success;
                     break;

@@ -127,7 +127,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                 var passParam = new PasswordParam();
                 passParam.ShowPasswordDialog = false;
 
-                param.Format = ImageFormat.PNG;
+                param.Format = ImageFormat.Png;
                 param.BackgroundColor = Colors.White;
                 param.OutputType = OutputType.Normal;
                 // The 200 passed to CalcSizeBy200DpiPic below matches this default.
@@ -143,7 +143,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                 param.OutSize = new System.Drawing.Size(-1, -1);
                 conv.CreatePageFilesProgressChanged += new EventHandler(conv_CreatePageFilesProgressChanged);
 
-                var ret = LorvoLor.Result.CatchException;
+                var ret = LorvoLor.Result.Error;
 
                 bool showDialog = false;
 
@@ -163,7 +163,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                         Logger.Warn("CreatePageFiles 開始");
                         ret = conv.CreatePageFiles(DocumentPath, RestPages, ImageFolderPath, "P", param);
                         Logger.Warn("GetDocumentInfo 終了");
-                        if (ret == LorvoLor.Result.CatchException)
+                        if (ret == LorvoLor.Result.Error)
                         {
                             Logger.Error("画像化ライブラリのCreatePageFiles でエラー");
                         }
@@ -173,7 +173,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                         Logger.Warn("CreateAllPageFiles 開始");
                         ret = conv.CreateAllPageFiles(DocumentPath, ImageFolderPath, "P", param);
                         Logger.Warn("CreateAllPageFiles 終了");
-                        if (ret == LorvoLor.Result.CatchException)
+                        if (ret == LorvoLor.Result.Error)
                         {
                             Logger.Error("画像化ライブラリのCreateAllPageFiles でエラー");
                         }
@@ -189,9 +189,9 @@ namespace Sharp.TouchAndTray.ContentsControl
                         throw new OperationCanceledException();
                     }
 
-                    if (ret == LorvoLor.Result.EncrpytedDocForOffice ||
-                        ret == LorvoLor.Result.EncrpytedDocForOfficePermissionEx ||
-                        ret == LorvoLor.Result.EncrpytedDocForOfficePassword)
+                    if (ret == LorvoLor.Result.ReferenceProtected ||
+                        ret == LorvoLor.Result.EditProtected ||
+                        ret == LorvoLor.Result.Protected)
                     {
                         if (showDialog) break;
                         // Taken before the prompt is announced and released by the progress
@@ -200,7 +200,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                         _semaphore.Wait();
                         IsSemLock = true;
 
-                        PostOfficePasswordDispEvent(true, LorvoLor.Result.EncrpytedDocForOffice);
+                        PostOfficePasswordDispEvent(true, LorvoLor.Result.ReferenceProtected);
 
                         passParam.ShowPasswordDialog = true;
 
@@ -213,9 +213,9 @@ namespace Sharp.TouchAndTray.ContentsControl
                 }
 
                 // パスワード付ならダイアログを閉じる
-                if (ret == LorvoLor.Result.EncrpytedDocForOffice ||
-                    ret == LorvoLor.Result.EncrpytedDocForOfficePermissionEx ||
-                    ret == LorvoLor.Result.EncrpytedDocForOfficePassword)
+                if (ret == LorvoLor.Result.ReferenceProtected ||
+                    ret == LorvoLor.Result.EditProtected ||
+                    ret == LorvoLor.Result.Protected)
                 {
                     // Still encrypted after the dialog pass, so the prompt is announced as closed,
                     // together with the library's final result.

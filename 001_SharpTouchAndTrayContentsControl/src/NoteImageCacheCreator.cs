@@ -25,7 +25,7 @@ namespace Sharp.TouchAndTray.ContentsControl
 			ImageCacheCreator.CompleteInfo ret = new ImageCacheCreator.CompleteInfo();
 			ret.Result = ContentsManager.Result.Error;
 
-			if (WorkKind == ContentsManager.CacheWorkKind.Thumbnail)
+			if (WorkKind == WorkKinds.Thumbnail)
 			{
 				if (Application.Current != null)
 				{
@@ -53,7 +53,7 @@ namespace Sharp.TouchAndTray.ContentsControl
 			try
 			{
 				//サムネイル画像生成
-				NoteLib.NoteReaderWriter note = new NoteLib.NoteReaderWriter();
+				General.NoteLib.NoteReaderWriter note = new General.NoteLib.NoteReaderWriter();
 				note.Load(DocumentPath, true);
 				BitmapImage tImg = note.GetThumbnail(ContentsManager.ThumbnailSize);
 

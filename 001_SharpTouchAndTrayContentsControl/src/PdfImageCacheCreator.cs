@@ -121,7 +121,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                 // EditProtected flag.
                 ret = conv.GetDocumentInfo(DocumentPath, docInfo, 96, passParam);
                 Logger.Warn("GetDocumentInfo 終了");
-                if (ret == LorvoLor.Result.CatchException)
+                if (ret == LorvoLor.Result.Error)
                 {
                     Logger.Error("画像化ライブラリのGetDocumentInfo でエラー");
                 }
@@ -134,8 +134,8 @@ namespace Sharp.TouchAndTray.ContentsControl
                 // at a time until their first page event.
                 _semaphoreSlim.Wait();
                 // PassWord入力
-                while (ret == LorvoLor.Result.EncrpytedDocForOffice ||
-                    ret == LorvoLor.Result.EncrpytedDocForOfficePassword)
+                while (ret == LorvoLor.Result.ReferenceProtected ||
+                    ret == LorvoLor.Result.Protected)
                 {
                     // Each pass asks the callbacks for a password and re-reads the info with it. A
                     // wrong password reports PdfPasswordError and loops again, so the loop ends
@@ -152,12 +152,12 @@ namespace Sharp.TouchAndTray.ContentsControl
                     passParam.ShowPasswordDialog = false;
 
                     ret = conv.GetDocumentInfo(DocumentPath, docInfo, 96, passParam);
-                    if (ret == LorvoLor.Result.CatchException)
+                    if (ret == LorvoLor.Result.Error)
                     {
                         Logger.Error("画像化ライブラリのGetDocumentInfo でエラー");
                     }
-                    if (ret == LorvoLor.Result.EncrpytedDocForOffice ||
-                        ret == LorvoLor.Result.EncrpytedDocForOfficePassword)
+                    if (ret == LorvoLor.Result.ReferenceProtected ||
+                        ret == LorvoLor.Result.Protected)
                     {
                         PostPdfPasswordError();
                     }
@@ -174,7 +174,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                     throw new OperationCanceledException();
                 }
 
-                param.Format = ImageFormat.PNG;
+                param.Format = ImageFormat.Png;
                 param.BackgroundColor = Colors.White;
                 param.OutputType = OutputType.Normal;
                 // The 200 passed to CalcSizeBy200DpiPic below matches this default.
@@ -188,7 +188,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                 // 切り出しを行わない
                 param.OutSize = new System.Drawing.Size(-1, -1);
                 conv.CreatePageFilesProgressChanged += new EventHandler(conv_CreatePageFilesProgressChanged);
-                LorvoLor.Result ret2 = LorvoLor.Result.CatchException;
+                LorvoLor.Result ret2 = LorvoLor.Result.Error;
                 // With RestPages set, only those pages are converted, after reading the total page
                 // count for progress reporting; otherwise every page is written with the prefix P.
                 if (RestPages != null)
@@ -197,7 +197,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                     Logger.Warn("CreatePageFiles 開始");
                     ret2 = conv.CreatePageFiles(DocumentPath, RestPages, this.ImageFolderPath, "P", param);
                     Logger.Warn("CreatePageFiles 終了");
-                    if (ret2 == LorvoLor.Result.CatchException)
+                    if (ret2 == LorvoLor.Result.Error)
                     {
                         Logger.Error("画像化ライブラリのCreatePageFiles でエラー");
                     }
@@ -207,7 +207,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                     Logger.Warn("CreateAllPageFiles 開始");
                     ret2 = conv.CreateAllPageFiles(DocumentPath, this.ImageFolderPath, "P", param);
                     Logger.Warn("CreateAllPageFiles 終了");
-                    if (ret2 == LorvoLor.Result.CatchException)
+                    if (ret2 == LorvoLor.Result.Error)
                     {
                         Logger.Error("画像化ライブラリのCreateAllPageFiles でエラー");
                     }
@@ -215,8 +215,8 @@ namespace Sharp.TouchAndTray.ContentsControl
 
                 // A password failure during conversion is reported to the callbacks but not
                 // retried.
-                if (ret2 == LorvoLor.Result.EncrpytedDocForOffice ||
-                    ret2 == LorvoLor.Result.EncrpytedDocForOfficePassword)
+                if (ret2 == LorvoLor.Result.ReferenceProtected ||
+                    ret2 == LorvoLor.Result.Protected)
                 {
                     PostPdfPasswordError();
                 }

@@ -60,7 +60,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                 try
                 {
                     bool isCreated = false;
-                    var dbPath = folderPath + @"\" + DB_NAME;
+                    var dbPath = Path.Combine(folderPath, DB_NAME);
                     // This must be checked before Open, because opening a missing SQLite file
                     // creates an empty one, and after that the existence test could no longer tell
                     // a new database from an old one.
@@ -140,7 +140,7 @@ namespace Sharp.TouchAndTray.ContentsControl
         {
             try
             {
-                var dbPath = rootFolderPath + @"\" + DB_NAME;
+                var dbPath = Path.Combine(rootFolderPath, DB_NAME);
 
                 // Backup names carry a yyyyMMddHHmmssfff timestamp of fixed width, so name order
                 // is time order. Sorting and then reversing puts the newest backup first. For
@@ -298,7 +298,7 @@ namespace Sharp.TouchAndTray.ContentsControl
 
                 // Booleans are stored as 0 or 1. Readers treat any value other than 0 as true.
                 int fieldThumb = thumb ? 1 : 0;
-                int fieldImage = 0;
+                int fieldImage = image ? 1 : 0;
                 // The stored time is the document's last write time at insert, not the current
                 // time. Later updates compare it with the file to spot changes.
                 DateTime dtCreate = File.GetLastWriteTime(documentPath);
@@ -1049,7 +1049,7 @@ namespace Sharp.TouchAndTray.ContentsControl
         {
             try
             {
-                var dbPath = rootFolderPath + @"\" + DB_NAME;
+                var dbPath = Path.Combine(rootFolderPath, DB_NAME);
 
                 //ファイルが在る時のみ
                 if (System.IO.File.Exists(dbPath) == true)
@@ -1079,7 +1079,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                     var fileName = "backup" + time.ToString("yyyyMMddHHmmssfff") + ".db";
 
                     //ファイルコピーを行う
-                    System.IO.File.Copy(dbPath, rootFolderPath + @"\" + fileName);
+                    System.IO.File.Copy(dbPath, Path.Combine(rootFolderPath, fileName));
                 }
             }
             catch (Exception ex)

@@ -2,7 +2,8 @@
  * Keeps items in a list arranged as a binary min-heap by CompareTo, and every public member locks
  * the same object so several threads can share the queue. Offer sifts a new item up, and Poll
  * reads the root without removing it. Remove, Find, FindAll, FindRemove and Clear take items out
- * by equality or by a predicate, working on the list directly.
+ * by equality or by a predicate, working on the list directly; after taking items out the heap is
+ * rebuilt, so Poll again returns the first item in priority.
  */
 using System;
 using System.Collections.Generic;
@@ -130,6 +131,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                 if (isTake)
                 {
                     dataLlist.Remove(data);
+                    Rebuild();
                 }
                 return data;
             }
@@ -159,6 +161,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                         }
                     }
                 }
+                Rebuild();
 
                 return data;
             }
@@ -181,6 +184,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                         this.dataLlist.RemoveAt(i);
                     }
                 }
+                Rebuild();
             }
         }
 
@@ -204,7 +208,19 @@ namespace Sharp.TouchAndTray.ContentsControl
             lock (interfaceLock)
             {
                 dataLlist.Remove(item);
+                Rebuild();
             }
+        }
+
+        /// <summary>
+        /// Puts the remaining items back into heap order after some were taken out of the middle
+        /// of the list. Called with the lock held; Offer takes it again, which Monitor allows.
+        /// </summary>
+        private void Rebuild()
+        {
+            List<T> items = dataLlist;
+            dataLlist = new List<T>();
+            items.ForEach(Offer);
         }
     }
 }

@@ -236,7 +236,7 @@ namespace Sharp.TouchAndTray.TrayControls {
 			// from the cancel are only logged.
 			if (!isVisible) {
 				try {
-					ContentsManager.CancelAsync(FilePath, ContentsManager.ContentsType.Image);
+					ContentsManager.CancelAsync(FilePath, ContentsManager.ContentsType.Thumbnail);
                 } catch (Exception exc) {
                     Logger.Exception(exc, Logger.ClientMethodType.TrayControls);
 				}
@@ -428,7 +428,7 @@ namespace Sharp.TouchAndTray.TrayControls {
 		// ICacheCreateHandler
 		#region ContentsManager.ImageCacheCompleteHandler
 		public void ImageCacheCompleteHandler(String documentPath, ContentsManager.Result result, ContentsManager.ContentsType kind, string outFile, int allCount, int createdCount, System.Drawing.Size size, int pageNum) {
-			if (result == ContentsManager.Result.Normal) {
+			if (result == ContentsManager.Result.Success) {
 				try {
                     // Build results for other documents are ignored. This view may have been
                     // rebound to another path after the build started.

@@ -15,7 +15,7 @@ namespace Sharp.TouchAndTray.TrayControls {
 		public bool PrepareUnmount() {
 			StopWatcher();
 			foreach(DrawerItem item in ItemDataSource) {
-				ContentsControl.ContentsManager.CancelAsync(item.FilePath, ContentsControl.ContentsManager.ContentsType.PREVIEW);
+				ContentsControl.ContentsManager.CancelAsync(item.FilePath, ContentsControl.ContentsManager.ContentsType.Thumbnail);
 			}
 			// This always reports true, so the check never refuses an unmount.
 			return true;

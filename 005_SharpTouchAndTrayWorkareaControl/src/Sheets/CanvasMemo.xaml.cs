@@ -255,7 +255,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 contentsGrid.Height = size.Height;
                 this.InitialSize = size;
 
-                var isfPath = IsfContentsHelper.GetSaveIsfFilepath(this.Path);
+                var isfPath = IsfContentsHelper.GetSaveIsfFilepath(this.Path, 1);
                 hwCanvas.IsfFilePath = isfPath;
             }
         }

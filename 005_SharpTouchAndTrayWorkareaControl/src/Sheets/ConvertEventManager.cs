@@ -7,7 +7,6 @@ using System.Threading;
 using Sharp.TouchAndTray.General;
 
 using ContentsManager = Sharp.TouchAndTray.ContentsControl.ContentsManager;
-using SheetInfo = Sharp.TouchAndTray.ContentsControl.SheetInfo;
 using Sharp.TouchAndTray.ContentsControl;
 
 namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
@@ -159,10 +158,9 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
         /// <param name="pageNum"> 画面表示ページ </param>
         public void ImageCacheCompleteHandler(string documentPath, ContentsManager.Result result, ContentsManager.ContentsType kind, string outFile, int allCount, int createdCount, Size size, int pageNum) {
 
-            // Pdf以外は対象外
-            if (kind != ContentsManager.ContentsType.Pdf) {
-                // Non-PDF callbacks end here, so they raise no OnProgress and do not remove their
-                // path from the set.
+            if (kind != ContentsManager.ContentsType.PageImage) {
+                // Only page-image callbacks (each page and the closing one) go on; thumbnail
+                // callbacks end here.
                 return;
             }
 

@@ -400,7 +400,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 try
                 {
                     ret = ContentsManager.GetAttribute(this.Path,
-                        ContentsManager.DocAttribute.IsPrintable);
+                        ContentsManager.DocAttribute.Printable);
                 }
                 catch (Exception ex)
                 {
@@ -712,7 +712,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
         private bool IsPageImageCreated(List<int> remainingPages)
         {
             // 作成チェック
-            if (!ContentsManager.IsCreated(Path, ContentsManager.ContentsType.PageImages))
+            if (!ContentsManager.IsCreated(Path, ContentsManager.ContentsType.PageImage))
             {
                 return false;
             }
@@ -748,7 +748,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
         public override bool IsContentLoaded()
         {
             return ContentsManager.IsCreated(this.Path,
-                ContentsManager.ContentsType.PageImages);
+                ContentsManager.ContentsType.PageImage);
         }
         private void LoadSub(bool isReload)
         {
@@ -998,17 +998,17 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
             // The branches are checked in order. Errors, password requests and cancellation take
             // priority over IsComplete, and only a plain progress report reaches the final branch
             // that appends a page.
-            if (e.Result == ContentsManager.Result.Fail
-                || e.Result == ContentsManager.Result.AlloutOfMemory
-                || e.Result == ContentsManager.Result.PageNotFound)
+            if (e.Result == ContentsManager.Result.Error
+                || e.Result == ContentsManager.Result.LowMemory
+                || e.Result == ContentsManager.Result.ErrPageZero)
             {
                 // エラー
                 PlatformUtility.CheckThread(this.Dispatcher, () =>
                     {
                         OnDecordErrorEventArgs args = new OnDecordErrorEventArgs
                         {
-                            IsLowMemory = (e.Result == ContentsManager.Result.AlloutOfMemory),
-                            IsPageZero = (e.Result == ContentsManager.Result.PageNotFound)
+                            IsLowMemory = (e.Result == ContentsManager.Result.LowMemory),
+                            IsPageZero = (e.Result == ContentsManager.Result.ErrPageZero)
                         };
 
                         this.OnDecordError(this, args);
@@ -1020,7 +1020,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 CancelTokenRelease();
 
             }
-            else if (e.Result == ContentsManager.Result.NeedPassword)
+            else if (e.Result == ContentsManager.Result.Protected)
             {
                 // The password UI is shown before the state becomes Protected. From then on
                 // LoadSub returns early until btnPassword_Click moves the state back to
@@ -1028,7 +1028,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 this.ChangePasswordEntryUi(true);
                 this.ConvertState = ConvertStates.Protected;
             }
-            else if (e.Result == ContentsManager.Result.Canceld)
+            else if (e.Result == ContentsManager.Result.Cancel)
             {
                 CancelTokenRelease();
                 this.ConvertState = ConvertStates.Cancel;

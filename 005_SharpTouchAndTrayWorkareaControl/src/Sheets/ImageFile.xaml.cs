@@ -359,7 +359,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
         /// <summary>ISF（描画データファイル）をロードする</summary>
         private void LoadIsf()
         {
-            var filePath = IsfContentsHelper.GetSaveIsfFilepath(this.Path, IsfContentsHelper.SaveMode.Draw);
+            var filePath = IsfContentsHelper.GetSaveIsfFilepath(this.Path, 1);
 
             this.paintCanvas.IsfFilePath = filePath;
         }

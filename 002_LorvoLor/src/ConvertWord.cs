@@ -4,6 +4,7 @@ using System.Text;
 using System.Drawing;
 using System.Reflection;
 using Microsoft.Office.Interop.Word;
+using Range = Microsoft.Office.Interop.Word.Range;
 using System.Windows.Media.Imaging;
 using System.IO;
 
@@ -1930,6 +1931,7 @@ namespace LorvoLor
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing,
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing,
                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing);
+                    return Result.Success;
                 }
             }
             catch (Exception ex)

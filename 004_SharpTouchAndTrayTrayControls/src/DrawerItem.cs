@@ -37,6 +37,14 @@ namespace Sharp.TouchAndTray.TrayControls
             OnTerminateView(this, EventArgs.Empty);
         }
 
+        /// <summary>
+        /// Raised by the item's view once its file's thumbnail has been made.
+        /// </summary>
+        internal void FileThumbnailUpdated()
+        {
+            OnFileThumbnailUpdated(this, EventArgs.Empty);
+        }
+
         public string FilePath { get; internal set; }
 
         public string TitleText { get; internal set; }

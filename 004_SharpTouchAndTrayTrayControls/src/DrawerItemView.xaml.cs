@@ -435,6 +435,7 @@ namespace Sharp.TouchAndTray.TrayControls {
                     if (documentPath.Equals(FilePath, StringComparison.CurrentCultureIgnoreCase)) {
                         BitmapImage thumnail = ContentsManager.GetThumnail(documentPath);
 						Thumb.Source = thumnail;
+						(DataContext as DrawerItem)?.FileThumbnailUpdated();
 					}
 				} catch (Exception exc) {
 					Logger.Exception(exc, Logger.ClientMethodType.TrayControls);
@@ -447,10 +448,9 @@ namespace Sharp.TouchAndTray.TrayControls {
 		/// </summary>
 		/// <param name="documentPath">コンテンツパス</param>
 		/// <param name="password">メモリに残したパスワード</param>
-		/// <returns>常にTrueを返す</returns>
+		/// <returns>false: a drawer asks for no password, so the request ends</returns>
 		public bool PdfPasswordRequest(string documentPath, ref string password) {
-			// Always returns true and leaves password unchanged.
-			return true;
+			return false;
 		}
 		public void MsOfficePasswordDialogNotify(string documentPath, bool isVisible, bool isPasswordSuccess) {
 

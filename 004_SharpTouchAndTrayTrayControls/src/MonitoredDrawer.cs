@@ -220,12 +220,12 @@ namespace Sharp.TouchAndTray.TrayControls
                         // if item param is not null, use it instead of generating new DrawerItem object
                         if(item != null)
                         {
-                            // The sheet is opened while cacheLock is still held.
-                            OpenDrawerItemAsSheet(item);
+                            // Watcher threads call this: the sheet opens later on the UI thread.
+                            Dispatcher.BeginInvoke((Action)(() => OpenDrawerItemAsSheet(item)));
                         }
                         else
                         {
-                            OpenDrawerItemAsSheet(filePath);
+                            Dispatcher.BeginInvoke((Action)(() => OpenDrawerItemAsSheet(filePath)));
                         }
                     }
                 }
@@ -312,11 +312,11 @@ namespace Sharp.TouchAndTray.TrayControls
         }
 
         /// <summary>
-        /// Always returns true and leaves password unchanged.
+        /// Asks for no password: false ends the request.
         /// </summary>
         public bool PdfPasswordRequest(string documentPath, ref string password)
         {
-            return true;
+            return false;
         }
 
         public void MsOfficePasswordDialogNotify(
@@ -398,6 +398,8 @@ namespace Sharp.TouchAndTray.TrayControls
         public override void StartWatcher()
         {
             base.StartWatcher();
+            watcher.Created += Watcher_Created;
+            watcher.Changed += Watcher_Changed;
             StartParentDirectoryWatcher();
         }
 

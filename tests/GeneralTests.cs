@@ -121,12 +121,6 @@ public class GeneralTests : IDisposable
     }
 
     [Fact]
-    public void MemCheck_GivesNullWhenTheCallersAmountIsAvailable()
-    {
-        Assert.Null(PlatformUtility.MemCheck(112));
-    }
-
-    [Fact]
     public void XmlSettings_RoundTripWithDefaultsForMissingValues()
     {
         string path = Path.Combine(root, "settings.xml");

@@ -1,0 +1,33 @@
+/*
+ * The program's start: opens ContentsManager's cache under the user's local application data,
+ * shows the main window with the command line, and closes the cache (backing its DB up) at the end.
+ */
+using System;
+using System.IO;
+using System.Windows;
+using Sharp.TouchAndTray.ContentsControl;
+
+namespace Sharp.TouchAndTray.App
+{
+    public partial class App : Application
+    {
+        /// <summary>
+        /// The program's own data: the cache and the drawers' open histories.
+        /// </summary>
+        internal static readonly string DataFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SharpTouchAndTray");
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            ContentsManager.Open(Path.Combine(DataFolder, "cache"));
+            new MainWindow(e.Args).Show();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            ContentsManager.Close();
+            base.OnExit(e);
+        }
+    }
+}

@@ -1,0 +1,472 @@
+/*
+ * The program's window. Once it has its size it sets the statics the parts read, starts the
+ * drawers on their folders (from the command line, else under the user's profile) and the scanner
+ * folder's watcher, and starts the animation the command line names. It answers the parts' events:
+ * a file a drawer hands on becomes the sheet of its document type on the work area, a layout from
+ * the layout drawer is loaded, and the work area's layout is saved into the layouts folder at the
+ * end (a .png of the work area beside it is what the layout drawer lists).
+ */
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Sharp.TouchAndTray.ContentsControl;
+using Sharp.TouchAndTray.General;
+using Sharp.TouchAndTray.TrayControls;
+using Sharp.TouchAndTray.WorkareaControls;
+using Sharp.TouchAndTray.WorkareaControls.Animations;
+using Sharp.TouchAndTray.WorkareaControls.Sheets;
+
+namespace Sharp.TouchAndTray.App
+{
+    public partial class MainWindow : Window
+    {
+        private readonly string[] args;
+        private readonly LayoutDrawer layoutDrawer = new LayoutDrawer();
+        private readonly TemporaryDrawer temporaryDrawer = new TemporaryDrawer();
+        private readonly MonitoredDrawer monitoredDrawer;
+        private readonly UsbDrawer usbDrawer;
+        private readonly RawFolderMonitor usbMonitor = new RawFolderMonitor(1000);
+        private string layoutsFolder;
+
+        /// <summary>
+        /// args: -layouts, -monitored and -scanner, each followed by a folder, and -animate followed
+        /// by an animation (read by AnimationsFrameManager).
+        /// </summary>
+        public MainWindow(string[] args)
+        {
+            InitializeComponent();
+            this.args = args;
+            monitoredDrawer = new MonitoredDrawer(IsSheetExists, true, false);
+            usbDrawer = new UsbDrawer(IsSheetExists, true, false, true);
+            foreach (Drawer drawer in new Drawer[] { layoutDrawer, temporaryDrawer, monitoredDrawer, usbDrawer })
+            {
+                tray.Children.Add(drawer);
+            }
+            layoutDrawer.OnOpenDrawerItemAsSheet += LayoutDrawer_OnOpenDrawerItemAsSheet;
+            temporaryDrawer.OnOpenDrawerItemAsSheet += Drawer_OnOpenDrawerItemAsSheet;
+            monitoredDrawer.OnOpenDrawerItemAsSheet += MonitoredDrawer_OnOpenDrawerItemAsSheet;
+            usbDrawer.OnOpenDrawerItemAsSheet += MonitoredDrawer_OnOpenDrawerItemAsSheet;
+            monitoredDrawer.OnFolderRenamed += MonitoredDrawer_OnFolderRenamed;
+            monitoredDrawer.OnFolderRemmoved += (sender, e) => monitoredDrawer.UnLoad();
+            usbMonitor.OnFolderStateChanged += UsbMonitor_OnFolderStateChanged;
+
+            workAreaView.OnLayoutLoaded += WorkAreaView_OnLayoutLoaded;
+            workAreaView.OnLayoutSaved += WorkAreaView_OnLayoutSaved;
+            workAreaView.OnItemStack += WorkAreaView_OnItemStack;
+            workAreaView.OnRemoveItemByAllClear += (sender, e) => Unload(e.RemoveItem.Content as SheetBase);
+            workAreaView.OnMFPCreated += WorkAreaView_OnMFPFile;
+            workAreaView.OnMFPRenamed += WorkAreaView_OnMFPFile;
+            pageView.OnFullScreen += (sender, e) => fullScreenView.Show(e.DocumentPath, e.PageNumber);
+        }
+
+        /// <summary>
+        /// Where a new sheet goes: the middle of the work area.
+        /// </summary>
+        private Point Middle
+        {
+            get { return new Point(workAreaView.ActualWidth / 2, workAreaView.ActualHeight / 2); }
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Sizes follow the window; layouts and sheet XML keep them in Full HD units.
+            WorkAreaView.DisplayRatio = new Point(ActualWidth / 1920, ActualHeight / 1080);
+            double side = Math.Min(ActualWidth, ActualHeight);
+            WorkAreaViewItem.MaxSize = new Size(ActualWidth, ActualHeight);
+            WorkAreaViewItem.ProtrudeSize = side / 10;
+            // StatusBarHeight is SheetTitle.TitleHeight.
+            SheetBase.StatusBarHeight = ActualHeight / 36;
+            SheetBase.DispMinSize = new Size(side / 8, side / 8);
+            SheetBase.MarkerAlpah = 0x80;
+            SheetBase.HWCanvasTransparencyColor = Colors.Transparent;
+            Browser.DefaultBrowserInitialSize = ContentsManager.DefaultPageSize;
+            EmptySheet.GetDisplayRectCallback = () =>
+                new Rect(PointToScreen(new Point()), PointToScreen(new Point(ActualWidth, ActualHeight)));
+            pageView.ResolutionSettings(WorkAreaView.DisplayRatio.X, WorkAreaView.DisplayRatio.Y);
+
+            workAreaView.MFPFolderPath = Folder("-scanner", "Scanner");
+            workAreaView.StartWatcher();
+            layoutsFolder = Folder("-layouts", "Layouts");
+            Mount(layoutDrawer, layoutsFolder);
+            Mount(temporaryDrawer, Folder(null, "Temporary"));
+            Mount(monitoredDrawer, Folder("-monitored", "Monitored"));
+            foreach (Drawer drawer in tray.Children)
+            {
+                drawer.HistoryFilePath = Path.Combine(App.DataFolder, drawer.GetType().Name + ".history");
+                drawer.IsOpened = true;
+            }
+            // The removable folder: the first removable drive, watched until the program ends.
+            DriveInfo removable = DriveInfo.GetDrives().FirstOrDefault(drive => drive.DriveType == DriveType.Removable);
+            usbMonitor.AddWatch(usbDrawer, removable?.RootDirectory.FullName);
+
+            var animations = new AnimationsFrameManager(workAreaView);
+            animations.ProcessCommandLine(args.ToList(), workAreaView);
+            if (animations.CurrentAnimation != null)
+            {
+                animations.CurrentAnimation.AnimationSheetWidth = side / 4;
+                animations.CurrentAnimation.AnimationSheetHeight = side / 4;
+                // Milliseconds per pixel moved.
+                animations.CurrentAnimation.AnimationDuration = 5;
+            }
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            if (workAreaView.ItemCount + workAreaView.StackItemCount > 0)
+            {
+                string layout = Path.Combine(layoutsFolder, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+                workAreaView.SaveLayout(layout + ".xml");
+                var picture = new RenderTargetBitmap(
+                    (int)workAreaView.ActualWidth, (int)workAreaView.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+                picture.Render(workAreaView);
+                var encoder = new PngBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(picture));
+                using (FileStream file = File.Create(layout + ".png"))
+                {
+                    encoder.Save(file);
+                }
+            }
+            // Every sheet is unloaded, which saves its ink.
+            workAreaView.ClearItem();
+            workAreaView.ClearStackItem();
+            workAreaView.StopWatcher();
+            usbMonitor.Dispose();
+        }
+
+        /// <summary>
+        /// The folder that follows option on the command line, else name under the user's profile;
+        /// created when missing.
+        /// </summary>
+        private string Folder(string option, string name)
+        {
+            int i = Array.FindIndex(args, arg => string.Equals(arg, option, StringComparison.OrdinalIgnoreCase));
+            string folder = 0 <= i && i + 1 < args.Length
+                ? args[i + 1]
+                : Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SharpTouchAndTray", name);
+            folder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// The watcher starts before Load: a monitored drawer loads nothing without it.
+        /// </summary>
+        private static void Mount(Drawer drawer, string folder)
+        {
+            drawer.FolderPath = folder;
+            drawer.StartWatcher();
+            drawer.Load();
+        }
+
+        private void Drawer_OnOpenDrawerItemAsSheet(object sender, DrawerItem item)
+        {
+            Open(item.FilePath, Middle);
+        }
+
+        /// <summary>
+        /// A monitored drawer hands a new file on once for each way it learns of it (its own
+        /// thumbnail, the item view's thumbnail, the watcher's changes), so a file already on the
+        /// work area is not opened again.
+        /// </summary>
+        private void MonitoredDrawer_OnOpenDrawerItemAsSheet(object sender, DrawerItem item)
+        {
+            if (!IsSheetExists(item.FilePath))
+            {
+                Open(item.FilePath, Middle);
+            }
+        }
+
+        /// <summary>
+        /// The layout drawer lists a layout's picture; the layout is the .xml beside it.
+        /// </summary>
+        private void LayoutDrawer_OnOpenDrawerItemAsSheet(object sender, DrawerItem item)
+        {
+            try
+            {
+                workAreaView.LoadLayout(Path.ChangeExtension(item.FilePath, ".xml"));
+            }
+            catch (Exception ex)
+            {
+                Logger.Exception(ex, Logger.ClientMethodType.CLIENT_OTHER);
+            }
+        }
+
+        private void MonitoredDrawer_OnFolderRenamed(MonitoredDrawer sender, string oldName, string newName)
+        {
+            sender.UnLoad();
+            Mount(sender, Path.Combine(Path.GetDirectoryName(sender.FolderPath), newName));
+        }
+
+        private void UsbMonitor_OnFolderStateChanged(
+            object sender, string folder, RawFolderMonitor.FolderState newState)
+        {
+            if (newState == RawFolderMonitor.FolderState.FolderPresent)
+            {
+                Mount(usbDrawer, folder);
+            }
+            else if (usbDrawer.PrepareUnmount())
+            {
+                usbDrawer.ConfirmUnmount();
+            }
+            else
+            {
+                usbDrawer.CancelUnmount();
+            }
+        }
+
+        private bool IsSheetExists(string filePath)
+        {
+            for (int i = 0; i < workAreaView.ItemCount; i++)
+            {
+                var sheet = workAreaView.GetItem(i).Content as SheetBase;
+                if (sheet != null && string.Equals(sheet.Path, filePath, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Puts the sheet of path's document type on the work area; a failure is logged.
+        /// </summary>
+        private void Open(string path, Point center)
+        {
+            try
+            {
+                SheetBase sheet = NewSheet(path);
+                if (sheet != null)
+                {
+                    Put(sheet, center);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Exception(ex, Logger.ClientMethodType.CLIENT_OTHER);
+            }
+        }
+
+        private static SheetBase NewSheet(string path)
+        {
+            switch (FileUtility.GetDocumentType(path))
+            {
+                case FileUtility.DocumentType.PDF:
+                case FileUtility.DocumentType.MSOffice:
+                case FileUtility.DocumentType.Tiff:
+                    return new Document { Path = path };
+                case FileUtility.DocumentType.Image:
+                    return new ImageFile { Path = path };
+                case FileUtility.DocumentType.Movie:
+                    return new Movie { Path = path };
+                case FileUtility.DocumentType.Memo:
+                    return new CanvasMemo { Path = path };
+                case FileUtility.DocumentType.Note:
+                    return new CanvasNote(ContentsManager.DefaultPageSize) { Path = path };
+                case FileUtility.DocumentType.WebShortCut:
+                    return new Browser { Path = path };
+            }
+            Logger.Warn("no sheet for " + path, Logger.ClientMethodType.CLIENT_OTHER);
+            return null;
+        }
+
+        /// <summary>
+        /// A sheet saved in a layout, from its type and XML; a sheet whose file is gone comes back
+        /// as an EmptySheet, from which another file can be chosen.
+        /// </summary>
+        private static SheetBase Restore(string type, string xml)
+        {
+            type = type.Substring(type.LastIndexOf('.') + 1);
+            if (type == nameof(Browser))
+            {
+                var browser = new Browser();
+                browser.Restore(xml);
+                return browser;
+            }
+            if (type == nameof(EmptySheet) || !File.Exists(SheetBase.SeiarizeableSaveInfo.Deserialize(xml).Path))
+            {
+                return EmptySheet.Create(xml);
+            }
+            switch (type)
+            {
+                case nameof(Document):
+                    return Document.Create(xml);
+                case nameof(ImageFile):
+                    return ImageFile.Create(xml);
+                case nameof(Movie):
+                    return Movie.Create(xml);
+                case nameof(CanvasMemo):
+                    return CanvasMemo.Create(xml);
+                case nameof(CanvasNote):
+                    return CanvasNote.Create(xml);
+            }
+            return null;
+        }
+
+        private void Put(SheetBase sheet, Point center)
+        {
+            var item = new WorkAreaViewItem();
+            Join(sheet, item);
+            sheet.Bind(item, center);
+            sheet.Load();
+            workAreaView.AddItem(item);
+        }
+
+        /// <summary>
+        /// Answers the events of a sheet and of the item that shows it.
+        /// </summary>
+        private void Join(SheetBase sheet, WorkAreaViewItem item)
+        {
+            sheet.OnCloseButtonClick += Sheet_OnCloseButtonClick;
+            item.OnTouchOperationStart += Item_OnTouchOperationStart;
+            if (sheet is Document document)
+            {
+                document.OnPdfPassword += Document_OnPdfPassword;
+            }
+            if (sheet is EmptySheet emptySheet)
+            {
+                emptySheet.OnFileSelect += EmptySheet_OnFileSelect;
+            }
+            if (sheet is Browser browser)
+            {
+                browser.OnPopup += Browser_OnPopup;
+            }
+        }
+
+        /// <summary>
+        /// Takes a sheet off whose item has left (or is leaving) the work area.
+        /// </summary>
+        private static void Unload(SheetBase sheet)
+        {
+            if (sheet != null)
+            {
+                sheet.UnBind();
+                sheet.UnLoad();
+            }
+        }
+
+        private void Sheet_OnCloseButtonClick(object sender, EventArgs e)
+        {
+            var sheet = (SheetBase)sender;
+            workAreaView.RemoveItem((WorkAreaViewItem)sheet.Parent);
+            Unload(sheet);
+        }
+
+        private void Item_OnTouchOperationStart(object sender, WorkAreaViewItem.OnTouchOperationEventArgs e)
+        {
+            var document = ((WorkAreaViewItem)sender).Content as Document;
+            if (document != null && e.Operation == WorkAreaViewItem.TouchOperation.NextPage)
+            {
+                document.NextPage();
+            }
+            else if (document != null && e.Operation == WorkAreaViewItem.TouchOperation.PrevPage)
+            {
+                document.PrevPage();
+            }
+        }
+
+        private void Document_OnPdfPassword(object sender, Document.OnPasswordDialogNotifyEventArgs e)
+        {
+            var password = new PasswordBox { Width = 240, Margin = new Thickness(8) };
+            var ok = new Button { Content = "OK", IsDefault = true, Margin = new Thickness(8) };
+            var prompt = new Window
+            {
+                Title = Path.GetFileName(e.DocumentPath),
+                Owner = this,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                ResizeMode = ResizeMode.NoResize,
+                Content = new StackPanel { Children = { password, ok } },
+            };
+            ok.Click += (s, a) => prompt.DialogResult = true;
+            e.IsEntry = prompt.ShowDialog() == true;
+            e.Password = password.Password;
+        }
+
+        private void EmptySheet_OnFileSelect(object sender, EmptySheet.OnFileSelectEventArgs e)
+        {
+            Point center = e.ViewItem.Center;
+            workAreaView.RemoveItem(e.ViewItem);
+            Unload((EmptySheet)sender);
+            Open(e.SelectFilePath, center);
+        }
+
+        private void Browser_OnPopup(object sender, Browser.PopupEventArgs e)
+        {
+            Put(e.NewBrowser, Middle);
+            e.InitialSize = Browser.DefaultBrowserInitialSize;
+        }
+
+        private void WorkAreaView_OnMFPFile(object sender, FileSystemEventArgs e)
+        {
+            if (FileUtility.GetDocumentType(e.FullPath) == FileUtility.DocumentType.Image)
+            {
+                Open(e.FullPath, Middle);
+            }
+        }
+
+        private void WorkAreaView_OnLayoutLoaded(object sender, LayoutEventArgs e)
+        {
+            try
+            {
+                SheetBase sheet = Restore(e.Type, e.Xml);
+                if (sheet == null)
+                {
+                    return;
+                }
+                Join(sheet, e.Item);
+                sheet.Bind(e.Item, e.ItemLayout.Center);
+                sheet.Load();
+                if (e.StackLayout != null)
+                {
+                    workAreaView.AddStackItem(new StackViewItem
+                    {
+                        Item = e.Item,
+                        Title = e.StackLayout.Title,
+                        Thumb = e.StackLayout.Thumb,
+                        Xml = e.StackLayout.Xml,
+                    });
+                }
+                e.IsProceed = true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Exception(ex, Logger.ClientMethodType.CLIENT_OTHER);
+            }
+        }
+
+        private void WorkAreaView_OnLayoutSaved(object sender, LayoutEventArgs e)
+        {
+            e.Xml = ((SheetBase)e.Item.Content).GetSaveXml();
+            e.IsProceed = true;
+        }
+
+        /// <summary>
+        /// A sheet shrunk onto the stack view becomes a tile there, once its own touch handling
+        /// has ended.
+        /// </summary>
+        private void WorkAreaView_OnItemStack(object sender, WorkAreaView.OnItemStackedEventArgs e)
+        {
+            var item = (WorkAreaViewItem)sender;
+            var sheet = (SheetBase)item.Content;
+            e.IsStacked = true;
+            Dispatcher.BeginInvoke((Action)(() =>
+            {
+                var tile = new StackViewItem
+                {
+                    Item = item,
+                    Title = sheet.StatusBarText,
+                    Thumb = sheet.GetCapture(new Size(workAreaView.StackItemWidth, workAreaView.StackThumbHeight)),
+                    Xml = sheet.GetSaveXml(),
+                };
+                workAreaView.RemoveItem(item);
+                workAreaView.AddStackItem(tile);
+            }));
+        }
+    }
+}

@@ -234,9 +234,10 @@ namespace Sharp.TouchAndTray.App
         }
 
         /// <summary>
-        /// Puts the sheet of path's document type on the work area; a failure is logged.
+        /// Puts the sheet of path's document type on the work area; false (and a failure logged)
+        /// when none could be put there.
         /// </summary>
-        private void Open(string path, Point center)
+        private bool Open(string path, Point center)
         {
             try
             {
@@ -244,12 +245,14 @@ namespace Sharp.TouchAndTray.App
                 if (sheet != null)
                 {
                     Put(sheet, center);
+                    return true;
                 }
             }
             catch (Exception ex)
             {
                 Logger.Exception(ex, Logger.ClientMethodType.CLIENT_OTHER);
             }
+            return false;
         }
 
         private static SheetBase NewSheet(string path)
@@ -390,10 +393,11 @@ namespace Sharp.TouchAndTray.App
 
         private void EmptySheet_OnFileSelect(object sender, EmptySheet.OnFileSelectEventArgs e)
         {
-            Point center = e.ViewItem.Center;
-            workAreaView.RemoveItem(e.ViewItem);
-            Unload((EmptySheet)sender);
-            Open(e.SelectFilePath, center);
+            if (Open(e.SelectFilePath, e.ViewItem.Center))
+            {
+                workAreaView.RemoveItem(e.ViewItem);
+                Unload((EmptySheet)sender);
+            }
         }
 
         private void Browser_OnPopup(object sender, Browser.PopupEventArgs e)

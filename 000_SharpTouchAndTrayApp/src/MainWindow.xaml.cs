@@ -74,19 +74,20 @@ namespace Sharp.TouchAndTray.App
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // Sizes follow the window; layouts and sheet XML keep them in Full HD units.
-            WorkAreaView.DisplayRatio = new Point(ActualWidth / 1920, ActualHeight / 1080);
-            double side = Math.Min(ActualWidth, ActualHeight);
-            WorkAreaViewItem.MaxSize = new Size(ActualWidth, ActualHeight);
+            // Sizes follow the window's inside; layouts and sheet XML keep them in Full HD units.
+            Size size = ((FrameworkElement)Content).RenderSize;
+            WorkAreaView.DisplayRatio = new Point(size.Width / 1920, size.Height / 1080);
+            double side = Math.Min(size.Width, size.Height);
+            WorkAreaViewItem.MaxSize = size;
             WorkAreaViewItem.ProtrudeSize = side / 10;
             // StatusBarHeight is SheetTitle.TitleHeight.
-            SheetBase.StatusBarHeight = ActualHeight / 36;
+            SheetBase.StatusBarHeight = size.Height / 36;
             SheetBase.DispMinSize = new Size(side / 8, side / 8);
             SheetBase.MarkerAlpah = 0x80;
             SheetBase.HWCanvasTransparencyColor = Colors.Transparent;
             Browser.DefaultBrowserInitialSize = ContentsManager.DefaultPageSize;
             EmptySheet.GetDisplayRectCallback = () =>
-                new Rect(PointToScreen(new Point()), PointToScreen(new Point(ActualWidth, ActualHeight)));
+                new Rect(PointToScreen(new Point()), PointToScreen(new Point(size.Width, size.Height)));
             pageView.ResolutionSettings(WorkAreaView.DisplayRatio.X, WorkAreaView.DisplayRatio.Y);
 
             workAreaView.MFPFolderPath = Folder("-scanner", "Scanner");

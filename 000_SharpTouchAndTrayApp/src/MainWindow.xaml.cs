@@ -4,7 +4,8 @@
  * folder's watcher, and starts the animation the command line names. It answers the parts' events:
  * a file a drawer hands on becomes the sheet of its document type on the work area, a layout from
  * the layout drawer is loaded, and the work area's layout is saved into the layouts folder at the
- * end (a .png of the work area beside it is what the layout drawer lists).
+ * end (a .png of the work area beside it is what the layout drawer lists). A double tap on a
+ * document opens its page list, from which a page is shown full screen.
  */
 using System;
 using System.ComponentModel;
@@ -331,6 +332,8 @@ namespace Sharp.TouchAndTray.App
             if (sheet is Document document)
             {
                 document.OnPdfPassword += Document_OnPdfPassword;
+                // A double tap on a document opens its page list (EmptySheet turns double taps off).
+                item.OnDoubleTapped += (sender, e) => pageView.Open(document.Path, document.CurrentPageNum);
             }
             if (sheet is EmptySheet emptySheet)
             {

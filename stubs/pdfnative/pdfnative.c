@@ -570,7 +570,7 @@ static int valid_page(Doc *d, int page)
 }
 
 /* One figure of a stroke's outline; the outline is the stroke AddInkInfo2 sends next, which the
- * stand-in keeps as an Ink annotation, so figures and segments are only checked and counted. */
+ * stand-in keeps as an Ink annotation, so figures and segments are only checked. */
 EXPORT int SetInkStart(int handle, int isClosed, double x, double y, int isFirstFigure)
 {
     (void)isClosed, (void)x, (void)y, (void)isFirstFigure;
@@ -579,7 +579,6 @@ EXPORT int SetInkStart(int handle, int isClosed, double x, double y, int isFirst
     {
         return -1;
     }
-    d->inkFigures++;
     return 0;
 }
 
@@ -590,7 +589,6 @@ EXPORT int PushInkDatatoPDF(int handle, int type, const unsigned char *points, i
     {
         return -1;
     }
-    d->inkSegments++;
     return 0;
 }
 

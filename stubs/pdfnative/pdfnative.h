@@ -41,7 +41,6 @@ typedef struct
     unsigned char key[5];
     Addition *adds;
     int nadds;
-    int inkFigures, inkSegments;
 } Doc;
 
 /* pdfparse.c */

@@ -183,18 +183,13 @@ namespace Microsoft.Office.Interop.PowerPoint
 
     public class PrintRanges
     {
-        private readonly List<PrintRange> ranges = new List<PrintRange>();
-
         public PrintRange Add(int start, int end)
         {
-            PrintRange range = new PrintRange { Start = start, End = end };
-            ranges.Add(range);
-            return range;
+            return new PrintRange { Start = start, End = end };
         }
 
         public void ClearAll()
         {
-            ranges.Clear();
         }
     }
 
@@ -222,24 +217,14 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public FreeformBuilder BuildFreeform(MsoEditingType editingType, float x1, float y1)
         {
-            return new FreeformBuilder(x1, y1);
+            return new FreeformBuilder();
         }
     }
 
     public class FreeformBuilder
     {
-        private readonly List<float> nodes = new List<float>();
-
-        internal FreeformBuilder(float x1, float y1)
-        {
-            nodes.Add(x1);
-            nodes.Add(y1);
-        }
-
         public void AddNodes(MsoSegmentType segmentType, MsoEditingType editingType, float x1, float y1, float x2, float y2, float x3, float y3)
         {
-            nodes.Add(x1);
-            nodes.Add(y1);
         }
 
         public Shape ConvertToShape()

@@ -247,35 +247,24 @@ namespace Microsoft.Office.Interop.Word
     {
         public FreeformBuilder BuildFreeform(MsoEditingType editingType, float x1, float y1)
         {
-            return new FreeformBuilder(x1, y1);
+            return new FreeformBuilder();
         }
     }
 
     public class FreeformBuilder
     {
-        private readonly List<float> nodes = new List<float>();
-
-        internal FreeformBuilder(float x1, float y1)
-        {
-            nodes.Add(x1);
-            nodes.Add(y1);
-        }
-
         public void AddNodes(MsoSegmentType segmentType, MsoEditingType editingType, float x1, float y1, float x2, float y2, float x3, float y3)
         {
-            nodes.AddRange(new[] { x1, y1 });
         }
 
         public Shape ConvertToShape(ref object anchor)
         {
-            return new Shape { Nodes = nodes.ToArray() };
+            return new Shape();
         }
     }
 
     public class Shape
     {
-        internal float[] Nodes;
-
         public float Left { get; set; }
         public float Top { get; set; }
         public LineFormat Line { get; } = new LineFormat();

@@ -1,6 +1,6 @@
 /*
  * Tests of General's jobs that run without WPF: classifying paths, file work, the network-drive
- * check, the memory check and the XML settings round trip.
+ * check and the XML settings round trip.
  */
 using System;
 using System.IO;

@@ -1,8 +1,8 @@
 /*
  * Keeps one drawer entry's file path, title, layout values and selection and enabled state, and
  * tells views through events when any of these change. Setting the path derives the title and
- * raises OnFilePathUpdate. Changing selection or enabled state raises its own event. The two
- * trigger methods raise the thumbnail and view-termination events on demand. Clone produces an
+ * raises OnFilePathUpdate. Changing selection or enabled state raises its own event. The trigger
+ * methods raise the thumbnail, file-thumbnail and view-termination events on demand. Clone produces an
  * independent copy for another view.
  */
 using System;

@@ -142,6 +142,29 @@ public class ContentsControlTests : IDisposable
     }
 
     [Fact]
+    public void LayoutInk_SavedBesideTheLayout_ReplacesTheCachedInkOfItsRecord()
+    {
+        // As MainWindow saves a layout's ink (SaveInk) and brings it back before loading it (RestoreInk).
+        string doc = Write("a.pdf");
+        string guid = Regist(doc).FolderName;
+        string layout = Path.Combine(work, "layout");
+        Write("cache/" + guid + "/isf/P00001.isf", "saved");
+        var accessor = new LayoutContensAccessor();
+        ContentsManager.CacheInfo info = accessor.getCacheInfo(doc);
+        accessor.SaveHandWriteData(Path.Combine(root, info.FolderName, "isf"), Path.Combine(layout, info.FolderName, "isf"), info);
+
+        Write("cache/" + guid + "/isf/P00001.isf", "drawn later");
+        Write("cache/" + guid + "/isf/P00002.isf", "drawn later");
+        var restore = new LayoutContentsRestore(root, "isf");
+        restore.DeleteRestoreTargetIsf(new List<string>(Array.ConvertAll(Directory.GetDirectories(layout), Path.GetFileName)));
+        restore.RestoreFiles(layout);
+
+        string isf = Path.Combine(root, ContentsManager.GetCacheInfo(doc).FolderName, "isf");
+        Assert.Equal(new[] { "P00001.isf" }, Array.ConvertAll(Directory.GetFiles(isf, "*.isf"), Path.GetFileName));
+        Assert.Equal("saved", File.ReadAllText(Path.Combine(isf, "P00001.isf")));
+    }
+
+    [Fact]
     public void InkFiles_CanvasSizeKeptOnce_CopyPageCarriesPageInkAndFlags()
     {
         string src = Write("src.pdf");

@@ -17,10 +17,15 @@ namespace Sharp.TouchAndTray.App
         internal static readonly string DataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SharpTouchAndTray");
 
+        /// <summary>
+        /// ContentsManager's cache root: cache.db and a folder per document.
+        /// </summary>
+        internal static readonly string CacheFolder = Path.Combine(DataFolder, "cache");
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            ContentsManager.Open(Path.Combine(DataFolder, "cache"));
+            ContentsManager.Open(CacheFolder);
             new MainWindow(e.Args).Show();
         }
 

@@ -4,8 +4,9 @@
  * folder's watcher, and starts the animation the command line names. It answers the parts' events:
  * a file a drawer hands on becomes the sheet of its document type on the work area, a layout from
  * the layout drawer is loaded, and the work area's layout is saved into the layouts folder at the
- * end (a .png of the work area beside it is what the layout drawer lists). A double tap on a
- * document opens its page list, from which a page is shown full screen.
+ * end (a .png of the work area beside it is what the layout drawer lists, and the sheets' ink is
+ * kept in a folder of the layout's name, which goes back into the cache when the layout is
+ * loaded). A double tap on a document opens its page list, from which a page is shown full screen.
  */
 using System;
 using System.ComponentModel;
@@ -122,6 +123,7 @@ namespace Sharp.TouchAndTray.App
             if (workAreaView.ItemCount + workAreaView.StackItemCount > 0)
             {
                 string layout = Path.Combine(layoutsFolder, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+                workAreaView.OnLayoutSaved += (s, a) => SaveInk((SheetBase)a.Item.Content, layout);
                 workAreaView.SaveLayout(layout + ".xml");
                 var picture = new RenderTargetBitmap(
                     (int)workAreaView.ActualWidth, (int)workAreaView.ActualHeight, 96, 96, PixelFormats.Pbgra32);
@@ -184,18 +186,62 @@ namespace Sharp.TouchAndTray.App
             }
         }
 
-        /// <summary>
-        /// The layout drawer lists a layout's picture; the layout is the .xml beside it.
-        /// </summary>
         private void LayoutDrawer_OnOpenDrawerItemAsSheet(object sender, DrawerItem item)
         {
+            LoadLayout(item.FilePath);
+        }
+
+        /// <summary>
+        /// The layout drawer lists a layout's picture; the layout is the .xml beside it, and the ink
+        /// saved with it the folder of its name. That ink goes back into the cache once the work
+        /// area's sheets are unloaded (which saves theirs) and before the layout's sheets are created.
+        /// </summary>
+        private void LoadLayout(string picture)
+        {
+            string layout = Path.ChangeExtension(picture, null);
+            EventHandler<EventArgs> restoreInk = (sender, e) => RestoreInk(layout);
+            workAreaView.OnBeforeOnLoadLayout += restoreInk;
             try
             {
-                workAreaView.LoadLayout(Path.ChangeExtension(item.FilePath, ".xml"));
+                workAreaView.LoadLayout(layout + ".xml");
             }
             catch (Exception ex)
             {
                 Logger.Exception(ex, Logger.ClientMethodType.CLIENT_OTHER);
+            }
+            finally
+            {
+                workAreaView.OnBeforeOnLoadLayout -= restoreInk;
+            }
+        }
+
+        /// <summary>
+        /// Saves a sheet's ink and copies its document's ink files from the cache into the layout's
+        /// folder, laid out as the cache is (the document's GUID folder with its isf folder), as
+        /// LayoutContentsRestore.RestoreFiles takes them back. A document on two sheets is copied once.
+        /// </summary>
+        private static void SaveInk(SheetBase sheet, string layout)
+        {
+            sheet.SaveIsf();
+            var accessor = new LayoutContensAccessor();
+            ContentsManager.CacheInfo info = accessor.getCacheInfo(sheet.Path);
+            if (info != null && !Directory.Exists(Path.Combine(layout, info.FolderName)))
+            {
+                accessor.SaveHandWriteData(Path.Combine(App.CacheFolder, info.FolderName, "isf"),
+                    Path.Combine(layout, info.FolderName, "isf"), info);
+            }
+        }
+
+        /// <summary>
+        /// The ink of every document saved with the layout replaces that document's ink in the cache.
+        /// </summary>
+        private static void RestoreInk(string layout)
+        {
+            if (Directory.Exists(layout))
+            {
+                var restore = new LayoutContentsRestore(App.CacheFolder, "isf");
+                restore.DeleteRestoreTargetIsf(Directory.GetDirectories(layout).Select(Path.GetFileName).ToList());
+                restore.RestoreFiles(layout);
             }
         }
 

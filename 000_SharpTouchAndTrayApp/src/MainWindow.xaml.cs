@@ -1,7 +1,8 @@
 /*
  * The program's window. Once it has its size it sets the statics the parts read, starts the
  * drawers on their folders (from the command line, else under the user's profile) and the scanner
- * folder's watcher, and starts the animation the command line names. It answers the parts' events:
+ * folder's watcher, loads the newest layout of the layouts folder, and starts the animation the
+ * command line names. It answers the parts' events:
  * a file a drawer hands on becomes the sheet of its document type on the work area, a layout from
  * the layout drawer is loaded, and the work area's layout is saved into the layouts folder at the
  * end (a .png of the work area beside it is what the layout drawer lists, and the sheets' ink is
@@ -106,6 +107,14 @@ namespace Sharp.TouchAndTray.App
             // The removable folder: the first removable drive, watched until the program ends.
             DriveInfo removable = DriveInfo.GetDrives().FirstOrDefault(drive => drive.DriveType == DriveType.Removable);
             usbMonitor.AddWatch(usbDrawer, removable?.RootDirectory.FullName);
+
+            // The work area comes back as it was saved at the last exit: the newest layout the
+            // layout drawer lists, loaded as the drawer loads one.
+            string newest = Directory.GetFiles(layoutsFolder, "*.png").OrderBy(File.GetLastWriteTime).LastOrDefault();
+            if (newest != null)
+            {
+                LoadLayout(newest);
+            }
 
             var animations = new AnimationsFrameManager(workAreaView);
             animations.ProcessCommandLine(args.ToList(), workAreaView);

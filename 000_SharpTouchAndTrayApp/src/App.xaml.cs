@@ -12,7 +12,7 @@ namespace Sharp.TouchAndTray.App
     public partial class App : Application
     {
         /// <summary>
-        /// The program's own data: the cache and the drawers' open histories.
+        /// The program's own data: the cache, the drawers' open histories and the animation settings.
         /// </summary>
         internal static readonly string DataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SharpTouchAndTray");

@@ -2,12 +2,13 @@
  * The program's window. Once it has its size it sets the statics the parts read, starts the
  * drawers on their folders (from the command line, else under the user's profile) and the scanner
  * folder's watcher, loads the newest layout of the layouts folder, and starts the animation the
- * command line names. It answers the parts' events:
- * a file a drawer hands on becomes the sheet of its document type on the work area, a layout from
- * the layout drawer is loaded, and the work area's layout is saved into the layouts folder at the
- * end (a .png of the work area beside it is what the layout drawer lists, and the sheets' ink is
- * kept in a folder of the layout's name, which goes back into the cache when the layout is
- * loaded). A double tap on a document opens its page list, from which a page is shown full screen.
+ * command line names, else the one its settings file (written at the end) names. It answers the
+ * parts' events: a file a drawer hands on becomes the sheet of its document type on the work area,
+ * a layout from the layout drawer is loaded, and the work area's layout is saved into the layouts
+ * folder at the end (a .png of the work area beside it is what the layout drawer lists, and the
+ * sheets' ink is kept in a folder of the layout's name, which goes back into the cache when the
+ * layout is loaded). A double tap on a document opens its page list, from which a page is shown
+ * full screen.
  */
 using System;
 using System.ComponentModel;
@@ -35,6 +36,13 @@ namespace Sharp.TouchAndTray.App
         private readonly UsbDrawer usbDrawer;
         private readonly RawFolderMonitor usbMonitor = new RawFolderMonitor(1000);
         private string layoutsFolder;
+        private AnimationsFrameManager animations;
+
+        /// <summary>
+        /// The animation settings: read at start unless the command line names an animation,
+        /// written at exit.
+        /// </summary>
+        private static readonly string AnimationFile = Path.Combine(App.DataFolder, "Animation.xml");
 
         /// <summary>
         /// args: -layouts, -monitored and -scanner, each followed by a folder, and -animate followed
@@ -116,14 +124,21 @@ namespace Sharp.TouchAndTray.App
                 LoadLayout(newest);
             }
 
-            var animations = new AnimationsFrameManager(workAreaView);
+            animations = new AnimationsFrameManager(workAreaView);
             animations.ProcessCommandLine(args.ToList(), workAreaView);
+            // Skipped when the command line named an animation (ProcessCommandLine has then set
+            // kDeveloperModeAnimation and started it); what it reads is started here.
+            animations.DeSerialize(AnimationFile);
             if (animations.CurrentAnimation != null)
             {
                 animations.CurrentAnimation.AnimationSheetWidth = side / 4;
                 animations.CurrentAnimation.AnimationSheetHeight = side / 4;
                 // Milliseconds per pixel moved.
                 animations.CurrentAnimation.AnimationDuration = 5;
+                if (!AnimationBase.kDeveloperModeAnimation)
+                {
+                    animations.StartAfterDelay();
+                }
             }
         }
 
@@ -149,6 +164,7 @@ namespace Sharp.TouchAndTray.App
             workAreaView.ClearStackItem();
             workAreaView.StopWatcher();
             usbMonitor.Dispose();
+            animations.Serialize(AnimationFile);
         }
 
         /// <summary>

@@ -12,15 +12,20 @@ namespace Sharp.TouchAndTray.App
     public partial class App : Application
     {
         /// <summary>
-        /// The program's own data: the cache and the drawers' open histories.
+        /// The program's own data: the cache, the drawers' open histories and the animation settings.
         /// </summary>
         internal static readonly string DataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SharpTouchAndTray");
 
+        /// <summary>
+        /// ContentsManager's cache root: cache.db and a folder per document.
+        /// </summary>
+        internal static readonly string CacheFolder = Path.Combine(DataFolder, "cache");
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            ContentsManager.Open(Path.Combine(DataFolder, "cache"));
+            ContentsManager.Open(CacheFolder);
             new MainWindow(e.Args).Show();
         }
 

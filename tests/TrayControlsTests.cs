@@ -1,10 +1,13 @@
 /*
- * Tests of TrayControls' job that runs without WPF: the tray's open history written to its file
- * and read back.
+ * Tests of TrayControls' jobs that run without WPF: the tray's open history written to its file
+ * and read back, and the tray's texts in each language CultureResouorces switches between.
+ * (Tray itself is a UserControl, so its IsOpened / Open / Close path can't run here.)
  */
 using System;
+using System.Globalization;
 using System.IO;
 using Sharp.TouchAndTray.TrayControls;
+using Sharp.TouchAndTray.TrayControls.Properties;
 using Xunit;
 
 public class TrayControlsTests : IDisposable
@@ -46,5 +49,32 @@ public class TrayControlsTests : IDisposable
     public void UnsetFile_DoesNotStopAnOpen()
     {
         Assert.Null(Record.Exception(() => Open(null)));
+    }
+
+    /// <summary>
+    /// The Culture that CultureResouorces.ChangeCulture sets picks the Japanese resx or the en-US
+    /// satellite; every drawer has its name (keyed by its class name, as its header binds it) in both.
+    /// </summary>
+    [Fact]
+    public void DrawerNames_FollowTheCulture()
+    {
+        CultureInfo before = Resources.Culture;
+        try
+        {
+            Resources.Culture = CultureResouorces.Cultures[0];
+            Assert.Equal("レイアウト", Resources.LayoutDrawer);
+            Resources.Culture = CultureResouorces.Cultures[1];
+            Assert.Equal("Layouts", Resources.LayoutDrawer);
+        }
+        finally
+        {
+            Resources.Culture = before;
+        }
+        foreach (string name in new[] { nameof(LayoutDrawer), nameof(TemporaryDrawer), nameof(MonitoredDrawer), nameof(UsbDrawer) })
+        {
+            string japanese = Resources.ResourceManager.GetString(name, CultureResouorces.Cultures[0]);
+            Assert.NotNull(japanese);
+            Assert.NotEqual(japanese, Resources.ResourceManager.GetString(name, CultureResouorces.Cultures[1]));
+        }
     }
 }

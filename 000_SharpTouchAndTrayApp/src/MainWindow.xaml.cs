@@ -100,7 +100,7 @@ namespace Sharp.TouchAndTray.App
             foreach (Drawer drawer in tray.Children)
             {
                 drawer.HistoryFilePath = Path.Combine(App.DataFolder, drawer.GetType().Name + ".history");
-                drawer.IsOpened = true;
+                drawer.Open();
             }
             // The removable folder: the first removable drive, watched until the program ends.
             DriveInfo removable = DriveInfo.GetDrives().FirstOrDefault(drive => drive.DriveType == DriveType.Removable);

@@ -1,9 +1,11 @@
 /*
- * The base of every drawer. Load lists the valid files of FolderPath as DrawerItems (drawn by
- * DrawerItemView through Drawer.xaml), and the watcher that StartWatcher puts on the folder adds
- * and removes items on the UI thread as files come and go. The list box selects; the items' own
- * pointer input comes here as their ItemEventListener: an item dragged out of the drawer under a
- * DragAdorner is handed to the program to open as a sheet through OnOpenDrawerItemAsSheet.
+ * The base of every drawer. A tap on its header (its name, from Properties.Resources) opens or
+ * closes it, and its list shows only while it is open. Load lists the valid files of FolderPath as
+ * DrawerItems (drawn by DrawerItemView through Drawer.xaml), and the watcher that StartWatcher puts
+ * on the folder adds and removes items on the UI thread as files come and go. The list box
+ * selects; the items' own pointer input comes here as their ItemEventListener: an item dragged out
+ * of the drawer under a DragAdorner is handed to the program to open as a sheet through
+ * OnOpenDrawerItemAsSheet.
  */
 using System;
 using System.Collections.Generic;
@@ -12,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Sharp.TouchAndTray.General;
@@ -48,6 +51,10 @@ namespace Sharp.TouchAndTray.TrayControls
         {
             InitializeComponent();
             TrayListBox.ItemsSource = ItemDataSource;
+            // The header shows the Properties.Resources string named after the drawer's class, bound
+            // through the application's ResourcesInstance, so CultureResouorces.ChangeCulture
+            // switches its language.
+            Header.SetBinding(Button.ContentProperty, new Binding(GetType().Name) { Source = CultureResouorces.ResourceProvider });
         }
 
         public ObservableCollection<DrawerItem> ItemDataSource { get; } = new ObservableCollection<DrawerItem>();
@@ -82,6 +89,33 @@ namespace Sharp.TouchAndTray.TrayControls
         public override void UnLoad()
         {
             ItemDataSource.Clear();
+        }
+
+        /// <summary>
+        /// Opens the drawer (IsOpened records the opening in its history) and shows its list.
+        /// </summary>
+        public override void Open()
+        {
+            IsOpened = true;
+            TrayListBox.Visibility = Visibility.Visible;
+        }
+
+        public override void Close()
+        {
+            IsOpened = false;
+            TrayListBox.Visibility = Visibility.Collapsed;
+        }
+
+        private void Header_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsOpened)
+            {
+                Close();
+            }
+            else
+            {
+                Open();
+            }
         }
 
         /// <summary>

@@ -9,6 +9,7 @@
  */
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -203,6 +204,14 @@ namespace Sharp.TouchAndTray.App
         {
             sender.UnLoad();
             Mount(sender, Path.Combine(Path.GetDirectoryName(sender.FolderPath), newName));
+        }
+
+        /// <summary>
+        /// The tray's texts switch to the language chosen.
+        /// </summary>
+        private void Language_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            CultureResouorces.ChangeCulture((CultureInfo)((ComboBox)sender).SelectedItem);
         }
 
         private void UsbMonitor_OnFolderStateChanged(

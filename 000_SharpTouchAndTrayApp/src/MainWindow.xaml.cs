@@ -103,9 +103,9 @@ namespace Sharp.TouchAndTray.App
                 drawer.HistoryFilePath = Path.Combine(App.DataFolder, drawer.GetType().Name + ".history");
                 drawer.Open();
             }
-            // The removable folder: the first removable drive, watched until the program ends.
-            DriveInfo removable = DriveInfo.GetDrives().FirstOrDefault(drive => drive.DriveType == DriveType.Removable);
-            usbMonitor.AddWatch(usbDrawer, removable?.RootDirectory.FullName);
+            // The removable folder: the first removable drive, put in before or after the start, watched
+            // until the program ends.
+            usbMonitor.AddWatch(usbDrawer);
 
             var animations = new AnimationsFrameManager(workAreaView);
             animations.ProcessCommandLine(args.ToList(), workAreaView);

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Collections.Generic;
+using System.Linq;
 using System.Timers;
 using System.Threading;
 using System.IO;
@@ -88,6 +89,35 @@ namespace Sharp.TouchAndTray.TrayControls
                     return true;
                 }
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// RemovableDriveMonitor
+        /// Watches the root of the first removable drive as ExistsMonitor does. While it is not
+        /// present, each check looks for the first removable drive again, so a drive put in later
+        /// is reported present, and one taken out is reported not present with the root it had.
+        /// </summary>
+        private class RemovableDriveMonitor : ExistsMonitor
+        {
+            internal RemovableDriveMonitor(object sender)
+                : base(sender, null)
+            {
+
+            }
+
+            internal override bool Check()
+            {
+                if (CurrentState != FolderState.FolderPresent)
+                {
+                    DriveInfo removable = DriveInfo.GetDrives().FirstOrDefault(drive => drive.DriveType == DriveType.Removable);
+                    if (removable == null)
+                    {
+                        return false;
+                    }
+                    DirectoryPath = removable.RootDirectory.FullName;
+                }
+                return base.Check();
             }
         }
 
@@ -207,6 +237,34 @@ namespace Sharp.TouchAndTray.TrayControls
                 catch (Exception)
                 {
                     // DO NOTHING
+                }
+                finally
+                {
+                    Monitor.Exit(_LockObj);
+                }
+            }
+        }
+
+        /// <summary>
+        /// AddWatch/2
+        /// Watches the first removable drive for sender, in place of any watch it has: its root is
+        /// reported present when a drive is put in (or is in at the first check) and not present
+        /// when it is taken out.
+        /// </summary>
+        /// <param name="sender"></param>
+        public void AddWatch(object sender)
+        {
+            RemoveWatch(sender);
+            // If the lock is not obtained within the interval, the add is silently dropped.
+            if (Monitor.TryEnter(_LockObj, _CheckAccessInterval))
+            {
+                try
+                {
+                    watchers.Add(new RemovableDriveMonitor(sender));
+                    if (_CheckAccessTimer != null)
+                    {
+                        _CheckAccessTimer.Enabled = true;
+                    }
                 }
                 finally
                 {

@@ -4,8 +4,8 @@
  * DrawerItems (drawn by DrawerItemView through Drawer.xaml), and the watcher that StartWatcher puts
  * on the folder adds and removes items on the UI thread as files come and go. The list box
  * selects; the items' own pointer input comes here as their ItemEventListener: an item dragged out
- * of the drawer under a DragAdorner is handed to the program to open as a sheet through
- * OnOpenDrawerItemAsSheet.
+ * of the drawer under a DragAdorner, or double-tapped (double-clicked), is handed to the program to
+ * open as a sheet through OnOpenDrawerItemAsSheet.
  */
 using System;
 using System.Collections.Generic;
@@ -38,6 +38,7 @@ namespace Sharp.TouchAndTray.TrayControls
         private Point pressedPoint;
         private DragAdorner dragAdorner;
         private List<DrawerItem> draggedItems;
+        private readonly Tap tap = new Tap();
 
         /// <summary>
         /// Raised on the UI thread with an item the program is to open as a sheet.
@@ -213,7 +214,6 @@ namespace Sharp.TouchAndTray.TrayControls
         {
             pressedView = (DrawerItemView)sender;
             pressedPoint = point;
-            DoOnButtonStart(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -243,7 +243,6 @@ namespace Sharp.TouchAndTray.TrayControls
                 }
                 dragAdorner = new DragAdorner(this, pressedView, 0.7, draggedItems.Count);
                 AdornerLayer.GetAdornerLayer(this).Add(dragAdorner);
-                ButtonClickable = false;
                 started = true;
             }
             dragAdorner.LeftOffset = point.X;
@@ -264,7 +263,6 @@ namespace Sharp.TouchAndTray.TrayControls
             {
                 AdornerLayer.GetAdornerLayer(this).Remove(dragAdorner);
                 dragAdorner = null;
-                ButtonClickable = true;
                 if (!new Rect(RenderSize).Contains(point))
                 {
                     foreach (DrawerItem item in draggedItems)
@@ -276,7 +274,6 @@ namespace Sharp.TouchAndTray.TrayControls
             pressedView.ReleaseMouseCapture();
             pressedView.ReleaseStylusCapture();
             pressedView = null;
-            DoOnButtonEnd(this, EventArgs.Empty);
         }
 
         void DrawerItemView.ItemEventListener.StylusDown(object sender, StylusDownEventArgs e)
@@ -317,10 +314,18 @@ namespace Sharp.TouchAndTray.TrayControls
 
         void DrawerItemView.ItemEventListener.MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            OpenDrawerItemAsSheet((DrawerItem)((DrawerItemView)sender).DataContext);
         }
 
+        /// <summary>
+        /// A pen or finger taps twice: the second tap's item opens as a sheet.
+        /// </summary>
         void DrawerItemView.ItemEventListener.StylusSystemGesture(object sender, StylusSystemGestureEventArgs e)
         {
+            if (e.SystemGesture == SystemGesture.Tap && tap.IsDoubleTap(e.GetPosition(this)))
+            {
+                OpenDrawerItemAsSheet((DrawerItem)((DrawerItemView)sender).DataContext);
+            }
         }
 
         void DrawerItemView.ItemEventListener.ContextMenuOpening(object sender, ContextMenuEventArgs e)

@@ -12,6 +12,7 @@
  */
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -110,11 +111,11 @@ namespace Sharp.TouchAndTray.App
             foreach (Drawer drawer in tray.Children)
             {
                 drawer.HistoryFilePath = Path.Combine(App.DataFolder, drawer.GetType().Name + ".history");
-                drawer.IsOpened = true;
+                drawer.Open();
             }
-            // The removable folder: the first removable drive, watched until the program ends.
-            DriveInfo removable = DriveInfo.GetDrives().FirstOrDefault(drive => drive.DriveType == DriveType.Removable);
-            usbMonitor.AddWatch(usbDrawer, removable?.RootDirectory.FullName);
+            // The removable folder: the first removable drive, put in before or after the start, watched
+            // until the program ends.
+            usbMonitor.AddWatch(usbDrawer);
 
             // The work area comes back as it was saved at the last exit: the newest layout the
             // layout drawer lists, loaded as the drawer loads one.
@@ -274,6 +275,14 @@ namespace Sharp.TouchAndTray.App
         {
             sender.UnLoad();
             Mount(sender, Path.Combine(Path.GetDirectoryName(sender.FolderPath), newName));
+        }
+
+        /// <summary>
+        /// The tray's texts switch to the language chosen.
+        /// </summary>
+        private void Language_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            CultureResouorces.ChangeCulture((CultureInfo)((ComboBox)sender).SelectedItem);
         }
 
         private void UsbMonitor_OnFolderStateChanged(

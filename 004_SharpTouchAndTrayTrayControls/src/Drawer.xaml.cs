@@ -1,9 +1,11 @@
 /*
- * The base of every drawer. Load lists the valid files of FolderPath as DrawerItems (drawn by
- * DrawerItemView through Drawer.xaml), and the watcher that StartWatcher puts on the folder adds
- * and removes items on the UI thread as files come and go. The list box selects; the items' own
- * pointer input comes here as their ItemEventListener: an item dragged out of the drawer under a
- * DragAdorner is handed to the program to open as a sheet through OnOpenDrawerItemAsSheet.
+ * The base of every drawer. A tap on its header (its name, from Properties.Resources) opens or
+ * closes it, and its list shows only while it is open. Load lists the valid files of FolderPath as
+ * DrawerItems (drawn by DrawerItemView through Drawer.xaml), and the watcher that StartWatcher puts
+ * on the folder adds and removes items on the UI thread as files come and go. The list box
+ * selects; the items' own pointer input comes here as their ItemEventListener: an item dragged out
+ * of the drawer under a DragAdorner, or double-tapped (double-clicked), is handed to the program to
+ * open as a sheet through OnOpenDrawerItemAsSheet.
  */
 using System;
 using System.Collections.Generic;
@@ -12,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Sharp.TouchAndTray.General;
@@ -35,6 +38,7 @@ namespace Sharp.TouchAndTray.TrayControls
         private Point pressedPoint;
         private DragAdorner dragAdorner;
         private List<DrawerItem> draggedItems;
+        private readonly Tap tap = new Tap();
 
         /// <summary>
         /// Raised on the UI thread with an item the program is to open as a sheet.
@@ -48,6 +52,10 @@ namespace Sharp.TouchAndTray.TrayControls
         {
             InitializeComponent();
             TrayListBox.ItemsSource = ItemDataSource;
+            // The header shows the Properties.Resources string named after the drawer's class, bound
+            // through the application's ResourcesInstance, so CultureResouorces.ChangeCulture
+            // switches its language.
+            Header.SetBinding(Button.ContentProperty, new Binding(GetType().Name) { Source = CultureResouorces.ResourceProvider });
         }
 
         public ObservableCollection<DrawerItem> ItemDataSource { get; } = new ObservableCollection<DrawerItem>();
@@ -82,6 +90,33 @@ namespace Sharp.TouchAndTray.TrayControls
         public override void UnLoad()
         {
             ItemDataSource.Clear();
+        }
+
+        /// <summary>
+        /// Opens the drawer (IsOpened records the opening in its history) and shows its list.
+        /// </summary>
+        public override void Open()
+        {
+            IsOpened = true;
+            TrayListBox.Visibility = Visibility.Visible;
+        }
+
+        public override void Close()
+        {
+            IsOpened = false;
+            TrayListBox.Visibility = Visibility.Collapsed;
+        }
+
+        private void Header_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsOpened)
+            {
+                Close();
+            }
+            else
+            {
+                Open();
+            }
         }
 
         /// <summary>
@@ -179,7 +214,6 @@ namespace Sharp.TouchAndTray.TrayControls
         {
             pressedView = (DrawerItemView)sender;
             pressedPoint = point;
-            DoOnButtonStart(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -209,7 +243,6 @@ namespace Sharp.TouchAndTray.TrayControls
                 }
                 dragAdorner = new DragAdorner(this, pressedView, 0.7, draggedItems.Count);
                 AdornerLayer.GetAdornerLayer(this).Add(dragAdorner);
-                ButtonClickable = false;
                 started = true;
             }
             dragAdorner.LeftOffset = point.X;
@@ -230,7 +263,6 @@ namespace Sharp.TouchAndTray.TrayControls
             {
                 AdornerLayer.GetAdornerLayer(this).Remove(dragAdorner);
                 dragAdorner = null;
-                ButtonClickable = true;
                 if (!new Rect(RenderSize).Contains(point))
                 {
                     foreach (DrawerItem item in draggedItems)
@@ -242,7 +274,6 @@ namespace Sharp.TouchAndTray.TrayControls
             pressedView.ReleaseMouseCapture();
             pressedView.ReleaseStylusCapture();
             pressedView = null;
-            DoOnButtonEnd(this, EventArgs.Empty);
         }
 
         void DrawerItemView.ItemEventListener.StylusDown(object sender, StylusDownEventArgs e)
@@ -283,10 +314,18 @@ namespace Sharp.TouchAndTray.TrayControls
 
         void DrawerItemView.ItemEventListener.MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            OpenDrawerItemAsSheet((DrawerItem)((DrawerItemView)sender).DataContext);
         }
 
+        /// <summary>
+        /// A pen or finger taps twice: the second tap's item opens as a sheet.
+        /// </summary>
         void DrawerItemView.ItemEventListener.StylusSystemGesture(object sender, StylusSystemGestureEventArgs e)
         {
+            if (e.SystemGesture == SystemGesture.Tap && tap.IsDoubleTap(e.GetPosition(this)))
+            {
+                OpenDrawerItemAsSheet((DrawerItem)((DrawerItemView)sender).DataContext);
+            }
         }
 
         void DrawerItemView.ItemEventListener.ContextMenuOpening(object sender, ContextMenuEventArgs e)

@@ -26,7 +26,24 @@ namespace Sharp.TouchAndTray.TrayControls
         /// </summary>
         public Tray()
         {
+            // Starts true; only this assembly can turn clicks off again.
+            ButtonClickable = true;
             history = new TrayHistory();
+        }
+
+        /// <summary>
+        /// Empty default handlers let these events be raised without a null check.
+        /// </summary>
+        internal event EventHandler OnButtonStart = (param0,param1) => { return; };
+        internal event EventHandler OnButtonEnd = (param0, param1) => { return; };
+        internal void DoOnButtonStart(object sender,EventArgs e)
+        {
+            OnButtonStart(sender, e);
+        }
+
+        internal void DoOnButtonEnd(object sender, EventArgs e)
+        {
+            OnButtonEnd(sender, e);
         }
 
         /// <summary>
@@ -47,6 +64,11 @@ namespace Sharp.TouchAndTray.TrayControls
                 history.Load();
             }
         }
+
+        /// <summary>
+        /// ボタンクリック許可フラグ
+        /// </summary>
+        public Boolean ButtonClickable { get; internal set; }
 
         /// <summary>
         /// オープン時に上がるイベント

@@ -274,7 +274,13 @@ namespace Sharp.TouchAndTray.App
                 case FileUtility.DocumentType.Note:
                     return new CanvasNote(ContentsManager.DefaultPageSize) { Path = path };
                 case FileUtility.DocumentType.WebShortCut:
-                    return new Browser { Path = path };
+                    // Browser.Load takes the sheet's size as its initial size, so it is sized before Load.
+                    return new Browser
+                    {
+                        Path = path,
+                        Width = Browser.DefaultBrowserInitialSize.Width,
+                        Height = Browser.DefaultBrowserInitialSize.Height,
+                    };
             }
             Logger.Warn("no sheet for " + path, Logger.ClientMethodType.CLIENT_OTHER);
             return null;
@@ -317,8 +323,8 @@ namespace Sharp.TouchAndTray.App
         {
             var item = new WorkAreaViewItem();
             Join(sheet, item);
-            sheet.Bind(item, center);
             sheet.Load();
+            sheet.Bind(item, center);
             workAreaView.AddItem(item);
         }
 

@@ -196,11 +196,12 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 }
 
                 // A sheet restored from saved settings already had Width and Height set in Create,
-                // so only a new sheet takes its size from the file.
+                // so only a new sheet takes its size from the file, which is also its initial size.
                 if (!isRoadedXml)
                 {
                     Width = canvasSize.Width;
                     Height = canvasSize.Height;
+                    InitialSize = new Size(Width, Height);
                 }
 
                 hwCanvas.Width = canvasSize.Width;

@@ -80,6 +80,7 @@ namespace Sharp.TouchAndTray.WorkareaControls
                 case FileUtility.DocumentType.PDF:
                 case FileUtility.DocumentType.Image:
                 case FileUtility.DocumentType.MSOffice:
+                case FileUtility.DocumentType.Tiff:
                     {
                         // The page size is fitted into WorkAreaViewItem.MaxSize before the
                         // document is sized, so large pages shrink to fit the item limit.

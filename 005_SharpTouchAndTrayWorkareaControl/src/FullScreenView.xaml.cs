@@ -111,9 +111,9 @@ namespace Sharp.TouchAndTray.WorkareaControls
                         doc.SetSize(sheetSize, false);
                         doc.Load();
 
-                        // Binds at the centre of the work area; ActualWidth and ActualHeight are 0
-                        // before the first layout, which would place it at the origin.
-                        doc.Bind(workAreaViewItem, new Point(workAreaView.ActualWidth / 2, workAreaView.ActualHeight / 2));
+                        // Binds at the centre of the size the view fills (WorkAreaViewItem.MaxSize), since
+                        // ActualWidth and ActualHeight are 0 before the first layout.
+                        doc.Bind(workAreaViewItem, new Point(WorkAreaViewItem.MaxSize.Width / 2, WorkAreaViewItem.MaxSize.Height / 2));
                         doc.colorMaker.Visibility = System.Windows.Visibility.Collapsed;
 
                         // Jumps to the requested page only after Load and Bind, since the document

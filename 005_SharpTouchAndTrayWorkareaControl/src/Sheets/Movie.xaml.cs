@@ -328,6 +328,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
             var clock = media.Clock;
             media.Clock = null;
             media.Source = new Uri(Path);
+            mediaTimeline.Source = media.Source;
             media.Clock = clock;
             SetEventHandler(true);
         }

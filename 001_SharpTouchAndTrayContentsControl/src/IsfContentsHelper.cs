@@ -574,7 +574,6 @@ namespace Sharp.TouchAndTray.ContentsControl
             FileUtility.DocumentType docType = FileUtility.GetDocumentType(documentPath);
             switch (docType)
             {
-                case FileUtility.DocumentType.Image:
                 case FileUtility.DocumentType.PDF:
                 case FileUtility.DocumentType.MSOffice:
                 case FileUtility.DocumentType.Tiff:
@@ -603,8 +602,9 @@ namespace Sharp.TouchAndTray.ContentsControl
 
                     }
                     break;
+                case FileUtility.DocumentType.Image:
                 case FileUtility.DocumentType.Memo:
-                    // Memo: the file itself is the page image
+                    // Picture and memo: the file itself is the page image
                     imgList.Add(documentPath);
 
                     // ISFファイルのファイルリストを取得

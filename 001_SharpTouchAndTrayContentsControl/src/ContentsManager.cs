@@ -170,6 +170,7 @@ namespace Sharp.TouchAndTray.ContentsControl
 
         public static void SetTitleColor(string documentPath, Color color)
         {
+            Register(documentPath);
             dbAccess.UpdateTitleColor(documentPath, color);
         }
 

@@ -359,23 +359,24 @@ namespace Sharp.TouchAndTray.ContentsControl
                 high ? ImageCacheCreator.WorkPriority.High : ImageCacheCreator.WorkPriority.Low, token, restPages);
         }
 
-        /// <summary>Drops the document's queued job of that kind (its handlers get Cancel) and cancels a running one.</summary>
+        /// <summary>Drops the document's queued job of that kind (its handlers get Cancel) and cancels the running ones.</summary>
         public static void CancelAsync(string documentPath, ContentsType type)
         {
             List<ImageCacheCreator> queued;
-            ImageCacheCreator current;
+            List<ImageCacheCreator> current;
             lock (jobLock)
             {
                 queued = waiting.FindAll(c => IsJob(c, documentPath, type), true);
-                current = running.Find(c => IsJob(c, documentPath, type));
+                current = running.FindAll(c => IsJob(c, documentPath, type));
             }
-            current?.CancelAsync();
+            current.ForEach(c => c.CancelAsync());
             queued.ForEach(c => Finish(c, Result.Cancel, null));
         }
 
         /// <summary>
-        /// Adds the handler to a queued or running job for the same document and kind, else queues a
-        /// new creator. A document type that no creator handles gets the closing Error at once.
+        /// Adds the handler to a queued or running job for the same document and kind (not one that
+        /// was cancelled or aborted), else queues a new creator. A document type that no creator
+        /// handles gets the closing Error at once.
         /// </summary>
         private static void Request(string documentPath, ICacheCreateHandler handler, ImageCacheCreator.WorkKinds kind,
             ImageCacheCreator.WorkPriority priority, CancellationToken? token, List<int> restPages)
@@ -384,7 +385,8 @@ namespace Sharp.TouchAndTray.ContentsControl
             ImageCacheCreator creator;
             lock (jobLock)
             {
-                creator = waiting.Find(c => IsJob(c, documentPath, type)) ?? running.Find(c => IsJob(c, documentPath, type) && !c.AbortDelete);
+                creator = waiting.Find(c => IsJob(c, documentPath, type))
+                    ?? running.Find(c => IsJob(c, documentPath, type) && !c.AbortDelete && !c.IsCancelCalled());
                 if (creator == null)
                 {
                     creator = NewCreator(FileUtility.GetDocumentType(documentPath));

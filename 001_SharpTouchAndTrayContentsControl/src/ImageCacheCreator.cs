@@ -274,7 +274,7 @@ namespace Sharp.TouchAndTray.ContentsControl
         /// ワーカースレッド用
         /// </summary>
         /// <returns>画像化中止されたらtrue</returns>
-        protected bool IsCancelCalled()
+        protected internal bool IsCancelCalled()
         {
             // CancellationPending covers SetAbortByDelete as well as CancelAsync, while the
             // private flag covers only CancelAsync.

@@ -130,10 +130,12 @@ namespace Sharp.TouchAndTray.ContentsControl
         }
 
         /// <summary>
-        /// Closes the DB and backs it up into the cache root (at the program's end).
+        /// Closes the DB and backs it up into the cache root, and ends the PDF creators' shared
+        /// state (at the program's end).
         /// </summary>
         public static void Close()
         {
+            PdfImageCacheCreator.Finish();
             dbAccess?.Close(rootFolder);
             dbAccess = null;
         }

@@ -18,16 +18,33 @@ namespace Sharp.TouchAndTray.General
         {
             double height = large ? 256 : 48;
             double width = height * 0.75;
-            Color color = FileUtility.GetDocumentType(path) switch
+            Color color;
+            switch (FileUtility.GetDocumentType(path))
             {
-                FileUtility.DocumentType.PDF => Colors.Firebrick,
-                FileUtility.DocumentType.MSOffice => Colors.RoyalBlue,
-                FileUtility.DocumentType.Image or FileUtility.DocumentType.Tiff => Colors.SeaGreen,
-                FileUtility.DocumentType.Movie => Colors.DarkOrchid,
-                FileUtility.DocumentType.WebShortCut => Colors.DarkCyan,
-                FileUtility.DocumentType.Memo or FileUtility.DocumentType.Note => Colors.DarkOrange,
-                _ => Colors.Gray,
-            };
+                case FileUtility.DocumentType.PDF:
+                    color = Colors.Firebrick;
+                    break;
+                case FileUtility.DocumentType.MSOffice:
+                    color = Colors.RoyalBlue;
+                    break;
+                case FileUtility.DocumentType.Image:
+                case FileUtility.DocumentType.Tiff:
+                    color = Colors.SeaGreen;
+                    break;
+                case FileUtility.DocumentType.Movie:
+                    color = Colors.DarkOrchid;
+                    break;
+                case FileUtility.DocumentType.WebShortCut:
+                    color = Colors.DarkCyan;
+                    break;
+                case FileUtility.DocumentType.Memo:
+                case FileUtility.DocumentType.Note:
+                    color = Colors.DarkOrange;
+                    break;
+                default:
+                    color = Colors.Gray;
+                    break;
+            }
 
             DrawingGroup icon = new DrawingGroup();
             icon.Children.Add(new GeometryDrawing(new SolidColorBrush(color), null,

@@ -435,7 +435,10 @@ namespace Sharp.TouchAndTray.TrayControls {
                     if (documentPath.Equals(FilePath, StringComparison.CurrentCultureIgnoreCase)) {
                         BitmapImage thumnail = ContentsManager.GetThumnail(documentPath);
 						Thumb.Source = thumnail;
-						(DataContext as DrawerItem)?.FileThumbnailUpdated();
+						DrawerItem item = DataContext as DrawerItem;
+						if (item != null) {
+							item.FileThumbnailUpdated();
+						}
 					}
 				} catch (Exception exc) {
 					Logger.Exception(exc, Logger.ClientMethodType.TrayControls);

@@ -953,7 +953,13 @@ namespace Sharp.TouchAndTray.WorkareaControls
 							args.IsProceed = false;
 							// A copy is converted, so the layout the item keeps for leaving the
 							// stack stays in display units.
-							args.ItemLayout = new ItemLayoutInfo { Size = item.LayoutInfo.Size, Center = item.LayoutInfo.Center, Matrix = item.LayoutInfo.Matrix, Orientation = item.LayoutInfo.Orientation };
+							args.ItemLayout = new ItemLayoutInfo()
+							{
+								Size = item.LayoutInfo.Size,
+								Center = item.LayoutInfo.Center,
+								Matrix = item.LayoutInfo.Matrix,
+								Orientation = item.LayoutInfo.Orientation
+							};
 							args.ItemLayout.ConvartToFullHD();
 
 							args.StackLayout = new StackLayoutInfo()

@@ -2,6 +2,8 @@
 // types, members and enum values ConvertPPT uses. A presentation is the .pptx package: its slides
 // are the p:sldId entries of ppt/presentation.xml, all of the size p:sldSz (EMU). Export writes
 // blank pages of that size; a slide exports as a white picture.
+// Limits: FreeformBuilder.AddNodes does nothing and its ConvertToShape returns a Shape attached to
+// nothing, so ink strokes drawn as freeforms never reach the saved presentation.
 using System;
 using System.Collections.Generic;
 using System.IO;

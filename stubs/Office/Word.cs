@@ -2,6 +2,8 @@
 // and enum values ConvertWord uses, with ref object arguments where the real interop has them.
 // A document is the .docx package: its pages are the explicit page breaks in word/document.xml
 // plus one, all of the size of its first w:pgSz (twips). Export writes that many blank pages.
+// Limits: FreeformBuilder.AddNodes does nothing and its ConvertToShape returns a Shape attached to
+// nothing, so ink strokes drawn as freeforms never reach the saved document.
 using System;
 using System.Collections.Generic;
 using Microsoft.Office.Core;

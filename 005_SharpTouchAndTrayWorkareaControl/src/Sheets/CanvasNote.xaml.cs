@@ -210,8 +210,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 contentsGrid.Height = canvasSize.Height;
 
                 // Strokes read from the note are written to a separate ISF file, and the
-                // hand-write canvas reads them from there. OpenOrCreate does not truncate, so a
-                // shorter stroke set can leave old bytes at the end of an existing file.
+                // hand-write canvas reads them from there.
                 string path = Sharp.TouchAndTray.ContentsControl
                     .IsfContentsHelper.GetSaveIsfFilepath(Path, 1);
                 // Strokesが存在する場合に書き込み
@@ -219,7 +218,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 if (rw.Strokes != null && rw.Strokes.Count > 0)
                 {
                     using (System.IO.FileStream fs =
-                        new System.IO.FileStream(path, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write))
+                        new System.IO.FileStream(path, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                     {
                         rw.Strokes.Save(fs);
                     }

@@ -158,6 +158,8 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
             if (SheetTitleObj != null)
             {
                 SheetTitleObj.closeButton.Click += closeButton_Click;
+                // The title's colour icon opens the colour choice as the marker does.
+                SheetTitleObj.colorIcon.Click += ColorMaker_Click;
                 SheetTitleObj.OnTitleColorChange += SheetTitle_OnTitleColorChange;
             }
 
@@ -660,7 +662,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
             if (DuringManipulation) return;
             ZIndexChange();
             ColorMarkerClickEventArgs ea = new ColorMarkerClickEventArgs();
-            ea.PlacementTarget = sender as ColorMarker;
+            ea.PlacementTarget = sender as FrameworkElement;
             ColorMarkerClick(this, ea);
         }
 

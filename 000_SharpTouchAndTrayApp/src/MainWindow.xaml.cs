@@ -33,6 +33,10 @@ namespace Sharp.TouchAndTray.App
         private readonly UsbDrawer usbDrawer;
         private readonly RawFolderMonitor usbMonitor = new RawFolderMonitor(1000);
         private string layoutsFolder;
+        /// <summary>
+        /// The sheet last raised on the work area, on which the sheet tools act.
+        /// </summary>
+        private SheetBase activeSheet;
 
         /// <summary>
         /// args: -layouts, -monitored and -scanner, each followed by a folder, and -animate followed
@@ -329,6 +333,7 @@ namespace Sharp.TouchAndTray.App
         {
             sheet.OnCloseButtonClick += Sheet_OnCloseButtonClick;
             item.OnTouchOperationStart += Item_OnTouchOperationStart;
+            item.OnSheetActive += Item_OnSheetActive;
             if (sheet is Document document)
             {
                 document.OnPdfPassword += Document_OnPdfPassword;
@@ -348,12 +353,16 @@ namespace Sharp.TouchAndTray.App
         /// <summary>
         /// Takes a sheet off whose item has left (or is leaving) the work area.
         /// </summary>
-        private static void Unload(SheetBase sheet)
+        private void Unload(SheetBase sheet)
         {
             if (sheet != null)
             {
                 sheet.UnBind();
                 sheet.UnLoad();
+                if (sheet == activeSheet)
+                {
+                    sheetTools.IsEnabled = false;
+                }
             }
         }
 
@@ -476,5 +485,65 @@ namespace Sharp.TouchAndTray.App
                 workAreaView.AddStackItem(tile);
             }));
         }
+
+        #region Sheet tools
+        /// <summary>
+        /// A sheet raised on the work area is the one the tools act on; the slider shows its
+        /// canvas transparency.
+        /// </summary>
+        private void Item_OnSheetActive(object sender, EventArgs e)
+        {
+            activeSheet = (SheetBase)((WorkAreaViewItem)sender).Content;
+            transparencySlider.Value = activeSheet.GetCustomAttribute<double>(SheetBase.SheetTransparencySliderValueString);
+            sheetTools.IsEnabled = true;
+        }
+
+        private void Pen_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SetPenMode(Colors.Black, 3);
+        }
+
+        private void Marker_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SetMarkerMode(Colors.Yellow, 20);
+        }
+
+        private void Eraser_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SetEraseMode(SheetBase.EraserMode.Both, 10);
+        }
+
+        private void View_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SetViewMode();
+        }
+
+        private void Undo_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.Undo();
+        }
+
+        private void Redo_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.Redo();
+        }
+
+        /// <summary>
+        /// The slider's value is kept under the sheet's transparency attribute (which UnLoad sets
+        /// back to 0); at 0 the canvas is cleared.
+        /// </summary>
+        private void TransparencySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            activeSheet.UpdateCustomAttribute<double>(SheetBase.SheetTransparencySliderValueString, e.NewValue);
+            if (e.NewValue == 0)
+            {
+                activeSheet.ClearHWCanvasTransparency();
+            }
+            else
+            {
+                activeSheet.SetHWCanvasTransparency(e.NewValue);
+            }
+        }
+        #endregion
     }
 }

@@ -15,6 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Microsoft.Win32;
 using Sharp.TouchAndTray.ContentsControl;
 using Sharp.TouchAndTray.General;
 using Sharp.TouchAndTray.TrayControls;
@@ -526,6 +527,23 @@ namespace Sharp.TouchAndTray.App
         private void Redo_Click(object sender, RoutedEventArgs e)
         {
             activeSheet.Redo();
+        }
+
+        /// <summary>
+        /// Saves the sheet with its ink as a PDF file the user names, and shows the result.
+        /// </summary>
+        private void Pdf_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SaveIsf();
+            var dialog = new SaveFileDialog
+            {
+                Filter = "PDF|*.pdf",
+                FileName = Path.GetFileNameWithoutExtension(activeSheet.Path) + ".pdf",
+            };
+            if (dialog.ShowDialog(this) == true)
+            {
+                MessageBox.Show(this, activeSheet.ToPdf(dialog.FileName).ToString(), Path.GetFileName(dialog.FileName));
+            }
         }
 
         /// <summary>

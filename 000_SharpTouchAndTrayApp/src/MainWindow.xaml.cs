@@ -13,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
@@ -335,6 +336,7 @@ namespace Sharp.TouchAndTray.App
             sheet.OnCloseButtonClick += Sheet_OnCloseButtonClick;
             item.OnTouchOperationStart += Item_OnTouchOperationStart;
             item.OnSheetActive += Item_OnSheetActive;
+            sheet.ColorMarkerClick += Sheet_ColorMarkerClick;
             if (sheet is Document document)
             {
                 document.OnPdfPassword += Document_OnPdfPassword;
@@ -544,6 +546,40 @@ namespace Sharp.TouchAndTray.App
             {
                 MessageBox.Show(this, activeSheet.ToPdf(dialog.FileName).ToString(), Path.GetFileName(dialog.FileName));
             }
+        }
+
+        /// <summary>
+        /// The colour marker or the title's colour icon shows a colour choice above itself, which
+        /// sets the sheet's colour label (transparent clears it).
+        /// </summary>
+        private void Sheet_ColorMarkerClick(object sender, SheetBase.ColorMarkerClickEventArgs e)
+        {
+            var sheet = (SheetBase)sender;
+            var choice = new StackPanel { Orientation = Orientation.Horizontal, Height = SheetBase.ColorSelectorHeight };
+            var popup = new Popup
+            {
+                PlacementTarget = e.PlacementTarget,
+                Placement = PlacementMode.Relative,
+                HorizontalOffset = SheetBase.ColorSelectorMargin.Left,
+                VerticalOffset = SheetBase.ColorSelectorMargin.Top,
+                StaysOpen = false,
+                Child = choice,
+            };
+            foreach (Color color in new[] { Colors.Red, Colors.Yellow, Colors.Green, Colors.Blue, Colors.Transparent })
+            {
+                var button = new Clickable { Width = SheetBase.ColorSelectorHeight, Background = new SolidColorBrush(color) };
+                if (color == Colors.Transparent)
+                {
+                    button.Content = "None";
+                }
+                button.Click += (s, a) =>
+                {
+                    sheet.ColorMaker = color;
+                    popup.IsOpen = false;
+                };
+                choice.Children.Add(button);
+            }
+            popup.IsOpen = true;
         }
 
         /// <summary>

@@ -337,6 +337,7 @@ namespace Sharp.TouchAndTray.App
             item.OnTouchOperationStart += Item_OnTouchOperationStart;
             item.OnSheetActive += Item_OnSheetActive;
             sheet.ColorMarkerClick += Sheet_ColorMarkerClick;
+            sheet.OnCaptureAnimationCompleted += Sheet_OnCaptureAnimationCompleted;
             if (sheet is Document document)
             {
                 document.OnPdfPassword += Document_OnPdfPassword;
@@ -545,6 +546,30 @@ namespace Sharp.TouchAndTray.App
             if (dialog.ShowDialog(this) == true)
             {
                 MessageBox.Show(this, activeSheet.ToPdf(dialog.FileName).ToString(), Path.GetFileName(dialog.FileName));
+            }
+        }
+
+        private void Capture_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.StartCaptureAnimation();
+        }
+
+        /// <summary>
+        /// The capture is saved as a picture in the temporary drawer's folder, whose drawer then
+        /// lists it. GetCapture hands back null when it fails.
+        /// </summary>
+        private void Sheet_OnCaptureAnimationCompleted(object sender, SheetBase.OnCaptureAnimationCompletedEventArgs e)
+        {
+            if (e.CaptureImage == null)
+            {
+                return;
+            }
+            string name = Path.GetFileNameWithoutExtension(((SheetBase)sender).Path) + DateTime.Now.ToString("-yyyyMMdd-HHmmss");
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(e.CaptureImage));
+            using (FileStream file = File.Create(Path.Combine(temporaryDrawer.FolderPath, name + ".png")))
+            {
+                encoder.Save(file);
             }
         }
 

@@ -341,6 +341,8 @@ namespace Sharp.TouchAndTray.App
             if (sheet is Document document)
             {
                 document.OnPdfPassword += Document_OnPdfPassword;
+                document.OnReloadConfirmation += Document_OnReloadConfirmation;
+                document.OnReloadClick += Document_OnReloadClick;
                 // A double tap on a document opens its page list (EmptySheet turns double taps off).
                 item.OnDoubleTapped += (sender, e) => pageView.Open(document.Path, document.CurrentPageNum);
             }
@@ -605,6 +607,41 @@ namespace Sharp.TouchAndTray.App
                 choice.Children.Add(button);
             }
             popup.IsOpen = true;
+        }
+
+        /// <summary>
+        /// A document whose file changed since it was cached (or whose pages are gone while its
+        /// ink is kept) is converted again. Its ink goes with its cached contents, so when it has
+        /// ink the user is asked first.
+        /// </summary>
+        private void Document_OnReloadConfirmation(object sender, Document.OnReloadConfirmationEventArgs e)
+        {
+            if (e.IsfFileCount == 0 || MessageBox.Show(this,
+                "The file has changed. Reload it and drop its ink on " + e.IsfFileCount + " page(s)?",
+                Path.GetFileName(e.DocumentPath), MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+            {
+                Reload((Document)sender);
+            }
+        }
+
+        /// <summary>
+        /// The reload button over a document that another program holds: the guard comes off and
+        /// the document is converted again.
+        /// </summary>
+        private void Document_OnReloadClick(object sender, EventArgs e)
+        {
+            var document = (Document)sender;
+            document.IsAppLinked = false;
+            Reload(document);
+        }
+
+        /// <summary>
+        /// Reload alone keeps a complete cache's old pages, so the cached contents go first.
+        /// </summary>
+        private static void Reload(Document document)
+        {
+            ContentsManager.DeleteContents(document.Path, ContentsManager.DeleteParam.All, false);
+            document.Reload();
         }
 
         /// <summary>

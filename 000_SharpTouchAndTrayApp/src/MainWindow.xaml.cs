@@ -39,6 +39,10 @@ namespace Sharp.TouchAndTray.App
         /// The sheet last raised on the work area, on which the sheet tools act.
         /// </summary>
         private SheetBase activeSheet;
+        /// <summary>
+        /// The document whose page list is open.
+        /// </summary>
+        private Document pageViewDocument;
 
         /// <summary>
         /// args: -layouts, -monitored and -scanner, each followed by a folder, and -animate followed
@@ -69,6 +73,7 @@ namespace Sharp.TouchAndTray.App
             workAreaView.OnMFPCreated += WorkAreaView_OnMFPFile;
             workAreaView.OnMFPRenamed += WorkAreaView_OnMFPFile;
             pageView.OnFullScreen += (sender, e) => fullScreenView.Show(e.DocumentPath, e.PageNumber);
+            pageView.OnClosed += (sender, e) => pageViewDocument.PageJump(pageView.LatestSelectedPageNumber);
         }
 
         /// <summary>
@@ -343,8 +348,16 @@ namespace Sharp.TouchAndTray.App
                 document.OnPdfPassword += Document_OnPdfPassword;
                 document.OnReloadConfirmation += Document_OnReloadConfirmation;
                 document.OnReloadClick += Document_OnReloadClick;
-                // A double tap on a document opens its page list (EmptySheet turns double taps off).
-                item.OnDoubleTapped += (sender, e) => pageView.Open(document.Path, document.CurrentPageNum);
+                // A double tap on a document opens its page list (EmptySheet turns double taps off);
+                // the page picked there is shown when the list closes. An open list stays as it is.
+                item.OnDoubleTapped += (sender, e) =>
+                {
+                    if (!pageView.IsOpen)
+                    {
+                        pageViewDocument = document;
+                        pageView.Open(document.Path, document.CurrentPageNum);
+                    }
+                };
             }
             if (sheet is EmptySheet emptySheet)
             {

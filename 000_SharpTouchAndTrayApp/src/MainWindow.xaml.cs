@@ -359,6 +359,11 @@ namespace Sharp.TouchAndTray.App
                     }
                 };
             }
+            if (sheet is Movie movie)
+            {
+                // A double tap on a movie plays or pauses it.
+                item.OnDoubleTapped += (sender, e) => movie.PlayOrPause();
+            }
             if (sheet is EmptySheet emptySheet)
             {
                 emptySheet.OnFileSelect += EmptySheet_OnFileSelect;

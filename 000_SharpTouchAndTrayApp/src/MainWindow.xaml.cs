@@ -8,6 +8,7 @@
  * document opens its page list, from which a page is shown full screen.
  */
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -43,6 +44,10 @@ namespace Sharp.TouchAndTray.App
         /// The document whose page list is open.
         /// </summary>
         private Document pageViewDocument;
+        /// <summary>
+        /// The colour label last chosen, whose sheets a four-finger touch gathers.
+        /// </summary>
+        private Color chosenColor;
 
         /// <summary>
         /// args: -layouts, -monitored and -scanner, each followed by a folder, and -animate followed
@@ -74,6 +79,7 @@ namespace Sharp.TouchAndTray.App
             workAreaView.OnMFPRenamed += WorkAreaView_OnMFPFile;
             pageView.OnFullScreen += (sender, e) => fullScreenView.Show(e.DocumentPath, e.PageNumber);
             pageView.OnClosed += (sender, e) => pageViewDocument.PageJump(pageView.LatestSelectedPageNumber);
+            workAreaView.OnFourPointTouched += WorkAreaView_OnFourPointTouched;
         }
 
         /// <summary>
@@ -620,11 +626,25 @@ namespace Sharp.TouchAndTray.App
                 button.Click += (s, a) =>
                 {
                     sheet.ColorMaker = color;
+                    chosenColor = color;
                     popup.IsOpen = false;
                 };
                 choice.Children.Add(button);
             }
             popup.IsOpen = true;
+        }
+
+        /// <summary>
+        /// A four-finger touch on the work area's background aligns the sheets of the colour last
+        /// chosen into the touched rectangle. The touch comes in screen pixels, the sheets' centres
+        /// in the work area's units; the work area is the one display they are on.
+        /// </summary>
+        private void WorkAreaView_OnFourPointTouched(object sender, WorkAreaView.OnFourPointTouchedEventArgs e)
+        {
+            var touched = new Rect(
+                workAreaView.PointFromScreen(e.RectInfo.TopLeft), workAreaView.PointFromScreen(e.RectInfo.BottomRight));
+            workAreaView.Alignment(ImageUtility.GetDisplayDpi(),
+                new List<Rect> { new Rect(workAreaView.RenderSize) }, new List<Rect> { touched }, chosenColor);
         }
 
         /// <summary>

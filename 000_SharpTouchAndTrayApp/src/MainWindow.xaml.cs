@@ -77,6 +77,7 @@ namespace Sharp.TouchAndTray.App
             workAreaView.OnRemoveItemByAllClear += (sender, e) => Unload(e.RemoveItem.Content as SheetBase);
             workAreaView.OnMFPCreated += WorkAreaView_OnMFPFile;
             workAreaView.OnMFPRenamed += WorkAreaView_OnMFPFile;
+            workAreaView.OnMFPChanged += WorkAreaView_OnMFPChanged;
             pageView.OnFullScreen += (sender, e) => fullScreenView.Show(e.DocumentPath, e.PageNumber);
             pageView.OnClosed += (sender, e) => pageViewDocument.PageJump(pageView.LatestSelectedPageNumber);
             workAreaView.OnFourPointTouched += WorkAreaView_OnFourPointTouched;
@@ -632,6 +633,18 @@ namespace Sharp.TouchAndTray.App
                 choice.Children.Add(button);
             }
             popup.IsOpen = true;
+        }
+
+        /// <summary>
+        /// A scanned file still being written when Created came could not be opened then; each
+        /// change tries it again until it is on the work area.
+        /// </summary>
+        private void WorkAreaView_OnMFPChanged(object sender, FileSystemEventArgs e)
+        {
+            if (!IsSheetExists(e.FullPath))
+            {
+                WorkAreaView_OnMFPFile(sender, e);
+            }
         }
 
         /// <summary>

@@ -192,7 +192,7 @@ namespace Sharp.TouchAndTray.App
         /// <summary>
         /// A monitored drawer hands a new file on once for each way it learns of it (its own
         /// thumbnail, the item view's thumbnail, the watcher's changes), so a file already on the
-        /// work area is not opened again.
+        /// work area or in its stack is not opened again.
         /// </summary>
         private void MonitoredDrawer_OnOpenDrawerItemAsSheet(object sender, DrawerItem item)
         {
@@ -240,11 +240,16 @@ namespace Sharp.TouchAndTray.App
             }
         }
 
+        /// <summary>
+        /// Whether a sheet of the file is on the work area or in its stack.
+        /// </summary>
         private bool IsSheetExists(string filePath)
         {
-            for (int i = 0; i < workAreaView.ItemCount; i++)
+            IEnumerable<WorkAreaViewItem> items = Enumerable.Range(0, workAreaView.ItemCount).Select(workAreaView.GetItem)
+                .Concat(Enumerable.Range(0, workAreaView.StackItemCount).Select(i => workAreaView.GetStackItem(i).Item));
+            foreach (WorkAreaViewItem item in items)
             {
-                var sheet = workAreaView.GetItem(i).Content as SheetBase;
+                var sheet = item.Content as SheetBase;
                 if (sheet != null && string.Equals(sheet.Path, filePath, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;

@@ -387,7 +387,8 @@ namespace Sharp.TouchAndTray.App
         }
 
         /// <summary>
-        /// Takes a sheet off whose item has left (or is leaving) the work area.
+        /// Takes a sheet off whose item has left (or is leaving) the work area. The drawers then
+        /// show the thumbnail and ink badge it saved on unloading.
         /// </summary>
         private void Unload(SheetBase sheet)
         {
@@ -395,6 +396,7 @@ namespace Sharp.TouchAndTray.App
             {
                 sheet.UnBind();
                 sheet.UnLoad();
+                UpdateDrawerItems(sheet.Path);
                 if (sheet == activeSheet)
                 {
                     sheetTools.IsEnabled = false;
@@ -638,6 +640,20 @@ namespace Sharp.TouchAndTray.App
                 choice.Children.Add(button);
             }
             popup.IsOpen = true;
+        }
+
+        private void UpdateDrawerItems(string path)
+        {
+            foreach (Drawer drawer in tray.Children)
+            {
+                foreach (DrawerItem item in drawer.ItemDataSource)
+                {
+                    if (string.Equals(item.FilePath, path, StringComparison.OrdinalIgnoreCase))
+                    {
+                        item.UpdateThumbnail();
+                    }
+                }
+            }
         }
 
         /// <summary>

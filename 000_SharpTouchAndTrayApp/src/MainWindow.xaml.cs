@@ -5,7 +5,11 @@
  * a file a drawer hands on becomes the sheet of its document type on the work area, a layout from
  * the layout drawer is loaded, and the work area's layout is saved into the layouts folder at the
  * end (a .png of the work area beside it is what the layout drawer lists). A double tap on a
- * document opens its page list, from which a page is shown full screen.
+ * document opens its page list, from which a page is shown full screen or picked for the
+ * document; a double tap on a movie plays or pauses it. The row of sheet tools acts on the sheet
+ * last raised (ink, canvas transparency, PDF, capture into the temporary drawer); a sheet's colour
+ * marker or title icon chooses its colour label, and a four-finger touch on the background gathers
+ * the sheets of the label last chosen.
  */
 using System;
 using System.Collections.Generic;
@@ -567,6 +571,23 @@ namespace Sharp.TouchAndTray.App
         }
 
         /// <summary>
+        /// The slider's value is kept under the sheet's transparency attribute (which UnLoad sets
+        /// back to 0); at 0 the canvas is cleared.
+        /// </summary>
+        private void TransparencySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            activeSheet.UpdateCustomAttribute<double>(SheetBase.SheetTransparencySliderValueString, e.NewValue);
+            if (e.NewValue == 0)
+            {
+                activeSheet.ClearHWCanvasTransparency();
+            }
+            else
+            {
+                activeSheet.SetHWCanvasTransparency(e.NewValue);
+            }
+        }
+
+        /// <summary>
         /// Saves the sheet with its ink as a PDF file the user names, and shows the result.
         /// </summary>
         private void Pdf_Click(object sender, RoutedEventArgs e)
@@ -606,7 +627,9 @@ namespace Sharp.TouchAndTray.App
                 encoder.Save(file);
             }
         }
+        #endregion
 
+        #region Sheet jobs
         /// <summary>
         /// The colour marker or the title's colour icon shows a colour choice above itself, which
         /// sets the sheet's colour label (transparent clears it).
@@ -640,32 +663,6 @@ namespace Sharp.TouchAndTray.App
                 choice.Children.Add(button);
             }
             popup.IsOpen = true;
-        }
-
-        private void UpdateDrawerItems(string path)
-        {
-            foreach (Drawer drawer in tray.Children)
-            {
-                foreach (DrawerItem item in drawer.ItemDataSource)
-                {
-                    if (string.Equals(item.FilePath, path, StringComparison.OrdinalIgnoreCase))
-                    {
-                        item.UpdateThumbnail();
-                    }
-                }
-            }
-        }
-
-        /// <summary>
-        /// A scanned file still being written when Created came could not be opened then; each
-        /// change tries it again until it is on the work area.
-        /// </summary>
-        private void WorkAreaView_OnMFPChanged(object sender, FileSystemEventArgs e)
-        {
-            if (!IsSheetExists(e.FullPath))
-            {
-                WorkAreaView_OnMFPFile(sender, e);
-            }
         }
 
         /// <summary>
@@ -717,19 +714,28 @@ namespace Sharp.TouchAndTray.App
         }
 
         /// <summary>
-        /// The slider's value is kept under the sheet's transparency attribute (which UnLoad sets
-        /// back to 0); at 0 the canvas is cleared.
+        /// A scanned file still being written when Created came could not be opened then; each
+        /// change tries it again until it is on the work area.
         /// </summary>
-        private void TransparencySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void WorkAreaView_OnMFPChanged(object sender, FileSystemEventArgs e)
         {
-            activeSheet.UpdateCustomAttribute<double>(SheetBase.SheetTransparencySliderValueString, e.NewValue);
-            if (e.NewValue == 0)
+            if (!IsSheetExists(e.FullPath))
             {
-                activeSheet.ClearHWCanvasTransparency();
+                WorkAreaView_OnMFPFile(sender, e);
             }
-            else
+        }
+
+        private void UpdateDrawerItems(string path)
+        {
+            foreach (Drawer drawer in tray.Children)
             {
-                activeSheet.SetHWCanvasTransparency(e.NewValue);
+                foreach (DrawerItem item in drawer.ItemDataSource)
+                {
+                    if (string.Equals(item.FilePath, path, StringComparison.OrdinalIgnoreCase))
+                    {
+                        item.UpdateThumbnail();
+                    }
+                }
             }
         }
         #endregion

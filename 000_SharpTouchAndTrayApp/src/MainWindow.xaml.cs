@@ -8,17 +8,23 @@
  * folder at the end (a .png of the work area beside it is what the layout drawer lists, and the
  * sheets' ink is kept in a folder of the layout's name, which goes back into the cache when the
  * layout is loaded). A double tap on a document opens its page list, from which a page is shown
- * full screen.
+ * full screen or picked for the document; a double tap on a movie plays or pauses it. The row of
+ * sheet tools acts on the sheet last raised (ink, canvas transparency, PDF, capture into the
+ * temporary drawer); a sheet's colour marker or title icon chooses its colour label, and a
+ * four-finger touch on the background gathers the sheets of the label last chosen.
  */
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Microsoft.Win32;
 using Sharp.TouchAndTray.ContentsControl;
 using Sharp.TouchAndTray.General;
 using Sharp.TouchAndTray.TrayControls;
@@ -44,6 +50,18 @@ namespace Sharp.TouchAndTray.App
         /// written at exit.
         /// </summary>
         private static readonly string AnimationFile = Path.Combine(App.DataFolder, "Animation.xml");
+        /// <summary>
+        /// The sheet last raised on the work area, on which the sheet tools act.
+        /// </summary>
+        private SheetBase activeSheet;
+        /// <summary>
+        /// The document whose page list is open.
+        /// </summary>
+        private Document pageViewDocument;
+        /// <summary>
+        /// The colour label last chosen, whose sheets a four-finger touch gathers.
+        /// </summary>
+        private Color chosenColor;
 
         /// <summary>
         /// args: -layouts, -monitored and -scanner, each followed by a folder, and -animate followed
@@ -73,7 +91,10 @@ namespace Sharp.TouchAndTray.App
             workAreaView.OnRemoveItemByAllClear += (sender, e) => Unload(e.RemoveItem.Content as SheetBase);
             workAreaView.OnMFPCreated += WorkAreaView_OnMFPFile;
             workAreaView.OnMFPRenamed += WorkAreaView_OnMFPFile;
+            workAreaView.OnMFPChanged += WorkAreaView_OnMFPChanged;
             pageView.OnFullScreen += (sender, e) => fullScreenView.Show(e.DocumentPath, e.PageNumber);
+            pageView.OnClosed += (sender, e) => pageViewDocument.PageJump(pageView.LatestSelectedPageNumber);
+            workAreaView.OnFourPointTouched += WorkAreaView_OnFourPointTouched;
         }
 
         /// <summary>
@@ -202,7 +223,7 @@ namespace Sharp.TouchAndTray.App
         /// <summary>
         /// A monitored drawer hands a new file on once for each way it learns of it (its own
         /// thumbnail, the item view's thumbnail, the watcher's changes), so a file already on the
-        /// work area is not opened again.
+        /// work area or in its stack is not opened again.
         /// </summary>
         private void MonitoredDrawer_OnOpenDrawerItemAsSheet(object sender, DrawerItem item)
         {
@@ -302,11 +323,16 @@ namespace Sharp.TouchAndTray.App
             }
         }
 
+        /// <summary>
+        /// Whether a sheet of the file is on the work area or in its stack.
+        /// </summary>
         private bool IsSheetExists(string filePath)
         {
-            for (int i = 0; i < workAreaView.ItemCount; i++)
+            IEnumerable<WorkAreaViewItem> items = Enumerable.Range(0, workAreaView.ItemCount).Select(workAreaView.GetItem)
+                .Concat(Enumerable.Range(0, workAreaView.StackItemCount).Select(i => workAreaView.GetStackItem(i).Item));
+            foreach (WorkAreaViewItem item in items)
             {
-                var sheet = workAreaView.GetItem(i).Content as SheetBase;
+                var sheet = item.Content as SheetBase;
                 if (sheet != null && string.Equals(sheet.Path, filePath, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
@@ -415,11 +441,29 @@ namespace Sharp.TouchAndTray.App
         {
             sheet.OnCloseButtonClick += Sheet_OnCloseButtonClick;
             item.OnTouchOperationStart += Item_OnTouchOperationStart;
+            item.OnSheetActive += Item_OnSheetActive;
+            sheet.ColorMarkerClick += Sheet_ColorMarkerClick;
+            sheet.OnCaptureAnimationCompleted += Sheet_OnCaptureAnimationCompleted;
             if (sheet is Document document)
             {
                 document.OnPdfPassword += Document_OnPdfPassword;
-                // A double tap on a document opens its page list (EmptySheet turns double taps off).
-                item.OnDoubleTapped += (sender, e) => pageView.Open(document.Path, document.CurrentPageNum);
+                document.OnReloadConfirmation += Document_OnReloadConfirmation;
+                document.OnReloadClick += Document_OnReloadClick;
+                // A double tap on a document opens its page list (EmptySheet turns double taps off);
+                // the page picked there is shown when the list closes. An open list stays as it is.
+                item.OnDoubleTapped += (sender, e) =>
+                {
+                    if (!pageView.IsOpen)
+                    {
+                        pageViewDocument = document;
+                        pageView.Open(document.Path, document.CurrentPageNum);
+                    }
+                };
+            }
+            if (sheet is Movie movie)
+            {
+                // A double tap on a movie plays or pauses it.
+                item.OnDoubleTapped += (sender, e) => movie.PlayOrPause();
             }
             if (sheet is EmptySheet emptySheet)
             {
@@ -432,14 +476,20 @@ namespace Sharp.TouchAndTray.App
         }
 
         /// <summary>
-        /// Takes a sheet off whose item has left (or is leaving) the work area.
+        /// Takes a sheet off whose item has left (or is leaving) the work area. The drawers then
+        /// show the thumbnail and ink badge it saved on unloading.
         /// </summary>
-        private static void Unload(SheetBase sheet)
+        private void Unload(SheetBase sheet)
         {
             if (sheet != null)
             {
                 sheet.UnBind();
                 sheet.UnLoad();
+                UpdateDrawerItems(sheet.Path);
+                if (sheet == activeSheet)
+                {
+                    sheetTools.IsEnabled = false;
+                }
             }
         }
 
@@ -562,5 +612,217 @@ namespace Sharp.TouchAndTray.App
                 workAreaView.AddStackItem(tile);
             }));
         }
+
+        #region Sheet tools
+        /// <summary>
+        /// A sheet raised on the work area is the one the tools act on; the slider shows its
+        /// canvas transparency.
+        /// </summary>
+        private void Item_OnSheetActive(object sender, EventArgs e)
+        {
+            activeSheet = (SheetBase)((WorkAreaViewItem)sender).Content;
+            transparencySlider.Value = activeSheet.GetCustomAttribute<double>(SheetBase.SheetTransparencySliderValueString);
+            sheetTools.IsEnabled = true;
+        }
+
+        private void Pen_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SetPenMode(Colors.Black, 3);
+        }
+
+        private void Marker_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SetMarkerMode(Colors.Yellow, 20);
+        }
+
+        private void Eraser_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SetEraseMode(SheetBase.EraserMode.Both, 10);
+        }
+
+        private void View_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SetViewMode();
+        }
+
+        private void Undo_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.Undo();
+        }
+
+        private void Redo_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.Redo();
+        }
+
+        /// <summary>
+        /// The slider's value is kept under the sheet's transparency attribute (which UnLoad sets
+        /// back to 0); at 0 the canvas is cleared.
+        /// </summary>
+        private void TransparencySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            activeSheet.UpdateCustomAttribute<double>(SheetBase.SheetTransparencySliderValueString, e.NewValue);
+            if (e.NewValue == 0)
+            {
+                activeSheet.ClearHWCanvasTransparency();
+            }
+            else
+            {
+                activeSheet.SetHWCanvasTransparency(e.NewValue);
+            }
+        }
+
+        /// <summary>
+        /// Saves the sheet with its ink as a PDF file the user names, and shows the result.
+        /// </summary>
+        private void Pdf_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.SaveIsf();
+            var dialog = new SaveFileDialog
+            {
+                Filter = "PDF|*.pdf",
+                FileName = Path.GetFileNameWithoutExtension(activeSheet.Path) + ".pdf",
+            };
+            if (dialog.ShowDialog(this) == true)
+            {
+                MessageBox.Show(this, activeSheet.ToPdf(dialog.FileName).ToString(), Path.GetFileName(dialog.FileName));
+            }
+        }
+
+        private void Capture_Click(object sender, RoutedEventArgs e)
+        {
+            activeSheet.StartCaptureAnimation();
+        }
+
+        /// <summary>
+        /// The capture is saved as a picture in the temporary drawer's folder, whose drawer then
+        /// lists it. GetCapture hands back null when it fails.
+        /// </summary>
+        private void Sheet_OnCaptureAnimationCompleted(object sender, SheetBase.OnCaptureAnimationCompletedEventArgs e)
+        {
+            if (e.CaptureImage == null)
+            {
+                return;
+            }
+            string name = Path.GetFileNameWithoutExtension(((SheetBase)sender).Path) + DateTime.Now.ToString("-yyyyMMdd-HHmmss");
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(e.CaptureImage));
+            using (FileStream file = File.Create(Path.Combine(temporaryDrawer.FolderPath, name + ".png")))
+            {
+                encoder.Save(file);
+            }
+        }
+        #endregion
+
+        #region Sheet jobs
+        /// <summary>
+        /// The colour marker or the title's colour icon shows a colour choice above itself, which
+        /// sets the sheet's colour label (transparent clears it).
+        /// </summary>
+        private void Sheet_ColorMarkerClick(object sender, SheetBase.ColorMarkerClickEventArgs e)
+        {
+            var sheet = (SheetBase)sender;
+            var choice = new StackPanel { Orientation = Orientation.Horizontal, Height = SheetBase.ColorSelectorHeight };
+            var popup = new Popup
+            {
+                PlacementTarget = e.PlacementTarget,
+                Placement = PlacementMode.Relative,
+                HorizontalOffset = SheetBase.ColorSelectorMargin.Left,
+                VerticalOffset = SheetBase.ColorSelectorMargin.Top,
+                StaysOpen = false,
+                Child = choice,
+            };
+            foreach (Color color in new[] { Colors.Red, Colors.Yellow, Colors.Green, Colors.Blue, Colors.Transparent })
+            {
+                var button = new Clickable { Width = SheetBase.ColorSelectorHeight, Background = new SolidColorBrush(color) };
+                if (color == Colors.Transparent)
+                {
+                    button.Content = "None";
+                }
+                button.Click += (s, a) =>
+                {
+                    sheet.ColorMaker = color;
+                    chosenColor = color;
+                    popup.IsOpen = false;
+                };
+                choice.Children.Add(button);
+            }
+            popup.IsOpen = true;
+        }
+
+        /// <summary>
+        /// A four-finger touch on the work area's background aligns the sheets of the colour last
+        /// chosen into the touched rectangle. The touch comes in screen pixels, the sheets' centres
+        /// in the work area's units; the work area is the one display they are on.
+        /// </summary>
+        private void WorkAreaView_OnFourPointTouched(object sender, WorkAreaView.OnFourPointTouchedEventArgs e)
+        {
+            var touched = new Rect(
+                workAreaView.PointFromScreen(e.RectInfo.TopLeft), workAreaView.PointFromScreen(e.RectInfo.BottomRight));
+            workAreaView.Alignment(ImageUtility.GetDisplayDpi(),
+                new List<Rect> { new Rect(workAreaView.RenderSize) }, new List<Rect> { touched }, chosenColor);
+        }
+
+        /// <summary>
+        /// A document whose file changed since it was cached (or whose pages are gone while its
+        /// ink is kept) is converted again. Its ink goes with its cached contents, so when it has
+        /// ink the user is asked first.
+        /// </summary>
+        private void Document_OnReloadConfirmation(object sender, Document.OnReloadConfirmationEventArgs e)
+        {
+            if (e.IsfFileCount == 0 || MessageBox.Show(this,
+                "The file has changed. Reload it and drop its ink on " + e.IsfFileCount + " page(s)?",
+                Path.GetFileName(e.DocumentPath), MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+            {
+                Reload((Document)sender);
+            }
+        }
+
+        /// <summary>
+        /// The reload button over a document that another program holds: the guard comes off and
+        /// the document is converted again.
+        /// </summary>
+        private void Document_OnReloadClick(object sender, EventArgs e)
+        {
+            var document = (Document)sender;
+            document.IsAppLinked = false;
+            Reload(document);
+        }
+
+        /// <summary>
+        /// Reload alone keeps a complete cache's old pages, so the cached contents go first.
+        /// </summary>
+        private static void Reload(Document document)
+        {
+            ContentsManager.DeleteContents(document.Path, ContentsManager.DeleteParam.All, false);
+            document.Reload();
+        }
+
+        /// <summary>
+        /// A scanned file still being written when Created came could not be opened then; each
+        /// change tries it again until it is on the work area.
+        /// </summary>
+        private void WorkAreaView_OnMFPChanged(object sender, FileSystemEventArgs e)
+        {
+            if (!IsSheetExists(e.FullPath))
+            {
+                WorkAreaView_OnMFPFile(sender, e);
+            }
+        }
+
+        private void UpdateDrawerItems(string path)
+        {
+            foreach (Drawer drawer in tray.Children)
+            {
+                foreach (DrawerItem item in drawer.ItemDataSource)
+                {
+                    if (string.Equals(item.FilePath, path, StringComparison.OrdinalIgnoreCase))
+                    {
+                        item.UpdateThumbnail();
+                    }
+                }
+            }
+        }
+        #endregion
     }
 }

@@ -117,7 +117,9 @@ namespace Sharp.TouchAndTray.App
             SheetBase.StatusBarHeight = size.Height / 36;
             SheetBase.DispMinSize = new Size(side / 8, side / 8);
             SheetBase.MarkerAlpah = 0x80;
-            SheetBase.HWCanvasTransparencyColor = Colors.Transparent;
+            // The slider's canvas transparency lays white over the sheet at any value from 0 to 1.
+            SheetBase.HWCanvasTransparencyColor = Colors.White;
+            SheetBase.HWCanvasTransparencyThresholdValue = 1;
             Browser.DefaultBrowserInitialSize = ContentsManager.DefaultPageSize;
             EmptySheet.GetDisplayRectCallback = () =>
                 new Rect(PointToScreen(new Point()), PointToScreen(new Point(size.Width, size.Height)));
@@ -765,14 +767,11 @@ namespace Sharp.TouchAndTray.App
 
         /// <summary>
         /// A document whose file changed since it was cached (or whose pages are gone while its
-        /// ink is kept) is converted again. Its ink goes with its cached contents, so when it has
-        /// ink the user is asked first.
+        /// ink is kept) is converted again.
         /// </summary>
         private void Document_OnReloadConfirmation(object sender, Document.OnReloadConfirmationEventArgs e)
         {
-            if (e.IsfFileCount == 0 || MessageBox.Show(this,
-                "The file has changed. Reload it and drop its ink on " + e.IsfFileCount + " page(s)?",
-                Path.GetFileName(e.DocumentPath), MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+            if (ConfirmReload(e.DocumentPath, e.IsfFileCount))
             {
                 Reload((Document)sender);
             }
@@ -785,8 +784,21 @@ namespace Sharp.TouchAndTray.App
         private void Document_OnReloadClick(object sender, EventArgs e)
         {
             var document = (Document)sender;
-            document.IsAppLinked = false;
-            Reload(document);
+            if (ConfirmReload(document.Path, IsfContentsHelper.GetIsfFileList(document.Path).Count))
+            {
+                document.IsAppLinked = false;
+                Reload(document);
+            }
+        }
+
+        /// <summary>
+        /// A document's ink goes with its cached contents, so when it has ink the user is asked first.
+        /// </summary>
+        private bool ConfirmReload(string path, int isfFileCount)
+        {
+            return isfFileCount == 0 || MessageBox.Show(this,
+                "The file has changed. Reload it and drop its ink on " + isfFileCount + " page(s)?",
+                Path.GetFileName(path), MessageBoxButton.OKCancel) == MessageBoxResult.OK;
         }
 
         /// <summary>

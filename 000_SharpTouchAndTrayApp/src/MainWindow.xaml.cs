@@ -446,7 +446,8 @@ namespace Sharp.TouchAndTray.App
             item.OnSheetActive += Item_OnSheetActive;
             sheet.ColorMarkerClick += Sheet_ColorMarkerClick;
             sheet.OnCaptureAnimationCompleted += Sheet_OnCaptureAnimationCompleted;
-            if (sheet is Document document)
+            var document = sheet as Document;
+            if (document != null)
             {
                 document.OnPdfPassword += Document_OnPdfPassword;
                 document.OnReloadConfirmation += Document_OnReloadConfirmation;
@@ -462,16 +463,19 @@ namespace Sharp.TouchAndTray.App
                     }
                 };
             }
-            if (sheet is Movie movie)
+            var movie = sheet as Movie;
+            if (movie != null)
             {
                 // A double tap on a movie plays or pauses it.
                 item.OnDoubleTapped += (sender, e) => movie.PlayOrPause();
             }
-            if (sheet is EmptySheet emptySheet)
+            var emptySheet = sheet as EmptySheet;
+            if (emptySheet != null)
             {
                 emptySheet.OnFileSelect += EmptySheet_OnFileSelect;
             }
-            if (sheet is Browser browser)
+            var browser = sheet as Browser;
+            if (browser != null)
             {
                 browser.OnPopup += Browser_OnPopup;
             }

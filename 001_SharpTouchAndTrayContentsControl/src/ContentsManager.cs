@@ -136,7 +136,10 @@ namespace Sharp.TouchAndTray.ContentsControl
         public static void Close()
         {
             PdfImageCacheCreator.Finish();
-            dbAccess?.Close(rootFolder);
+            if (dbAccess != null)
+            {
+                dbAccess.Close(rootFolder);
+            }
             dbAccess = null;
         }
         #endregion
@@ -144,13 +147,14 @@ namespace Sharp.TouchAndTray.ContentsControl
         #region Cache records
         public static CacheInfo GetCacheInfo(string documentPath)
         {
-            return dbAccess?.GetCacheInfo(documentPath);
+            return dbAccess == null ? null : dbAccess.GetCacheInfo(documentPath);
         }
 
         /// <summary>Page count recorded for the document (0 when none is).</summary>
         public static int GetAllPageCount(string documentPath)
         {
-            return GetCacheInfo(documentPath)?.PageCount ?? 0;
+            CacheInfo info = GetCacheInfo(documentPath);
+            return info == null ? 0 : info.PageCount;
         }
 
         public static Size GetPageSize(string documentPath)
@@ -387,8 +391,11 @@ namespace Sharp.TouchAndTray.ContentsControl
             ImageCacheCreator creator;
             lock (jobLock)
             {
-                creator = waiting.Find(c => IsJob(c, documentPath, type))
-                    ?? running.Find(c => IsJob(c, documentPath, type) && !c.AbortDelete && !c.IsCancelCalled());
+                creator = waiting.Find(c => IsJob(c, documentPath, type));
+                if (creator == null)
+                {
+                    creator = running.Find(c => IsJob(c, documentPath, type) && !c.AbortDelete && !c.IsCancelCalled());
+                }
                 if (creator == null)
                 {
                     creator = NewCreator(FileUtility.GetDocumentType(documentPath));
@@ -408,7 +415,10 @@ namespace Sharp.TouchAndTray.ContentsControl
                         waiting.Offer(creator);
                     }
                 }
-                creator?.UserCallBacks.Add(handler);
+                if (creator != null)
+                {
+                    creator.UserCallBacks.Add(handler);
+                }
             }
             if (creator == null)
             {
@@ -462,7 +472,7 @@ namespace Sharp.TouchAndTray.ContentsControl
         {
             var creator = (ImageCacheCreator)sender;
             var info = e.Cancelled || e.Error != null ? null : e.Result as ImageCacheCreator.CompleteInfo;
-            Result result = e.Cancelled || creator.AbortDelete ? Result.Cancel : info?.Result ?? Result.Error;
+            Result result = e.Cancelled || creator.AbortDelete ? Result.Cancel : info == null ? Result.Error : info.Result;
             if (e.Error != null)
             {
                 Logger.Exception(e.Error, Logger.ClientMethodType.Contents);

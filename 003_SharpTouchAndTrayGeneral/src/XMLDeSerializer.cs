@@ -42,20 +42,20 @@ namespace Sharp.TouchAndTray.General
 
         public Rect GetValue(string name, Rect defaultValue, XmlElement feature)
         {
-            string text = feature[name]?.InnerText;
-            return text == null ? defaultValue : Rect.Parse(text);
+            XmlElement element = feature[name];
+            return element == null ? defaultValue : Rect.Parse(element.InnerText);
         }
 
         public double GetDoubleValue(string name, double defaultValue, XmlElement feature)
         {
-            string text = feature[name]?.InnerText;
-            return text == null ? defaultValue : XmlConvert.ToDouble(text);
+            XmlElement element = feature[name];
+            return element == null ? defaultValue : XmlConvert.ToDouble(element.InnerText);
         }
 
         public bool GetBoolValue(string name, bool defaultValue, XmlElement feature)
         {
-            string text = feature[name]?.InnerText;
-            return text == null ? defaultValue : XmlConvert.ToBoolean(text);
+            XmlElement element = feature[name];
+            return element == null ? defaultValue : XmlConvert.ToBoolean(element.InnerText);
         }
 
         /// <summary>
@@ -63,8 +63,8 @@ namespace Sharp.TouchAndTray.General
         /// </summary>
         public T GetEnumTypeValue<T>(string name, T defaultValue) where T : struct, Enum
         {
-            string text = root[name]?.InnerText;
-            return text == null ? defaultValue : Enum.Parse<T>(text);
+            XmlElement element = root[name];
+            return element == null ? defaultValue : Enum.Parse<T>(element.InnerText);
         }
     }
 }

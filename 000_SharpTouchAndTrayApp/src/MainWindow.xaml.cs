@@ -830,12 +830,10 @@ namespace Sharp.TouchAndTray.App
         {
             foreach (Drawer drawer in tray.Children)
             {
-                foreach (DrawerItem item in drawer.ItemDataSource)
+                DrawerItem item = drawer.FindItem(path);
+                if (item != null)
                 {
-                    if (string.Equals(item.FilePath, path, StringComparison.OrdinalIgnoreCase))
-                    {
-                        item.UpdateThumbnail();
-                    }
+                    item.UpdateThumbnail();
                 }
             }
         }

@@ -191,7 +191,10 @@ namespace Sharp.TouchAndTray.TrayControls
             }
         }
 
-        private DrawerItem FindItem(string path)
+        /// <summary>
+        /// The drawer's item of the file at path (one at most); null when it lists none.
+        /// </summary>
+        public DrawerItem FindItem(string path)
         {
             return ItemDataSource.FirstOrDefault(item => string.Equals(item.FilePath, path, StringComparison.OrdinalIgnoreCase));
         }

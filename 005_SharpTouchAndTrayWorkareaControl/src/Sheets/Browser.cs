@@ -195,14 +195,13 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
 				DetailSaveInfo retVal = null;
 				try
 				{
-					// The string is turned into UTF-16 bytes, and XmlSerializer reads the document
-					// from that stream.
-					byte[] bytes = Encoding.Unicode.GetBytes(xml);
+					// XmlSerializer reads the string as text, so the encoding named in its XML
+					// declaration is not used.
 					XmlSerializer xs = new XmlSerializer(typeof(DetailSaveInfo));
 
-					using (MemoryStream ms = new MemoryStream(bytes))
+					using (StringReader reader = new StringReader(xml))
 					{
-						retVal = xs.Deserialize(ms) as DetailSaveInfo;
+						retVal = xs.Deserialize(reader) as DetailSaveInfo;
 					}
 				}
 				catch (Exception ex)

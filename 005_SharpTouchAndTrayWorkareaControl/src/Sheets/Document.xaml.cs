@@ -99,7 +99,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
             public Size InitialSize { get; set; }
 
             /// <summary>
-            /// The string is turned into UTF-16 bytes for XmlSerializer. This returns null after
+            /// The string is read as text by XmlSerializer. This returns null after
             /// logging when parsing fails, and Create turns null into an ArgumentException.
             /// </summary>
             internal static DetailSaveInfo Deserializable(string xml)
@@ -107,11 +107,10 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 DetailSaveInfo ret = null;
                 try
                 {
-                    byte[] xmlBytes = System.Text.Encoding.Unicode.GetBytes(xml);
                     System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(DetailSaveInfo));
-                    using (System.IO.MemoryStream ms = new System.IO.MemoryStream(xmlBytes))
+                    using (System.IO.StringReader reader = new System.IO.StringReader(xml))
                     {
-                        ret = serializer.Deserialize(ms) as DetailSaveInfo;
+                        ret = serializer.Deserialize(reader) as DetailSaveInfo;
                     }
 
                 }

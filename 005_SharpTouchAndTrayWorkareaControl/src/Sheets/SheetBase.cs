@@ -1843,12 +1843,11 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
 
             public static SeiarizeableSaveInfo Deserialize(string xml)
             {
-                byte[] bytes = Encoding.Unicode.GetBytes(xml);
                 SeiarizeableSaveInfo saveInfo = null;
                 XmlSerializer serializer = new XmlSerializer(typeof(SeiarizeableSaveInfo));
-                using (MemoryStream ms = new MemoryStream(bytes))
+                using (StringReader reader = new StringReader(xml))
                 {
-                    saveInfo = serializer.Deserialize(ms) as SeiarizeableSaveInfo;
+                    saveInfo = serializer.Deserialize(reader) as SeiarizeableSaveInfo;
                 }
                 // A Scale.X of -1 is the field initialiser value. It means the XML had no Scale
                 // element, so the data is treated as version 1.0 with no zoom and no pan.
@@ -1877,9 +1876,8 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                     serializer.Serialize(ms, saveInfo);
                     byte[] bytes = ms.ToArray();
                     // The serializer writes UTF-8 by default into the stream, so the bytes are
-                    // decoded as UTF-8 here. Deserialize encodes its input string as UTF-16
-                    // instead, and the XML declaration in the text tells the reader which encoding
-                    // to use.
+                    // decoded as UTF-8 here. Deserialize reads the string as text, so the
+                    // encoding named in the XML declaration is not used.
                     Encoding encoding = Encoding.GetEncoding("utf-8");
                     xml = encoding.GetString(bytes);
                 }

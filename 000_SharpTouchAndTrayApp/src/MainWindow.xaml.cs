@@ -168,20 +168,19 @@ namespace Sharp.TouchAndTray.App
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            if (workAreaView.ItemCount + workAreaView.StackItemCount > 0)
+            // Saved at every exit, an empty work area too, so that the newest layout, which the
+            // next start loads, is always the state the program was left in.
+            string layout = Path.Combine(layoutsFolder, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+            workAreaView.OnLayoutSaved += (s, a) => SaveInk((SheetBase)a.Item.Content, layout);
+            workAreaView.SaveLayout(layout + ".xml");
+            var picture = new RenderTargetBitmap(
+                (int)workAreaView.ActualWidth, (int)workAreaView.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+            picture.Render(workAreaView);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(picture));
+            using (FileStream file = File.Create(layout + ".png"))
             {
-                string layout = Path.Combine(layoutsFolder, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-                workAreaView.OnLayoutSaved += (s, a) => SaveInk((SheetBase)a.Item.Content, layout);
-                workAreaView.SaveLayout(layout + ".xml");
-                var picture = new RenderTargetBitmap(
-                    (int)workAreaView.ActualWidth, (int)workAreaView.ActualHeight, 96, 96, PixelFormats.Pbgra32);
-                picture.Render(workAreaView);
-                var encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(picture));
-                using (FileStream file = File.Create(layout + ".png"))
-                {
-                    encoder.Save(file);
-                }
+                encoder.Save(file);
             }
             // Every sheet is unloaded, which saves its ink.
             workAreaView.ClearItem();

@@ -757,15 +757,15 @@ namespace Sharp.TouchAndTray.App
 
         /// <summary>
         /// A four-finger touch on the work area's background aligns the sheets of the colour last
-        /// chosen into the touched rectangle. The touch comes in screen pixels, the sheets' centres
-        /// in the work area's units; the work area is the one display they are on.
+        /// chosen over the work area, the one display they are on. Alignment lays its grid out over
+        /// each display and moves it by the X/Y of that display's alignment rectangle, so both lists
+        /// hold the work area's rectangle.
         /// </summary>
         private void WorkAreaView_OnFourPointTouched(object sender, WorkAreaView.OnFourPointTouchedEventArgs e)
         {
-            var touched = new Rect(
-                workAreaView.PointFromScreen(e.RectInfo.TopLeft), workAreaView.PointFromScreen(e.RectInfo.BottomRight));
+            var workArea = new Rect(workAreaView.RenderSize);
             workAreaView.Alignment(ImageUtility.GetDisplayDpi(),
-                new List<Rect> { new Rect(workAreaView.RenderSize) }, new List<Rect> { touched }, chosenColor);
+                new List<Rect> { workArea }, new List<Rect> { workArea }, chosenColor);
         }
 
         /// <summary>

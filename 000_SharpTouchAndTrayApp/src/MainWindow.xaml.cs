@@ -477,6 +477,8 @@ namespace Sharp.TouchAndTray.App
             if (browser != null)
             {
                 browser.OnPopup += Browser_OnPopup;
+                // A web page raises its own capture event in place of the sheet's.
+                browser.OnCaptureAnimationComplete += (sender, e) => SaveCapture(browser, e.CaptureImage);
             }
         }
 
@@ -699,19 +701,24 @@ namespace Sharp.TouchAndTray.App
             activeSheet.StartCaptureAnimation();
         }
 
+        private void Sheet_OnCaptureAnimationCompleted(object sender, SheetBase.OnCaptureAnimationCompletedEventArgs e)
+        {
+            SaveCapture((SheetBase)sender, e.CaptureImage);
+        }
+
         /// <summary>
         /// The capture is saved as a picture in the temporary drawer's folder, whose drawer then
         /// lists it. GetCapture hands back null when it fails.
         /// </summary>
-        private void Sheet_OnCaptureAnimationCompleted(object sender, SheetBase.OnCaptureAnimationCompletedEventArgs e)
+        private void SaveCapture(SheetBase sheet, BitmapSource captureImage)
         {
-            if (e.CaptureImage == null)
+            if (captureImage == null)
             {
                 return;
             }
-            string name = Path.GetFileNameWithoutExtension(((SheetBase)sender).Path) + DateTime.Now.ToString("-yyyyMMdd-HHmmss");
+            string name = Path.GetFileNameWithoutExtension(sheet.Path) + DateTime.Now.ToString("-yyyyMMdd-HHmmss");
             var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(e.CaptureImage));
+            encoder.Frames.Add(BitmapFrame.Create(captureImage));
             using (FileStream file = File.Create(Path.Combine(temporaryDrawer.FolderPath, name + ".png")))
             {
                 encoder.Save(file);

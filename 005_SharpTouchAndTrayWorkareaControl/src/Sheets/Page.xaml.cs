@@ -16,11 +16,13 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
             // double taps are ignored while it shows.
             busyAnimation.Visibility = System.Windows.Visibility.Visible;
             hwCanvas.TargetCanvas = pageImage;
+            btnBlink.BorderThickness = new System.Windows.Thickness(BlinkBorderThicness);
         }
         internal Page(int pageNum) : base(true) {
             this.InitializeComponent();
             PageNumber = pageNum;
             hwCanvas.TargetCanvas = pageImage;
+            btnBlink.BorderThickness = new System.Windows.Thickness(BlinkBorderThicness);
             busyAnimation.Visibility = System.Windows.Visibility.Visible;
         }
         private static double _blinkBorderThicness = 10;

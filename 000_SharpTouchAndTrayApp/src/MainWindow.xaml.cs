@@ -623,12 +623,14 @@ namespace Sharp.TouchAndTray.App
         #region Sheet tools
         /// <summary>
         /// A sheet raised on the work area is the one the tools act on; the slider shows its
-        /// canvas transparency.
+        /// canvas transparency. A memo's or a note's ink canvas is its paper, which the slider
+        /// would replace, so the slider is off for them.
         /// </summary>
         private void Item_OnSheetActive(object sender, EventArgs e)
         {
             activeSheet = (SheetBase)((WorkAreaViewItem)sender).Content;
             transparencySlider.Value = activeSheet.GetCustomAttribute<double>(SheetBase.SheetTransparencySliderValueString);
+            transparencySlider.IsEnabled = !(activeSheet is CanvasMemo || activeSheet is CanvasNote);
             sheetTools.IsEnabled = true;
         }
 

@@ -337,7 +337,7 @@ namespace Sharp.TouchAndTray.ContentsControl
             // FileMode.Open throws if the input is missing, and that exception is not caught here.
             // OnLoad decodes the whole image before the stream is closed, and setting both decode
             // dimensions forces exactly the fitted size.
-            using (FileStream fs = new FileStream(inputPath, FileMode.Open))
+            using (FileStream fs = new FileStream(inputPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 bi.BeginInit();
                 bi.DecodePixelWidth = (int)size.Width;

@@ -232,7 +232,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                 StrokeCollection strokes = null;
                 // FileMode.Open is used, so a file deleted after the Exists check makes this
                 // throw, and that exception is not caught here.
-                using (FileStream isfCollectionStream = new FileStream(isfFileName, FileMode.Open))
+                using (FileStream isfCollectionStream = new FileStream(isfFileName, FileMode.Open, FileAccess.Read))
                 {
                     strokes = new StrokeCollection(isfCollectionStream);
                 }
@@ -487,7 +487,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                     {
                         StrokeCollection strokes = null;
                         // 対象のisfファイルのストローク情報を取得
-                        using (FileStream file = new FileStream(isfFilePath, FileMode.Open))
+                        using (FileStream file = new FileStream(isfFilePath, FileMode.Open, FileAccess.Read))
                         {
                             strokes = new StrokeCollection(file);
                         }
@@ -502,6 +502,8 @@ namespace Sharp.TouchAndTray.ContentsControl
                                                                                         strokesScale.Height, true);
 
                         canvas.Strokes = strokes;
+                        canvas.Measure(new Size(canvasSize.Width, canvasSize.Height));
+                        canvas.Arrange(new Rect(new Size(canvasSize.Width, canvasSize.Height)));
                         // This renders at 96 DPI, so the pixel size equals outSize truncated to
                         // integers.
                         RenderTargetBitmap bmp = new RenderTargetBitmap((int)canvasSize.Width, (int)canvasSize.Height,

@@ -33,6 +33,11 @@ namespace Sharp.TouchAndTray.ContentsControl
         private int _allPageCount = -1;
 
         /// <summary>
+        /// このインスタンスがセマフォを保持しているか（1:保持）
+        /// </summary>
+        private int _semaphoreOwned = 0;
+
+        /// <summary>
         /// パスワード指定キャンセル用
         /// </summary>
         [Serializable()]
@@ -133,6 +138,7 @@ namespace Sharp.TouchAndTray.ContentsControl
                 // Taken even for documents without a password, so conversions pass this point one
                 // at a time until their first page event.
                 _semaphoreSlim.Wait();
+                Interlocked.Exchange(ref _semaphoreOwned, 1);
                 // PassWord入力
                 while (ret == LorvoLor.Result.ReferenceProtected ||
                     ret == LorvoLor.Result.Protected)
@@ -264,10 +270,7 @@ namespace Sharp.TouchAndTray.ContentsControl
             {
                 // Releases the slot if it is still taken. This covers runs that ended before any
                 // page event, including the password cancel.
-                if (_semaphoreSlim.CurrentCount == 0)
-                {
-                    _semaphoreSlim.Release();
-                }
+                ReleaseSemaphoreIfOwned();
                 conv.CreatePageFilesProgressChanged -= conv_CreatePageFilesProgressChanged;
             }
             return result;
@@ -284,14 +287,22 @@ namespace Sharp.TouchAndTray.ContentsControl
         {
             // The first page event ends the password stage, so the shared slot passes to the next
             // document before this conversion finishes.
-            if (_semaphoreSlim.CurrentCount == 0)
-            {
-                _semaphoreSlim.Release();
-            }
+            ReleaseSemaphoreIfOwned();
             ImageConvert_CreatePageFilesProgressChanged(sender, e, _allPageCount);
         }
 
         #endregion
+
+        /// <summary>
+        /// このインスタンスが保持しているセマフォを一度だけ解放する。
+        /// </summary>
+        private void ReleaseSemaphoreIfOwned()
+        {
+            if (Interlocked.Exchange(ref _semaphoreOwned, 0) == 1)
+            {
+                _semaphoreSlim.Release();
+            }
+        }
 
         /// <summary>
         /// PDFパスワードにエラーを通知する。

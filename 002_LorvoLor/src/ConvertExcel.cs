@@ -1595,11 +1595,27 @@ namespace LorvoLor
             if (-2 == nret)
             {
                 e.CompleteResult = Result.ReferenceProtected;
+                try
+                {
+                    File.Delete(dstpdf);
+                }
+                catch
+                {
+                }
+                InterFace.DoPageFilesCompleted(this, e);
                 return Result.ReferenceProtected;
             }
 
             if (-1 == nret)
             {
+                try
+                {
+                    File.Delete(dstpdf);
+                }
+                catch
+                {
+                }
+                InterFace.DoPageFilesCompleted(this, e);
                 return Result.Error;
             }
 
@@ -1626,6 +1642,15 @@ namespace LorvoLor
                     int ret2 = caGetPageSize(h, 1, ref doublevalue, ref doublevalue1);
                     if (0 != ret2)
                     {
+                        Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
+                        closePdf(h);
+                        try
+                        {
+                            File.Delete(dstpdf);
+                        }
+                        catch
+                        {
+                        }
                         e.CompleteResult = Result.Error;
                         InterFace.DoPageFilesCompleted(this, e);
                         return Result.Error;
@@ -1966,6 +1991,13 @@ namespace LorvoLor
             int nret = nsOpen(ph, pwd, (object)null, true);
             if (-2 == nret)
             {
+                try
+                {
+                    File.Delete(dstpdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageFilesCompleted(this, e);
                 return;
@@ -1973,6 +2005,13 @@ namespace LorvoLor
 
             if (-1 == nret)
             {
+                try
+                {
+                    File.Delete(dstpdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.Error;
                 InterFace.DoPageFilesCompleted(this, e);
                 return;
@@ -1995,6 +2034,15 @@ namespace LorvoLor
                     int ret2 = caGetPageSize(h, 1, ref doublevalue, ref doublevalue1);
                     if (0 != ret2)
                     {
+                        Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
+                        closePdf(h);
+                        try
+                        {
+                            File.Delete(dstpdf);
+                        }
+                        catch
+                        {
+                        }
                         e.CompleteResult = Result.Error;
                         InterFace.DoPageFilesCompleted(this, e);
                         return;
@@ -2307,6 +2355,13 @@ namespace LorvoLor
             int nret = nsOpen(ph, pwd, (object)null, true);
             if (-2 == nret)
             {
+                try
+                {
+                    File.Delete(dstpdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageBitmapCompleted(this, e);
                 return Result.ReferenceProtected;
@@ -2315,6 +2370,13 @@ namespace LorvoLor
             // A -1 from the open raises completion with the initial Error result.
             if (-1 == nret)
             {
+                try
+                {
+                    File.Delete(dstpdf);
+                }
+                catch
+                {
+                }
                 InterFace.DoPageBitmapCompleted(this, e);
                 return Result.Error;
             }
@@ -2336,6 +2398,15 @@ namespace LorvoLor
                     int ret2 = caGetPageSize(h, 1, ref doublevalue, ref doublevalue1);
                     if (0 != ret2)
                     {
+                        Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
+                        closePdf(h);
+                        try
+                        {
+                            File.Delete(dstpdf);
+                        }
+                        catch
+                        {
+                        }
                         e.CompleteResult = Result.Error;
                         InterFace.DoPageBitmapCompleted(this, e);
                         return Result.Error;
@@ -2662,6 +2733,13 @@ namespace LorvoLor
             int nret = nsOpen(ph, pwd, (object)null, true);
             if (-2 == nret)
             {
+                try
+                {
+                    File.Delete(dstpdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageBitmapCompleted(this, e);
                 return;
@@ -2669,6 +2747,13 @@ namespace LorvoLor
 
             if (-1 == nret)
             {
+                try
+                {
+                    File.Delete(dstpdf);
+                }
+                catch
+                {
+                }
                 InterFace.DoPageBitmapCompleted(this, e);
                 return;
             }
@@ -2690,6 +2775,15 @@ namespace LorvoLor
                     int ret2 = caGetPageSize(h, 1, ref doublevalue, ref doublevalue1);
                     if (0 != ret2)
                     {
+                        Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
+                        closePdf(h);
+                        try
+                        {
+                            File.Delete(dstpdf);
+                        }
+                        catch
+                        {
+                        }
                         e.CompleteResult = Result.Error;
                         InterFace.DoPageBitmapCompleted(this, e);
                         return;
@@ -3065,7 +3159,7 @@ namespace LorvoLor
         /// <returns>是否正确</returns>
         public override Result AttachISFtoDocument(List<string> lstISF, string dst, bool bInsertImage)
         {
-            // Opens the workbook read-only and measures the page blocks of its first sheet. Each
+            // Opens the workbook for editing and measures the page blocks of its first sheet. Each
             // ink file is rendered to a PNG beside it and placed at the matching page's offset,
             // then the workbook is saved over dst. The i-th ink file goes to the i-th page block
             // in GetPagesPositions order; more files than blocks makes the indexer throw, which is
@@ -3084,7 +3178,7 @@ namespace LorvoLor
             {
                 // Opened without a password, so a protected workbook fails here and is reported as
                 // ReferenceProtected.
-                excelWorkBook = excelApplication.Workbooks.Open(dst, oMissing, (object)true, oMissing, oMissing, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value,
+                excelWorkBook = excelApplication.Workbooks.Open(dst, oMissing, (object)false, oMissing, oMissing, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value,
                                                                        Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
 
 

@@ -82,6 +82,7 @@ namespace LorvoLor
             catch
             {
                 pptDocument = null;
+                p.Quit();
             }
 
             return pptDocument;
@@ -149,7 +150,9 @@ namespace LorvoLor
             {
                 if (pptDocument != null)
                 {
+                    Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                     pptDocument.Close();
+                    app.Quit();
                     pptDocument = null;
                 }
 
@@ -289,6 +292,7 @@ namespace LorvoLor
                     GC.WaitForPendingFinalizers();
                 }
             }
+            p.Quit();
             return rst;
         }
         /// <summary>
@@ -358,7 +362,9 @@ namespace LorvoLor
             {
                 if (pptDocument != null)
                 {
+                    Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                     pptDocument.Close();
+                    app.Quit();
                     pptDocument = null;
                 }
 
@@ -496,7 +502,9 @@ namespace LorvoLor
             {
                 if (pptDocument != null)
                 {
+                    Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                     pptDocument.Close();
+                    app.Quit();
                     pptDocument = null;
                 }
 
@@ -648,7 +656,9 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
+                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                         pptDocument.Close();
+                        app.Quit();
                         pptDocument = null;
                     }
 
@@ -932,7 +942,9 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
+                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                         pptDocument.Close();
+                        app.Quit();
                         pptDocument = null;
                     }
 
@@ -985,12 +997,26 @@ namespace LorvoLor
                     // to open. Any other value is the document handle used below.
                     if (retVal == -2)
                     {
+                        try
+                        {
+                            File.Delete(pdffile);
+                        }
+                        catch
+                        {
+                        }
                         completedEventArgs.CompleteResult = Result.ReferenceProtected;
                         InterFace.DoPageFilesCompleted(this, completedEventArgs);
                         return Result.ReferenceProtected;
                     }
                     else if (retVal == -1)
                     {
+                        try
+                        {
+                            File.Delete(pdffile);
+                        }
+                        catch
+                        {
+                        }
                         // The completed result is still the Error set at the start, which matches
                         // the Error returned here.
                         InterFace.DoPageFilesCompleted(this, completedEventArgs);
@@ -1019,6 +1045,16 @@ namespace LorvoLor
                             retVal = getsize(handle, 1, ref width, ref height);
                             if (retVal != 0)
                             {
+                                DocConvertMgr.Close closePdf = (DocConvertMgr.Close)DocConvertMgr._dll.Invoke(
+                                       "PDFClose", typeof(DocConvertMgr.Close));
+                                closePdf(handle);
+                                try
+                                {
+                                    File.Delete(pdffile);
+                                }
+                                catch
+                                {
+                                }
                                 completedEventArgs.CompleteResult = Result.Error;
                                 InterFace.DoPageFilesCompleted(this, completedEventArgs);
                                 return Result.Error;
@@ -1239,7 +1275,9 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
+                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                         pptDocument.Close();
+                        app.Quit();
                         pptDocument = null;
                     }
 
@@ -1506,7 +1544,9 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
+                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                         pptDocument.Close();
+                        app.Quit();
                         pptDocument = null;
                     }
 
@@ -1553,12 +1593,26 @@ namespace LorvoLor
                     int retVal = open(filebytes, passwordbytes, null, true);
                     if (retVal == -2)
                     {
+                        try
+                        {
+                            File.Delete(pdffile);
+                        }
+                        catch
+                        {
+                        }
                         completedEventArgs.CompleteResult = Result.ReferenceProtected;
                         InterFace.DoPageFilesCompleted(this, completedEventArgs);
                         return;
                     }
                     else if (retVal == -1)
                     {
+                        try
+                        {
+                            File.Delete(pdffile);
+                        }
+                        catch
+                        {
+                        }
                         // Unlike the synchronous version, the completed result is set to Error
                         // explicitly.
                         completedEventArgs.CompleteResult = Result.Error;
@@ -1584,6 +1638,16 @@ namespace LorvoLor
                             retVal = getsize(handle, 1, ref width, ref height);
                             if (retVal != 0)
                             {
+                                DocConvertMgr.Close closePdf = (DocConvertMgr.Close)DocConvertMgr._dll.Invoke(
+                                       "PDFClose", typeof(DocConvertMgr.Close));
+                                closePdf(handle);
+                                try
+                                {
+                                    File.Delete(pdffile);
+                                }
+                                catch
+                                {
+                                }
                                 completedEventArgs.CompleteResult = Result.Error;
                                 InterFace.DoPageFilesCompleted(this, completedEventArgs);
                                 return;
@@ -1804,7 +1868,9 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
+                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                         pptDocument.Close();
+                        app.Quit();
                         pptDocument = null;
                     }
 
@@ -2080,7 +2146,9 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
+                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                         pptDocument.Close();
+                        app.Quit();
                         pptDocument = null;
                     }
 
@@ -2128,12 +2196,26 @@ namespace LorvoLor
                     int retVal = open(filebytes, passwordbytes, null, true);
                     if (retVal == -2)
                     {
+                        try
+                        {
+                            File.Delete(pdffile);
+                        }
+                        catch
+                        {
+                        }
                         completedEventArgs.CompleteResult = Result.ReferenceProtected;
                         InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return Result.ReferenceProtected;
                     }
                     else if (retVal == -1)
                     {
+                        try
+                        {
+                            File.Delete(pdffile);
+                        }
+                        catch
+                        {
+                        }
                         InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return Result.Error;
                     }
@@ -2155,6 +2237,16 @@ namespace LorvoLor
                             retVal = getsize(handle, 1, ref width, ref height);
                             if (retVal != 0)
                             {
+                                DocConvertMgr.Close closePdf = (DocConvertMgr.Close)DocConvertMgr._dll.Invoke(
+                                       "PDFClose", typeof(DocConvertMgr.Close));
+                                closePdf(handle);
+                                try
+                                {
+                                    File.Delete(pdffile);
+                                }
+                                catch
+                                {
+                                }
                                 completedEventArgs.CompleteResult = Result.Error;
                                 InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                                 return Result.Error;
@@ -2379,7 +2471,9 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
+                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                         pptDocument.Close();
+                        app.Quit();
                         pptDocument = null;
                     }
 
@@ -2650,7 +2744,9 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
+                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                         pptDocument.Close();
+                        app.Quit();
                         pptDocument = null;
                     }
 
@@ -2697,12 +2793,26 @@ namespace LorvoLor
                     int retVal = open(filebytes, passwordbytes, null, true);
                     if (retVal == -2)
                     {
+                        try
+                        {
+                            File.Delete(pdffile);
+                        }
+                        catch
+                        {
+                        }
                         completedEventArgs.CompleteResult = Result.ReferenceProtected;
                         InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return;
                     }
                     else if (retVal == -1)
                     {
+                        try
+                        {
+                            File.Delete(pdffile);
+                        }
+                        catch
+                        {
+                        }
                         completedEventArgs.CompleteResult = Result.Error;
                         InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return;
@@ -2725,6 +2835,16 @@ namespace LorvoLor
                             retVal = getsize(handle, 1, ref width, ref height);
                             if (retVal != 0)
                             {
+                                DocConvertMgr.Close closePdf = (DocConvertMgr.Close)DocConvertMgr._dll.Invoke(
+                                       "PDFClose", typeof(DocConvertMgr.Close));
+                                closePdf(handle);
+                                try
+                                {
+                                    File.Delete(pdffile);
+                                }
+                                catch
+                                {
+                                }
                                 completedEventArgs.CompleteResult = Result.Error;
                                 InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                                 return;
@@ -2943,7 +3063,9 @@ namespace LorvoLor
             {
                 if (pptDocument != null)
                 {
+                    Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
                     pptDocument.Close();
+                    app.Quit();
                     pptDocument = null;
                 }
 

@@ -43,18 +43,35 @@ namespace Microsoft.Office.Interop.PowerPoint
 
     public class Application
     {
-        public Presentations Presentations { get; } = new Presentations();
+        public Application()
+        {
+            Presentations = new Presentations(this);
+        }
+
+        public Presentations Presentations { get; }
+
+        /// <summary>Ends the instance; the stand-in runs no process, so there is nothing to end.</summary>
+        public void Quit()
+        {
+        }
     }
 
     public class Presentations
     {
+        private readonly Application application;
+
+        internal Presentations(Application application)
+        {
+            this.application = application;
+        }
+
         /// <summary>
         /// Opens "path" or "path::openPassword::editPassword". Passwords are not checked: the
         /// stand-in opens no encrypted document, and an open one needs none.
         /// </summary>
         public Presentation Open(string fileName, MsoTriState readOnly, MsoTriState untitled, MsoTriState withWindow)
         {
-            return new Presentation(fileName.Split(new[] { "::" }, StringSplitOptions.None)[0]);
+            return new Presentation(fileName.Split(new[] { "::" }, StringSplitOptions.None)[0], application);
         }
     }
 
@@ -62,8 +79,9 @@ namespace Microsoft.Office.Interop.PowerPoint
     {
         private readonly OfficePackage package;
 
-        internal Presentation(string path)
+        internal Presentation(string path, Application application)
         {
+            Application = application;
             package = new OfficePackage(path);
             PageSetup.SlideWidth = (float)(package.Number("ppt/presentation.xml", "p:sldSz", "cx", 9144000) / 12700);
             PageSetup.SlideHeight = (float)(package.Number("ppt/presentation.xml", "p:sldSz", "cy", 6858000) / 12700);
@@ -75,6 +93,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             }
         }
 
+        public Application Application { get; }
         public Slides Slides { get; } = new Slides();
         public PageSetup PageSetup { get; } = new PageSetup();
         public PrintOptions PrintOptions { get; } = new PrintOptions();

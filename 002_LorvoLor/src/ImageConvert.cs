@@ -509,8 +509,8 @@ namespace LorvoLor
 
         /// <summary>
         /// Reports a failure through CreatePageFilesCompleted as well as the Result.Error return,
-        /// so callers of both the sync and async forms learn of it from the event. param must be
-        /// non-null because its Tag is copied to the event args.
+        /// so callers of both the sync and async forms learn of it from the event. param's Tag is
+        /// copied to the event args when param is non-null.
         /// </summary>
         private Result ReturnCompletePages(String src, CreateImageParam param, Exception e)
         {
@@ -518,7 +518,10 @@ namespace LorvoLor
             args.Source = src;
             args.Exception = e;
             args.CompleteResult = Result.Error;
-            args.Tag = param.Tag;
+            if (param != null)
+            {
+                args.Tag = param.Tag;
+            }
             DoPageFilesCompleted(this, args);
             return Result.Error;
         }
@@ -529,7 +532,10 @@ namespace LorvoLor
             args.Source = src;
             args.Exception = e;
             args.CompleteResult = Result.Error;
-            args.Tag = param.Tag;
+            if (param != null)
+            {
+                args.Tag = param.Tag;
+            }
             DoPageBitmapCompleted(this, args);
             return Result.Error;
         }
@@ -1174,8 +1180,8 @@ namespace LorvoLor
             {
                 if (" " == src[i])
                 {
-                    name = string.Format("src[%d]:" + src[i]);
-                    message = string.Format("The src[%d] contains only white space.");
+                    name = string.Format("src[{0}]:{1}", i, src[i]);
+                    message = string.Format("The src[{0}] contains only white space.", i);
                     throw new ShArgumentException(message, name, 50204);
                 }
                 if (null != src[i])
@@ -1184,19 +1190,19 @@ namespace LorvoLor
                     String ext = fileSplit[(fileSplit.Length - 1)].ToLower();
                     if (!ext.Equals("isf"))
                     {
-                        name = string.Format("src[%d]:" + src[i]);
-                        message = string.Format("src[%d] extension is not supported.");
+                        name = string.Format("src[{0}]:{1}", i, src[i]);
+                        message = string.Format("src[{0}] extension is not supported.", i);
                         throw new ShArgumentException(message, name, 50205);
                     }
                     if (!CheckFileExist(src[i]))
                     {
-                        message = string.Format("src[%d] file is not found.");
+                        message = string.Format("src[{0}] file is not found.", i);
                         throw new ShFileNotFoundException(message, 50401);
                     }
 
                     if (src[i].Length >= 260)
                     {
-                        message = string.Format("src[%d] path exceed the maximum length.");
+                        message = string.Format("src[{0}] path exceed the maximum length.", i);
                         throw new ShPathTooLongException(message, 50501);
                     }
                 }
@@ -1213,7 +1219,11 @@ namespace LorvoLor
                 {
                     // The list copies the array in order, including any null entries.
                     List<String> lstSrc = new List<String>(src);
-                    docMgr.AttachISFtoDocument(handle, lstSrc, width, height, InsertImg);
+                    if (docMgr.AttachISFtoDocument(handle, lstSrc, width, height, InsertImg) == Result.Error)
+                    {
+                        message = "Failed to attach ink to the document.";
+                        throw new ShOtherException(message, 50901);
+                    }
                 }
                 else
                 {
@@ -1251,8 +1261,8 @@ namespace LorvoLor
             {
                 if (src[i] == " ")
                 {
-                    name = string.Format("src[%d]:" + src[i]);
-                    message = string.Format("The src[%d] contains only white space.");
+                    name = string.Format("src[{0}]:{1}", i, src[i]);
+                    message = string.Format("The src[{0}] contains only white space.", i);
                     throw new ShArgumentException(message, name, 50204);
                 }
             }
@@ -1287,27 +1297,27 @@ namespace LorvoLor
             {
                 if (" " == src[i])
                 {
-                    name = string.Format("src[%d]:" + src[i]);
-                    message = string.Format("The src[%d] contains only white space.");
+                    name = string.Format("src[{0}]:{1}", i, src[i]);
+                    message = string.Format("The src[{0}] contains only white space.", i);
                     throw new ShArgumentException(message, name, 50204);
                 }
                 String[] fileSplit = src[i].Split('.');
                 String ext = fileSplit[(fileSplit.Length - 1)].ToLower();
                 if (!ext.Equals("isf"))
                 {
-                    name = string.Format("src[%d]:" + src[i]);
-                    message = string.Format("src[%d] extension is not supported.");
+                    name = string.Format("src[{0}]:{1}", i, src[i]);
+                    message = string.Format("src[{0}] extension is not supported.", i);
                     throw new ShArgumentException(message, name, 50205);
                 }
                 if (!CheckFileExist(src[i]))
                 {
-                    message = string.Format("src[%d] file is not found.");
+                    message = string.Format("src[{0}] file is not found.", i);
                     throw new ShFileNotFoundException(message, 50401);
                 }
 
                 if (src[i].Length >= 260)
                 {
-                    message = string.Format("src[%d] path exceed the maximum length.");
+                    message = string.Format("src[{0}] path exceed the maximum length.", i);
                     throw new ShPathTooLongException(message, 50501);
                 }
             }
@@ -1381,7 +1391,7 @@ namespace LorvoLor
                 }
                 if (" " == src[i])
                 {
-                    String message = string.Format("The src[%d] contains only white space.", i);
+                    String message = string.Format("The src[{0}] contains only white space.", i);
                     throw new ShArgumentException(message, 50204);
                 }
 
@@ -1390,13 +1400,13 @@ namespace LorvoLor
 
                 if (!CheckFileExist(src[i]))
                 {
-                    String message = string.Format("src[%d] file is not found.", i);
+                    String message = string.Format("src[{0}] file is not found.", i);
                     throw new ShFileNotFoundException(message, 50401);
                 }
 
                 if (src[i].Length >= 260)
                 {
-                    String message = string.Format("src[%d] path exceed the maximum length.", i);
+                    String message = string.Format("src[{0}] path exceed the maximum length.", i);
                     throw new ShPathTooLongException(message, 50501);
                 }
             }
@@ -1488,20 +1498,20 @@ namespace LorvoLor
                 #region check src[]
                 if (src[i] == null)
                 {
-                    name = string.Format("The src[%d] is null", i);
-                    message = string.Format("The src[%d] is null", i);
+                    name = string.Format("The src[{0}] is null", i);
+                    message = string.Format("The src[{0}] is null", i);
                     throw new ShArgumentNullException(message, name, 70103);
                 }
                 if (src[i] == "")
                 {
-                    name = string.Format("The src[%d] is empty", i);
-                    message = string.Format("The src[%d] is an empty string.", i);
+                    name = string.Format("The src[{0}] is empty", i);
+                    message = string.Format("The src[{0}] is an empty string.", i);
                     throw new ShArgumentException(message, name, 70204);
                 }
                 if (src[i] == " ")
                 {
-                    name = string.Format("The The src[%d] is empty", i);
-                    message = string.Format("The The src[%d] contains only white space.", i);
+                    name = string.Format("The The src[{0}] is empty", i);
+                    message = string.Format("The The src[{0}] contains only white space.", i);
                     throw new ShArgumentException(message, name, 70205);
                 }
                 String[] fileSplitInput = src[i].Split('.');
@@ -1531,21 +1541,21 @@ namespace LorvoLor
                 }
                 if (!bExt)
                 {
-                    name = string.Format("src[%d] extension error", i);
-                    message = string.Format("The src[%d] extension is not supported.", i);
+                    name = string.Format("src[{0}] extension error", i);
+                    message = string.Format("The src[{0}] extension is not supported.", i);
                     throw new ShArgumentException(message, name, 70206);
                 }
                 #endregion
                 #region Check FileExist
                 if (!CheckFileExist(src[i]))
                 {
-                    message = string.Format("The src[%d] file is not found.", i);
+                    message = string.Format("The src[{0}] file is not found.", i);
                     throw new ShFileNotFoundException(message, 70401);
                 }
 
                 if (src[i].Length >= 260)
                 {
-                    message = string.Format("The src[%d] path exceed the maximum length.", i);
+                    message = string.Format("The src[{0}] path exceed the maximum length.", i);
                     throw new ShPathTooLongException(message, 70501);
                 }
                 #endregion

@@ -37,6 +37,6 @@ namespace Sharp.TouchAndTray.General
     {
         public LowMemoryException() : base() { }
         public LowMemoryException(string message) : base(message) { }
-        public LowMemoryException(string message, System.Exception inner) : base(message) { }
+        public LowMemoryException(string message, System.Exception inner) : base(message, inner) { }
     }
 }

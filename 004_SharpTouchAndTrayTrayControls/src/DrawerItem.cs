@@ -85,13 +85,19 @@ namespace Sharp.TouchAndTray.TrayControls
         }
 
         /// <summary>
-        /// MemberwiseClone copies every field shallowly, including the event delegate fields, so
-        /// the copy starts with the same subscribers. Only Transform is cloned, so rotating one
+        /// MemberwiseClone copies every field shallowly, then the event fields are reset to empty
+        /// handlers, so the copy starts with no subscribers. Only Transform is cloned, so rotating one
         /// item's view does not rotate the other's.
         /// </summary>
         public DrawerItem Clone()
         {
             var newItem = (DrawerItem)MemberwiseClone();
+            newItem.OnEnableChanged = (sender, e) => { };
+            newItem.OnThumbnailUpdate = (sender, e) => { };
+            newItem.OnFileThumbnailUpdated = (sender, e) => { };
+            newItem.OnSelectChanged = (sender, e) => { };
+            newItem.OnFilePathUpdate = (sender, e) => { };
+            newItem.OnTerminateView = (sender, e) => { };
             if (Transform != null)
             {
                 newItem.Transform = Transform.Clone();

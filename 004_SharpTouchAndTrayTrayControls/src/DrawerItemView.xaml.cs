@@ -155,9 +155,9 @@ namespace Sharp.TouchAndTray.TrayControls {
 		void DrawerItem_OnFilePathUpdate(object sender, EventArgs e) {
 			DrawerItem draweritem = sender as DrawerItem;
 			if (draweritem != null) {
-				// The path is used as given, not made full. A relative path here would fail the
-				// comparison in ImageCacheCompleteHandler.
-				FilePath = draweritem.FilePath;
+				// The path is made full, as in DataContextChanged, so it can be compared in
+				// ImageCacheCompleteHandler.
+				FilePath = System.IO.Path.GetFullPath(draweritem.FilePath);
 				Title.Text = draweritem.TitleText;
 			}
 		}

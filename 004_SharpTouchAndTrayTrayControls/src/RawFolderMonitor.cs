@@ -148,7 +148,7 @@ namespace Sharp.TouchAndTray.TrayControls
             {
                 // The timer is stopped while the checks run, so a slow Directory.Exists on an
                 // unreachable path cannot cause overlapping ticks. It is restarted after the
-                // checks.
+                // checks while any watch remains.
                 _CheckAccessTimer.Enabled = false;
             }
             // The lock wait is capped at one interval. If the lock is not obtained in time, this
@@ -166,12 +166,14 @@ namespace Sharp.TouchAndTray.TrayControls
                         if (monitor.Check())
                         {
                             // BeginInvoke queues the event onto the UI thread and returns at once,
-                            // so the timer thread never waits on handlers. The handler reads
-                            // CurrentState when it runs on the UI thread, not when the change was
-                            // detected.
+                            // so the timer thread never waits on handlers. The path and state are
+                            // taken when the change is detected, not when the handler runs on the
+                            // UI thread.
+                            var folder = monitor.DirectoryPath;
+                            var state = monitor.CurrentState;
                             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                             {
-                                OnFolderStateChanged(monitor.Sender, monitor.DirectoryPath, monitor.CurrentState);
+                                OnFolderStateChanged(monitor.Sender, folder, state);
                             }));
                         }
                     }
@@ -182,10 +184,14 @@ namespace Sharp.TouchAndTray.TrayControls
                 }
                 finally
                 {
+                    if (_CheckAccessTimer != null)
+                    {
+                        _CheckAccessTimer.Enabled = 0 < watchers.Count;
+                    }
                     Monitor.Exit(_LockObj);
                 }
             }
-            if (_CheckAccessTimer != null)
+            else if (_CheckAccessTimer != null)
             {
                 _CheckAccessTimer.Enabled = true;
             }
@@ -341,9 +347,16 @@ namespace Sharp.TouchAndTray.TrayControls
 
         public void Dispose()
         {
-            // Dispose only clears the watches and stops the timer, so events already queued to the
+            // Dispose clears the watches and releases the timer, so events already queued to the
             // dispatcher may still fire afterwards.
             RemoveAll();
+            var timer = _CheckAccessTimer;
+            _CheckAccessTimer = null;
+            if (timer != null)
+            {
+                timer.Elapsed -= _CheckAccessTimer_Elapsed;
+                timer.Dispose();
+            }
         }
     }
 }

@@ -573,6 +573,8 @@ namespace Sharp.TouchAndTray.WorkareaControls
 				// whichever display comes first in the list.
 				if (!dispRect.Contains(center))
 					continue;
+				if (IsOnEarlierDisplay(dispRect, center))
+					continue;
 				// List.Contains compares items, so only the same sheet objects are selected.
 				if (!alignmentSheetList.Contains(wsvi))
 					continue;
@@ -597,6 +599,21 @@ namespace Sharp.TouchAndTray.WorkareaControls
 
 			return sheetList;
 		}
+
+        /// <summary>
+        /// 指定ディスプレイより前のディスプレイが中心座標を含むかどうか
+        /// </summary>
+        private bool IsOnEarlierDisplay(Rect dispRect, Point center)
+        {
+            for (int i = 0; i < displayRectList.Count && displayRectList[i] != dispRect; i++)
+            {
+                if (displayRectList[i].Contains(center))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
 
         /// <summary>
         /// 整頓対象シート数(アラインメントが可能なシート)を取得

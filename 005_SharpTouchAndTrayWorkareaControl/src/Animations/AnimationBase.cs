@@ -217,15 +217,20 @@ namespace Sharp.TouchAndTray.WorkareaControls.Animations
             EventHandler storyCompleted = null; // hack, to get rid of "Use of unassigned local variable" error
             // Removing the storyboard drops its held values, so completeTask must place the item
             // or it jumps back to where it started.
+            Storyboard moveStory = story;
             storyCompleted = (sender, e) =>
             {
-                story.Completed -= storyCompleted;
-                this.story.Remove(this.waItem);
+                moveStory.Completed -= storyCompleted;
+                moveStory.Remove();
+                if (this.story != moveStory)
+                {
+                    return;
+                }
                 // move them to the right place
                 completeTask(this.waItem);
             };
             story.Completed += storyCompleted;
-            story.Begin(waItem);
+            story.Begin();
         }
 
         protected virtual Storyboard PrepareAnimation()

@@ -63,6 +63,10 @@ namespace Sharp.TouchAndTray.WorkareaControls.Animations
         {
             // Every call rebuilds the set from the current items. Only sheets not in contents mode
             // are animated.
+            foreach (var old in animations.Values)
+            {
+                old.Stop();
+            }
             animations.Clear();
 
 

@@ -75,8 +75,8 @@ namespace Sharp.TouchAndTray.WorkareaControls.Animations
                     || !horizontalArea && ((BorderLocation.Left == prvBorderLocation || BorderLocation.Right == prvBorderLocation)))
                 {
                     Size currentDimension = new Size(waItem.ActualWidth, waItem.ActualHeight);
-                    Size newDimension = isZoomed.Value ? zoomedSize : animationSize;
-                    Canvas.SetZIndex(waItem, isZoomed.Value ? kMaxZIndex : originalZOrder);
+                    Size newDimension = !isZoomed.Value ? zoomedSize : animationSize;
+                    Canvas.SetZIndex(waItem, !isZoomed.Value ? kMaxZIndex : originalZOrder);
                     // On the right or bottom edge the size change would push the item past or away
                     // from the edge. Shifting by the size difference keeps the far side in place.
                     // For example, growing 100 to 130 moves X back by 30.

@@ -17,9 +17,9 @@ namespace Sharp.TouchAndTray.WorkareaControls.Animations
    {
       /// <summary>
       /// Holds the corners in order: top-left 0, top-right 1, bottom-right 2, bottom-left 3. The
-      /// list is static, so it is built once and shared by every instance.
+      /// list is built once for each instance.
       /// </summary>
-      private static List<Point> destinationPoints;
+      private List<Point> destinationPoints;
       private int curerntPositionIndex;
       private bool clockWise;
       private Point? firstStartPoint;
@@ -34,7 +34,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Animations
          if (destinationPoints == null)
          {
             // The border is widened by half the item size on each side before the corners are
-            // taken. This runs only when the shared list is first built.
+            // taken. This runs only when the list is first built.
             edgeMoveBorder.Inflate(width/2, height/2);
 
             destinationPoints = new List<Point>();

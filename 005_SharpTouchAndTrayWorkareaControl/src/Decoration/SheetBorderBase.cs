@@ -153,8 +153,16 @@ namespace Sharp.TouchAndTray.WorkareaControls.Decoration
         {
             // The path must form an absolute URI, or the Uri constructor throws. Freezing makes
             // the bitmap read-only so it can be shared across renders.
-            borderImageFrame = BitmapFrame.Create(new Uri(imagePath));
-            borderImageFrame.Freeze();
+            try
+            {
+                borderImageFrame = BitmapFrame.Create(new Uri(imagePath));
+                borderImageFrame.Freeze();
+            }
+            catch
+            {
+                Unload();
+                throw;
+            }
         }
 
         public static void SetBorder(SheetBase sheet, string borderFrameImg)
@@ -263,8 +271,16 @@ namespace Sharp.TouchAndTray.WorkareaControls.Decoration
         public CornerSpecificTileBorder(SheetBase adornedElement, string imagePath)
             : base(adornedElement, imagePath)
         {
-            borderImageFrame = BitmapFrame.Create(new Uri(imagePath));
-            borderImageFrame.Freeze();
+            try
+            {
+                borderImageFrame = BitmapFrame.Create(new Uri(imagePath));
+                borderImageFrame.Freeze();
+            }
+            catch
+            {
+                Unload();
+                throw;
+            }
             bitmapSize = new Size(borderImageFrame.Width, borderImageFrame.Height);
 
             topHorizontalBrush = new ImageBrush(borderImageFrame);

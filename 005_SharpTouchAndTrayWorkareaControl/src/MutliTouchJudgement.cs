@@ -26,7 +26,7 @@ namespace Sharp.TouchAndTray.WorkareaControls
         public event EventHandler<MultitouchActionDecidedEventArgs> OnMultitouchActionDecided = (sender, e) => { };
         public class MultitouchActionDecidedEventArgs
         {
-            private WorkAreaViewItem.TouchOperation Action { get; set; }
+            public WorkAreaViewItem.TouchOperation Action { get; private set; }
             public MultitouchActionDecidedEventArgs(WorkAreaViewItem.TouchOperation action)
             {
                 this.Action = action;

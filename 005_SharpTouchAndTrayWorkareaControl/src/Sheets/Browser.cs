@@ -746,13 +746,17 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
 			{
 				if (string.IsNullOrEmpty(detail.Url) == false)
 				{
-					//停止状態での復元時はロードを走らせない
-					if (isStopMode == false)
-						this.WebBrowserURL = new Uri(detail.Url);
+					Uri savedUri;
+					if (Uri.TryCreate(detail.Url, UriKind.Absolute, out savedUri) == true)
+					{
+						//停止状態での復元時はロードを走らせない
+						if (isStopMode == false)
+							this.WebBrowserURL = savedUri;
 
-					// The address is kept for stop mode and also shown in the address box, so a
-					// paused sheet still shows where it points.
-					this._urlAtStop = new Uri(detail.Url);
+						// The address is kept for stop mode and also shown in the address box, so a
+						// paused sheet still shows where it points.
+						this._urlAtStop = savedUri;
+					}
 					this.uriText.Text = detail.Url;
 				}
 
@@ -2136,7 +2140,10 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
 		~Browser()
 		{
 			//重いコントロールを使用しているため、ガベージコレクタによる解放時にも確実に破棄する
-			this.Dispose();
+			if (this.Dispatcher.CheckAccess() == true)
+				this.Dispose();
+			else if (this.Dispatcher.HasShutdownStarted == false)
+				this.Dispatcher.BeginInvoke(new Action(this.Dispose));
 		}
 
 		/// <summary>

@@ -671,6 +671,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 SaveIsf();
             }
             DecordeCancel();
+            CancelTokenRelease();
             SetEventHnadler(false);
 
             pageImage.Source = null;
@@ -1074,7 +1075,6 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 if (e.CompletedCount == 1 && pageList.Count == 1)
                 {
                     // 最初のページを作る
-                    bool ret = true;
                     if (IsDecordeCanceled)
                     {
                         ConvertState = ConvertStates.Cancel;
@@ -1084,19 +1084,8 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                         PlatformUtility.CheckThread(this.Dispatcher,
                             () =>
                             {
-                                ret = CreateNewDocument(e);
+                                CreateNewDocument(e);
                             }
-                        );
-                    }
-                    if (ret == false)
-                    {
-                        PlatformUtility.CheckThread(this.Dispatcher,
-                        () =>
-                        {
-                            OnDecordErrorEventArgs args = new OnDecordErrorEventArgs();
-
-                            this.OnDecordError(this, args);
-                        }
                         );
                     }
                 }
@@ -1116,7 +1105,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
         private bool CreateNewDocument(ConvertEventManager.OnProgressEventArgs e)
         {
             // This method runs on the UI thread. Decode failures raise OnDecordError here and
-            // return false, which makes the caller raise a second, generic error event.
+            // return false.
             BitmapImage image = null;
 
 
@@ -1160,6 +1149,10 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 string isfFilePath = IsfContentsHelper.GetSaveIsfFilepath(Path, (currentPageIndex + 1));
                 this.hwCanvas.IsfFilePath = isfFilePath;
                 this.OnDecordSuccess(this, EventArgs.Empty);
+            }
+            else
+            {
+                this.OnDecordError(this, new OnDecordErrorEventArgs());
             }
             return (image != null);
         }
@@ -1323,6 +1316,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                         else
                         {
                             this.pageImage.Source = null;
+                            this.hwCanvas.IsfFilePath = IsfContentsHelper.GetSaveIsfFilepath(Path, currentPageIndex + 1);
                         }
 
                     }
@@ -1376,6 +1370,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                         else
                         {
                             this.pageImage.Source = null;
+                            this.hwCanvas.IsfFilePath = IsfContentsHelper.GetSaveIsfFilepath(Path, currentPageIndex + 1);
                         }
 
                     }

@@ -168,10 +168,13 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
             // compound.
             if (this.OriginalCanvasSize != null)
             {
+                var oldScale = this.strokeScale;
                 this.strokeScale = new Size(TargetCanvas.ActualWidth / this.OriginalCanvasSize.Value.Width, TargetCanvas.ActualHeight / this.OriginalCanvasSize.Value.Height);
+                this.UpdateStrokeScale(this.Strokes, oldScale.Width, oldScale.Height, ScaleMode.ToOriginal);
                 this.UpdateStrokeScale(this.Strokes, this.strokeScale.Width, this.strokeScale.Height, ScaleMode.ToDisplay);
                 if (this.loadStroke != null)
                 {
+                    this.UpdateStrokeScale(this.loadStroke, oldScale.Width, oldScale.Height, ScaleMode.ToOriginal);
                     this.UpdateStrokeScale(this.loadStroke, this.strokeScale.Width, this.strokeScale.Height, ScaleMode.ToDisplay);
                 }
 
@@ -466,13 +469,14 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
         {
             // 描線とUndo/Redo履歴を初期化する
             StorokeAllClear();
+            loadStroke = null;
 
             // inkキャンバスに線を書き留める
             if (File.Exists(isfFilePath))
             {
                 try
                 {
-                    using (var stream = new FileStream(isfFilePath, FileMode.Open))
+                    using (var stream = new FileStream(isfFilePath, FileMode.Open, FileAccess.Read))
                     {
                           // loadStroke is kept as the undo baseline in display scale. Strokes gets
                           // a clone, so later edits do not change the baseline.

@@ -197,6 +197,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
         }
 
         void MovieSizeReadAsync(string filePath) {
+            var token = cancelTokenSource.Token;
             System.Threading.Tasks.Task.Run(() => {
                 Thread.Sleep(200);
                 bool isSuccess = false;
@@ -230,6 +231,9 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
                         arg.MediaSize = movieSize;
                         arg.IsLowMemory = isLowMemory;
                         PlatformUtility.CheckThread(Dispatcher, () => {
+                            if(token.IsCancellationRequested) {
+                                return;
+                            }
                             if(isSuccess) {
                                 SetSize(movieSize);
                                 SetMediaParameter();
@@ -320,7 +324,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
             if(IsRepeat) {
                 Play();
             } else {
-                sliderStoryBoard2.Stop();
+                sliderStoryBoard2.Stop(baseGrid);
             }
         }
 

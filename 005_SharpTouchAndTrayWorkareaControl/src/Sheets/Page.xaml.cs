@@ -31,6 +31,9 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
         public static double BlinkBorderThicness { get { return _blinkBorderThicness; } set { _blinkBorderThicness = value; } }
         private static System.Windows.Media.Color _blinkColor = System.Windows.Media.Colors.Aqua;
         public static System.Windows.Media.Color BlinkColor { get { return _blinkColor; } set { _blinkColor = value; } }
+        private System.Windows.Thickness? _lblPageNoBasePadding;
+        private double _lblPageNoBaseWidth;
+        private double _lblPageNoBaseHeight;
 
         public override void Load() {
 
@@ -47,12 +50,18 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
 
             this.lblPageNo.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
             // Label metrics are multiplied by the page resolution factors, e.g. a factor of 1.5
-            // gives a 25.5 font. The padding, width and height multiply their current values, so
-            // each further Load scales them again.
+            // gives a 25.5 font. The padding, width and height multiply the label's original
+            // values, so a further Load does not scale them again.
+            if (_lblPageNoBasePadding == null) {
+                _lblPageNoBasePadding = lblPageNo.Padding;
+                _lblPageNoBaseWidth = lblPageNo.Width;
+                _lblPageNoBaseHeight = lblPageNo.Height;
+            }
+            System.Windows.Thickness basePadding = _lblPageNoBasePadding.Value;
             this.lblPageNo.FontSize = 17 * PageResolutionWidth;
-            this.lblPageNo.Padding = new System.Windows.Thickness(lblPageNo.Padding.Left * PageResolutionWidth, lblPageNo.Padding.Top * PageResolutionHeight, lblPageNo.Padding.Right * PageResolutionWidth, lblPageNo.Padding.Bottom * PageResolutionHeight);
-            this.lblPageNo.Width *= PageResolutionWidth;
-            this.lblPageNo.Height *= PageResolutionHeight;
+            this.lblPageNo.Padding = new System.Windows.Thickness(basePadding.Left * PageResolutionWidth, basePadding.Top * PageResolutionHeight, basePadding.Right * PageResolutionWidth, basePadding.Bottom * PageResolutionHeight);
+            this.lblPageNo.Width = _lblPageNoBaseWidth * PageResolutionWidth;
+            this.lblPageNo.Height = _lblPageNoBaseHeight * PageResolutionHeight;
 
             busyAnimation.Visibility = System.Windows.Visibility.Collapsed;
         }

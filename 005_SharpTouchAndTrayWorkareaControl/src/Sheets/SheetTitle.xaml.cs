@@ -146,8 +146,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets {
             };
 
             //アプリケーシを起動する
-            var p0 = System.Diagnostics.Process.Start(psi);
-
+            using (var p0 = System.Diagnostics.Process.Start(psi))
             if (p0 != null) {
                 p0.WaitForInputIdle();
                 // Waits up to 10 seconds, one second at a time, for the started process to create

@@ -73,7 +73,7 @@ namespace Sharp.TouchAndTray.WorkareaControls.Sheets
                 if (this.ActiveXInstance == null)
                 {
                     throw new AxHost.InvalidActiveXStateException("RegisterAsBrowser",
-                                                                  AxHost.ActiveXInvokeKind.PropertyGet);
+                                                                  AxHost.ActiveXInvokeKind.PropertySet);
                 }
 
 

@@ -175,6 +175,12 @@ namespace Sharp.TouchAndTray.WorkareaControls
         {
             try
             {
+                VirtualizingPageView.PageData oldData = e.OldValue as VirtualizingPageView.PageData;
+                if (oldData != null)
+                {
+                    oldData.OnTerminateView -= new EventHandler<EventArgs>(PageData_OnTerminateView);
+                }
+
                 VirtualizingPageView.PageData pageData = e.NewValue as VirtualizingPageView.PageData;
                 // The listener is cleared first so that a null or empty PageData leaves the row
                 // with no listener, and clicks are then dropped by the null checks in the
@@ -221,8 +227,8 @@ namespace Sharp.TouchAndTray.WorkareaControls
                     this.EventListerner.OnDataUpdate(this, page);
                 }
 
-                // A handler is added each time new data arrives; PageData_OnTerminateView removes
-                // only the one on the sender that fires.
+                // A handler is added each time new data arrives; the one on the previous data is
+                // removed above when the data changes.
                 pageData.OnTerminateView += new EventHandler<EventArgs>(PageData_OnTerminateView);
             }
             catch (LowMemoryException)

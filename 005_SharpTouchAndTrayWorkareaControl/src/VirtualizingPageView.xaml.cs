@@ -91,11 +91,9 @@ namespace Sharp.TouchAndTray.WorkareaControls
                     // Number of whole columns that fit. With Width 1900, RightMargin 20,
                     // ColumnMargin 10 and page width 438: floor(1880 / 448) = 4, so the list is
                     // 4*448 + 20 = 1812 wide.
-                    double averageWidth = Math.Floor(pageMaximumWidth / pageTotalWidth);
+                    double averageWidth = Math.Max(1.0, Math.Floor(pageMaximumWidth / pageTotalWidth));
                     this.pageListBox.Width = (averageWidth * pageTotalWidth) + RightMargin;
-                    // A width smaller than one column plus RightMargin gives 0 columns per row,
-                    // which later fills rows with no paths and divides by zero in the progress
-                    // handler.
+                    // A width smaller than one column plus RightMargin still gives 1 column per row.
                     _numberOfPagePerRow = (int)averageWidth;
                 }
 
@@ -228,10 +226,13 @@ namespace Sharp.TouchAndTray.WorkareaControls
         private void DoAnimation(bool toOpen)
         {
             // Only one open or close animation runs at a time. A request made while one is running
-            // is dropped, even though IsOpen has already been changed by Open or Close.
+            // replaces it, so the view follows the IsOpen value set by Open or Close.
             if (this.stBoundAnim != null)
             {
-                return;
+                this.stBoundAnim.Completed -= stBoundAnim_Completed;
+                this.UnregisterName(this.translationName);
+                this.translationName = null;
+                this.stBoundAnim = null;
             }
             Window window = Window.GetWindow(this);
             if (!toOpen)

@@ -1595,7 +1595,7 @@ namespace Sharp.TouchAndTray.WorkareaControls
             }
             // The shorter render axis decides the factor. The scale is uniform, so that axis
             // reaches its minimum and the other follows.
-            if (renderWidth < renderHeight)
+            if (renderWidth > renderHeight)
             {
                 SetScaleStart(ItemMinSize.Height / renderHeight, BasePos.Center);
                 SetScaleEnd();
@@ -2116,7 +2116,7 @@ namespace Sharp.TouchAndTray.WorkareaControls
                 eventArgs = new DragDropedEventArgs(new Point(-1, -1), id);
             }
             eventArgs.sourceFromSheetBar = sourceFromSheetBar;
-            if (!InvalidAreaCheck(point))
+            if (!InvalidAreaCheck(this.PointFromScreen(point)))
             {
                 if (type == TabletDeviceType.Stylus)
                 {

@@ -764,15 +764,29 @@ namespace LorvoLor
             byte[] unistr_source = Encoding.Unicode.GetBytes(tmpfilepdf);
             byte[] unistr_password = Encoding.Unicode.GetBytes(password);
             int nRet = open(unistr_source, unistr_password, null, true);
-            // This path returns without raising the completion event, unlike the other failure
-            // paths.
             if (nRet == -2)//bad password
             {
+                try
+                {
+                    File.Delete(tmpfilepdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.ReferenceProtected;
+                InterFace.DoPageFilesCompleted(this, e);
                 return Result.ReferenceProtected;
             }
             if (nRet == -1) //not a pdf file
             {
+                try
+                {
+                    File.Delete(tmpfilepdf);
+                }
+                catch
+                {
+                }
+                InterFace.DoPageFilesCompleted(this, e);
                 return Result.Error;
             }
             int nAppID = nRet;
@@ -789,6 +803,15 @@ namespace LorvoLor
                 nRet = firstPageSize(nAppID, 1, ref firstWidth, ref firstHeight);
                 if (nRet != 0)
                 {
+                    Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
+                    closePdf(nAppID);
+                    try
+                    {
+                        File.Delete(tmpfilepdf);
+                    }
+                    catch
+                    {
+                    }
                     e.CompleteResult = Result.Error;
                     InterFace.DoPageFilesCompleted(this, e);
                     return Result.Error;
@@ -1069,12 +1092,26 @@ namespace LorvoLor
             int nRet = open(unistr_source, unistr_password, null, true);
             if (nRet == -2)//bad password
             {
+                try
+                {
+                    File.Delete(tmpfilepdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageFilesCompleted(this, e);
                 return;
             }
             if (nRet == -1) //not a pdf file
             {
+                try
+                {
+                    File.Delete(tmpfilepdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.Error;
                 InterFace.DoPageFilesCompleted(this, e);
                 return;
@@ -1093,6 +1130,15 @@ namespace LorvoLor
                 nRet = firstPageSize(nAppID, 1, ref firstWidth, ref firstHeight);
                 if (nRet != 0)
                 {
+                    Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
+                    closePdf(nAppID);
+                    try
+                    {
+                        File.Delete(tmpfilepdf);
+                    }
+                    catch
+                    {
+                    }
                     e.CompleteResult = Result.Error;
                     InterFace.DoPageFilesCompleted(this, e);
                     return;
@@ -1359,6 +1405,13 @@ namespace LorvoLor
             int nRet = open(unistr_source, unistr_password, null, true);
             if (nRet == -2)//bad password
             {
+                try
+                {
+                    File.Delete(tmpfilepdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageBitmapCompleted(this, e);
                 return Result.ReferenceProtected;
@@ -1366,6 +1419,13 @@ namespace LorvoLor
             // This failure path leaves CompleteResult at its initial Error.
             if (nRet == -1) //not a pdf file
             {
+                try
+                {
+                    File.Delete(tmpfilepdf);
+                }
+                catch
+                {
+                }
                 InterFace.DoPageBitmapCompleted(this, e);
                 return Result.Error;
             }
@@ -1380,6 +1440,15 @@ namespace LorvoLor
                 nRet = firstPageSize(nAppID, 1, ref firstWidth, ref firstHeight);
                 if (nRet != 0)
                 {
+                    Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
+                    closePdf(nAppID);
+                    try
+                    {
+                        File.Delete(tmpfilepdf);
+                    }
+                    catch
+                    {
+                    }
                     e.CompleteResult = Result.Error;
                     InterFace.DoPageBitmapCompleted(this, e);
                     return Result.Error;
@@ -1662,12 +1731,26 @@ namespace LorvoLor
             int nRet = open(unistr_source, unistr_password, null, true);
             if (nRet == -2)//bad password
             {
+                try
+                {
+                    File.Delete(tmpfilepdf);
+                }
+                catch
+                {
+                }
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageBitmapCompleted(this, e);
                 return;
             }
             if (nRet == -1) //not a pdf file
             {
+                try
+                {
+                    File.Delete(tmpfilepdf);
+                }
+                catch
+                {
+                }
                 InterFace.DoPageBitmapCompleted(this, e);
                 return;
             }
@@ -1682,6 +1765,15 @@ namespace LorvoLor
                 nRet = firstPageSize(nAppID, 1, ref firstWidth, ref firstHeight);
                 if (nRet != 0)
                 {
+                    Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
+                    closePdf(nAppID);
+                    try
+                    {
+                        File.Delete(tmpfilepdf);
+                    }
+                    catch
+                    {
+                    }
                     e.CompleteResult = Result.Error;
                     InterFace.DoPageBitmapCompleted(this, e);
                     return;

@@ -164,6 +164,19 @@ public class LorvoLorTests : IDisposable
         Assert.Throws<FileNotFoundException>(() => convert.GetDocumentInfo(Path.Combine(dir, "missing.pdf"), new DocumentInfo()));
     }
 
+    [Fact]
+    public void ConvertWithoutParam_ReportsErrorThroughTheCompletionEvent()
+    {
+        string pdf = Pdf("a.pdf", null, (612, 792));
+        int completed = 0;
+        convert.CreatePageFilesCompleted += (sender, e) => completed++;
+        convert.CreatePageBitmapsCompleted += (sender, e) => completed++;
+
+        Assert.Equal(Result.Error, convert.CreatePageFiles(pdf, new List<int> { 1 }, dir, "P", null));
+        Assert.Equal(Result.Error, convert.CreatePageBitmaps(pdf, new List<int> { 1 }, null));
+        Assert.Equal(2, completed);
+    }
+
     /// <summary>A PDF of blank pages; page 1's MediaBox is inherited from the page tree. With a
     /// user password it is encrypted by the Standard security handler, revision 2 (owner "owner").</summary>
     private string Pdf(string name, string userPassword, params (double W, double H)[] pages)

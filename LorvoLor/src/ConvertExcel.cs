@@ -1595,26 +1595,14 @@ namespace LorvoLor
             if (-2 == nret)
             {
                 e.CompleteResult = Result.ReferenceProtected;
-                try
-                {
-                    File.Delete(dstpdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(dstpdf);
                 InterFace.DoPageFilesCompleted(this, e);
                 return Result.ReferenceProtected;
             }
 
             if (-1 == nret)
             {
-                try
-                {
-                    File.Delete(dstpdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(dstpdf);
                 InterFace.DoPageFilesCompleted(this, e);
                 return Result.Error;
             }
@@ -1642,15 +1630,7 @@ namespace LorvoLor
                     int ret2 = caGetPageSize(h, 1, ref doublevalue, ref doublevalue1);
                     if (0 != ret2)
                     {
-                        Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
-                        closePdf(h);
-                        try
-                        {
-                            File.Delete(dstpdf);
-                        }
-                        catch
-                        {
-                        }
+                        ClosePdfAndDelete(h, dstpdf);
                         e.CompleteResult = Result.Error;
                         InterFace.DoPageFilesCompleted(this, e);
                         return Result.Error;
@@ -1991,13 +1971,7 @@ namespace LorvoLor
             int nret = nsOpen(ph, pwd, (object)null, true);
             if (-2 == nret)
             {
-                try
-                {
-                    File.Delete(dstpdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(dstpdf);
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageFilesCompleted(this, e);
                 return;
@@ -2005,13 +1979,7 @@ namespace LorvoLor
 
             if (-1 == nret)
             {
-                try
-                {
-                    File.Delete(dstpdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(dstpdf);
                 e.CompleteResult = Result.Error;
                 InterFace.DoPageFilesCompleted(this, e);
                 return;
@@ -2034,15 +2002,7 @@ namespace LorvoLor
                     int ret2 = caGetPageSize(h, 1, ref doublevalue, ref doublevalue1);
                     if (0 != ret2)
                     {
-                        Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
-                        closePdf(h);
-                        try
-                        {
-                            File.Delete(dstpdf);
-                        }
-                        catch
-                        {
-                        }
+                        ClosePdfAndDelete(h, dstpdf);
                         e.CompleteResult = Result.Error;
                         InterFace.DoPageFilesCompleted(this, e);
                         return;
@@ -2355,13 +2315,7 @@ namespace LorvoLor
             int nret = nsOpen(ph, pwd, (object)null, true);
             if (-2 == nret)
             {
-                try
-                {
-                    File.Delete(dstpdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(dstpdf);
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageBitmapCompleted(this, e);
                 return Result.ReferenceProtected;
@@ -2370,13 +2324,7 @@ namespace LorvoLor
             // A -1 from the open raises completion with the initial Error result.
             if (-1 == nret)
             {
-                try
-                {
-                    File.Delete(dstpdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(dstpdf);
                 InterFace.DoPageBitmapCompleted(this, e);
                 return Result.Error;
             }
@@ -2398,15 +2346,7 @@ namespace LorvoLor
                     int ret2 = caGetPageSize(h, 1, ref doublevalue, ref doublevalue1);
                     if (0 != ret2)
                     {
-                        Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
-                        closePdf(h);
-                        try
-                        {
-                            File.Delete(dstpdf);
-                        }
-                        catch
-                        {
-                        }
+                        ClosePdfAndDelete(h, dstpdf);
                         e.CompleteResult = Result.Error;
                         InterFace.DoPageBitmapCompleted(this, e);
                         return Result.Error;
@@ -2733,13 +2673,7 @@ namespace LorvoLor
             int nret = nsOpen(ph, pwd, (object)null, true);
             if (-2 == nret)
             {
-                try
-                {
-                    File.Delete(dstpdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(dstpdf);
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageBitmapCompleted(this, e);
                 return;
@@ -2747,13 +2681,7 @@ namespace LorvoLor
 
             if (-1 == nret)
             {
-                try
-                {
-                    File.Delete(dstpdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(dstpdf);
                 InterFace.DoPageBitmapCompleted(this, e);
                 return;
             }
@@ -2775,15 +2703,7 @@ namespace LorvoLor
                     int ret2 = caGetPageSize(h, 1, ref doublevalue, ref doublevalue1);
                     if (0 != ret2)
                     {
-                        Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
-                        closePdf(h);
-                        try
-                        {
-                            File.Delete(dstpdf);
-                        }
-                        catch
-                        {
-                        }
+                        ClosePdfAndDelete(h, dstpdf);
                         e.CompleteResult = Result.Error;
                         InterFace.DoPageBitmapCompleted(this, e);
                         return;

@@ -89,6 +89,16 @@ namespace LorvoLor
         }
 
         /// <summary>
+        /// Closes a presentation from OpenPPTDocument and quits the PowerPoint instance started for it.
+        /// </summary>
+        private static void ClosePresentation(Microsoft.Office.Interop.PowerPoint.Presentation pptDocument)
+        {
+            Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
+            pptDocument.Close();
+            app.Quit();
+        }
+
+        /// <summary>
         /// 获取页面大小
         /// </summary>
         /// <param name="src">文件路径</param>
@@ -150,9 +160,7 @@ namespace LorvoLor
             {
                 if (pptDocument != null)
                 {
-                    Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                    pptDocument.Close();
-                    app.Quit();
+                    ClosePresentation(pptDocument);
                     pptDocument = null;
                 }
 
@@ -362,9 +370,7 @@ namespace LorvoLor
             {
                 if (pptDocument != null)
                 {
-                    Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                    pptDocument.Close();
-                    app.Quit();
+                    ClosePresentation(pptDocument);
                     pptDocument = null;
                 }
 
@@ -502,9 +508,7 @@ namespace LorvoLor
             {
                 if (pptDocument != null)
                 {
-                    Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                    pptDocument.Close();
-                    app.Quit();
+                    ClosePresentation(pptDocument);
                     pptDocument = null;
                 }
 
@@ -656,9 +660,7 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
-                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                        pptDocument.Close();
-                        app.Quit();
+                        ClosePresentation(pptDocument);
                         pptDocument = null;
                     }
 
@@ -942,9 +944,7 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
-                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                        pptDocument.Close();
-                        app.Quit();
+                        ClosePresentation(pptDocument);
                         pptDocument = null;
                     }
 
@@ -997,26 +997,14 @@ namespace LorvoLor
                     // to open. Any other value is the document handle used below.
                     if (retVal == -2)
                     {
-                        try
-                        {
-                            File.Delete(pdffile);
-                        }
-                        catch
-                        {
-                        }
+                        DeleteTempPdf(pdffile);
                         completedEventArgs.CompleteResult = Result.ReferenceProtected;
                         InterFace.DoPageFilesCompleted(this, completedEventArgs);
                         return Result.ReferenceProtected;
                     }
                     else if (retVal == -1)
                     {
-                        try
-                        {
-                            File.Delete(pdffile);
-                        }
-                        catch
-                        {
-                        }
+                        DeleteTempPdf(pdffile);
                         // The completed result is still the Error set at the start, which matches
                         // the Error returned here.
                         InterFace.DoPageFilesCompleted(this, completedEventArgs);
@@ -1045,16 +1033,7 @@ namespace LorvoLor
                             retVal = getsize(handle, 1, ref width, ref height);
                             if (retVal != 0)
                             {
-                                DocConvertMgr.Close closePdf = (DocConvertMgr.Close)DocConvertMgr._dll.Invoke(
-                                       "PDFClose", typeof(DocConvertMgr.Close));
-                                closePdf(handle);
-                                try
-                                {
-                                    File.Delete(pdffile);
-                                }
-                                catch
-                                {
-                                }
+                                ClosePdfAndDelete(handle, pdffile);
                                 completedEventArgs.CompleteResult = Result.Error;
                                 InterFace.DoPageFilesCompleted(this, completedEventArgs);
                                 return Result.Error;
@@ -1275,9 +1254,7 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
-                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                        pptDocument.Close();
-                        app.Quit();
+                        ClosePresentation(pptDocument);
                         pptDocument = null;
                     }
 
@@ -1544,9 +1521,7 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
-                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                        pptDocument.Close();
-                        app.Quit();
+                        ClosePresentation(pptDocument);
                         pptDocument = null;
                     }
 
@@ -1593,26 +1568,14 @@ namespace LorvoLor
                     int retVal = open(filebytes, passwordbytes, null, true);
                     if (retVal == -2)
                     {
-                        try
-                        {
-                            File.Delete(pdffile);
-                        }
-                        catch
-                        {
-                        }
+                        DeleteTempPdf(pdffile);
                         completedEventArgs.CompleteResult = Result.ReferenceProtected;
                         InterFace.DoPageFilesCompleted(this, completedEventArgs);
                         return;
                     }
                     else if (retVal == -1)
                     {
-                        try
-                        {
-                            File.Delete(pdffile);
-                        }
-                        catch
-                        {
-                        }
+                        DeleteTempPdf(pdffile);
                         // Unlike the synchronous version, the completed result is set to Error
                         // explicitly.
                         completedEventArgs.CompleteResult = Result.Error;
@@ -1638,16 +1601,7 @@ namespace LorvoLor
                             retVal = getsize(handle, 1, ref width, ref height);
                             if (retVal != 0)
                             {
-                                DocConvertMgr.Close closePdf = (DocConvertMgr.Close)DocConvertMgr._dll.Invoke(
-                                       "PDFClose", typeof(DocConvertMgr.Close));
-                                closePdf(handle);
-                                try
-                                {
-                                    File.Delete(pdffile);
-                                }
-                                catch
-                                {
-                                }
+                                ClosePdfAndDelete(handle, pdffile);
                                 completedEventArgs.CompleteResult = Result.Error;
                                 InterFace.DoPageFilesCompleted(this, completedEventArgs);
                                 return;
@@ -1868,9 +1822,7 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
-                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                        pptDocument.Close();
-                        app.Quit();
+                        ClosePresentation(pptDocument);
                         pptDocument = null;
                     }
 
@@ -2146,9 +2098,7 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
-                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                        pptDocument.Close();
-                        app.Quit();
+                        ClosePresentation(pptDocument);
                         pptDocument = null;
                     }
 
@@ -2196,26 +2146,14 @@ namespace LorvoLor
                     int retVal = open(filebytes, passwordbytes, null, true);
                     if (retVal == -2)
                     {
-                        try
-                        {
-                            File.Delete(pdffile);
-                        }
-                        catch
-                        {
-                        }
+                        DeleteTempPdf(pdffile);
                         completedEventArgs.CompleteResult = Result.ReferenceProtected;
                         InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return Result.ReferenceProtected;
                     }
                     else if (retVal == -1)
                     {
-                        try
-                        {
-                            File.Delete(pdffile);
-                        }
-                        catch
-                        {
-                        }
+                        DeleteTempPdf(pdffile);
                         InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return Result.Error;
                     }
@@ -2237,16 +2175,7 @@ namespace LorvoLor
                             retVal = getsize(handle, 1, ref width, ref height);
                             if (retVal != 0)
                             {
-                                DocConvertMgr.Close closePdf = (DocConvertMgr.Close)DocConvertMgr._dll.Invoke(
-                                       "PDFClose", typeof(DocConvertMgr.Close));
-                                closePdf(handle);
-                                try
-                                {
-                                    File.Delete(pdffile);
-                                }
-                                catch
-                                {
-                                }
+                                ClosePdfAndDelete(handle, pdffile);
                                 completedEventArgs.CompleteResult = Result.Error;
                                 InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                                 return Result.Error;
@@ -2471,9 +2400,7 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
-                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                        pptDocument.Close();
-                        app.Quit();
+                        ClosePresentation(pptDocument);
                         pptDocument = null;
                     }
 
@@ -2744,9 +2671,7 @@ namespace LorvoLor
                 {
                     if (pptDocument != null)
                     {
-                        Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                        pptDocument.Close();
-                        app.Quit();
+                        ClosePresentation(pptDocument);
                         pptDocument = null;
                     }
 
@@ -2793,26 +2718,14 @@ namespace LorvoLor
                     int retVal = open(filebytes, passwordbytes, null, true);
                     if (retVal == -2)
                     {
-                        try
-                        {
-                            File.Delete(pdffile);
-                        }
-                        catch
-                        {
-                        }
+                        DeleteTempPdf(pdffile);
                         completedEventArgs.CompleteResult = Result.ReferenceProtected;
                         InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return;
                     }
                     else if (retVal == -1)
                     {
-                        try
-                        {
-                            File.Delete(pdffile);
-                        }
-                        catch
-                        {
-                        }
+                        DeleteTempPdf(pdffile);
                         completedEventArgs.CompleteResult = Result.Error;
                         InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                         return;
@@ -2835,16 +2748,7 @@ namespace LorvoLor
                             retVal = getsize(handle, 1, ref width, ref height);
                             if (retVal != 0)
                             {
-                                DocConvertMgr.Close closePdf = (DocConvertMgr.Close)DocConvertMgr._dll.Invoke(
-                                       "PDFClose", typeof(DocConvertMgr.Close));
-                                closePdf(handle);
-                                try
-                                {
-                                    File.Delete(pdffile);
-                                }
-                                catch
-                                {
-                                }
+                                ClosePdfAndDelete(handle, pdffile);
                                 completedEventArgs.CompleteResult = Result.Error;
                                 InterFace.DoPageBitmapCompleted(this, completedEventArgs);
                                 return;
@@ -3063,9 +2967,7 @@ namespace LorvoLor
             {
                 if (pptDocument != null)
                 {
-                    Microsoft.Office.Interop.PowerPoint.Application app = pptDocument.Application;
-                    pptDocument.Close();
-                    app.Quit();
+                    ClosePresentation(pptDocument);
                     pptDocument = null;
                 }
 

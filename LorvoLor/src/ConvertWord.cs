@@ -766,26 +766,14 @@ namespace LorvoLor
             int nRet = open(unistr_source, unistr_password, null, true);
             if (nRet == -2)//bad password
             {
-                try
-                {
-                    File.Delete(tmpfilepdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(tmpfilepdf);
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageFilesCompleted(this, e);
                 return Result.ReferenceProtected;
             }
             if (nRet == -1) //not a pdf file
             {
-                try
-                {
-                    File.Delete(tmpfilepdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(tmpfilepdf);
                 InterFace.DoPageFilesCompleted(this, e);
                 return Result.Error;
             }
@@ -803,15 +791,7 @@ namespace LorvoLor
                 nRet = firstPageSize(nAppID, 1, ref firstWidth, ref firstHeight);
                 if (nRet != 0)
                 {
-                    Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
-                    closePdf(nAppID);
-                    try
-                    {
-                        File.Delete(tmpfilepdf);
-                    }
-                    catch
-                    {
-                    }
+                    ClosePdfAndDelete(nAppID, tmpfilepdf);
                     e.CompleteResult = Result.Error;
                     InterFace.DoPageFilesCompleted(this, e);
                     return Result.Error;
@@ -1092,26 +1072,14 @@ namespace LorvoLor
             int nRet = open(unistr_source, unistr_password, null, true);
             if (nRet == -2)//bad password
             {
-                try
-                {
-                    File.Delete(tmpfilepdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(tmpfilepdf);
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageFilesCompleted(this, e);
                 return;
             }
             if (nRet == -1) //not a pdf file
             {
-                try
-                {
-                    File.Delete(tmpfilepdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(tmpfilepdf);
                 e.CompleteResult = Result.Error;
                 InterFace.DoPageFilesCompleted(this, e);
                 return;
@@ -1130,15 +1098,7 @@ namespace LorvoLor
                 nRet = firstPageSize(nAppID, 1, ref firstWidth, ref firstHeight);
                 if (nRet != 0)
                 {
-                    Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
-                    closePdf(nAppID);
-                    try
-                    {
-                        File.Delete(tmpfilepdf);
-                    }
-                    catch
-                    {
-                    }
+                    ClosePdfAndDelete(nAppID, tmpfilepdf);
                     e.CompleteResult = Result.Error;
                     InterFace.DoPageFilesCompleted(this, e);
                     return;
@@ -1405,13 +1365,7 @@ namespace LorvoLor
             int nRet = open(unistr_source, unistr_password, null, true);
             if (nRet == -2)//bad password
             {
-                try
-                {
-                    File.Delete(tmpfilepdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(tmpfilepdf);
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageBitmapCompleted(this, e);
                 return Result.ReferenceProtected;
@@ -1419,13 +1373,7 @@ namespace LorvoLor
             // This failure path leaves CompleteResult at its initial Error.
             if (nRet == -1) //not a pdf file
             {
-                try
-                {
-                    File.Delete(tmpfilepdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(tmpfilepdf);
                 InterFace.DoPageBitmapCompleted(this, e);
                 return Result.Error;
             }
@@ -1440,15 +1388,7 @@ namespace LorvoLor
                 nRet = firstPageSize(nAppID, 1, ref firstWidth, ref firstHeight);
                 if (nRet != 0)
                 {
-                    Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
-                    closePdf(nAppID);
-                    try
-                    {
-                        File.Delete(tmpfilepdf);
-                    }
-                    catch
-                    {
-                    }
+                    ClosePdfAndDelete(nAppID, tmpfilepdf);
                     e.CompleteResult = Result.Error;
                     InterFace.DoPageBitmapCompleted(this, e);
                     return Result.Error;
@@ -1731,26 +1671,14 @@ namespace LorvoLor
             int nRet = open(unistr_source, unistr_password, null, true);
             if (nRet == -2)//bad password
             {
-                try
-                {
-                    File.Delete(tmpfilepdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(tmpfilepdf);
                 e.CompleteResult = Result.ReferenceProtected;
                 InterFace.DoPageBitmapCompleted(this, e);
                 return;
             }
             if (nRet == -1) //not a pdf file
             {
-                try
-                {
-                    File.Delete(tmpfilepdf);
-                }
-                catch
-                {
-                }
+                DeleteTempPdf(tmpfilepdf);
                 InterFace.DoPageBitmapCompleted(this, e);
                 return;
             }
@@ -1765,15 +1693,7 @@ namespace LorvoLor
                 nRet = firstPageSize(nAppID, 1, ref firstWidth, ref firstHeight);
                 if (nRet != 0)
                 {
-                    Close closePdf = (Close)_dll.Invoke("PDFClose", typeof(Close));
-                    closePdf(nAppID);
-                    try
-                    {
-                        File.Delete(tmpfilepdf);
-                    }
-                    catch
-                    {
-                    }
+                    ClosePdfAndDelete(nAppID, tmpfilepdf);
                     e.CompleteResult = Result.Error;
                     InterFace.DoPageBitmapCompleted(this, e);
                     return;

@@ -92,6 +92,11 @@ public class ContentsControlTests : IDisposable
 
         Assert.False(ContentsManager.Open(root));
         Assert.Throws<InvalidOperationException>(() => IsfContentsHelper.GetSaveIsfFilepath(Write("a.pdf"), 1));
+
+        // A failed open leaves nothing behind, so the next open makes a new DB.
+        Assert.False(new CacheDBAccess().Open(root));
+        File.Delete(Path.Combine(root, "cache.db"));
+        Assert.True(ContentsManager.Open(root));
     }
 
     [Fact]

@@ -92,9 +92,10 @@ namespace Sharp.TouchAndTray.ContentsControl
                 }
                 catch (Exception ex)
                 {
-                    // On failure the connection field may already hold a connection that did not
-                    // open, and the method returns false.
+                    // A connection that failed to open or to set up its tables is closed and
+                    // dropped, so a later Open tries again.
                     General.Logger.Exception(ex, General.Logger.ClientMethodType.contentsControl);
+                    Close();
                 }
 
                 return result;

@@ -102,6 +102,20 @@ public class LorvoLorTests : IDisposable
     }
 
     [Fact]
+    public void WordInkPicture_SizesTheNewPictureAndNotAnEarlierOne()
+    {
+        object path = Zip("a.docx", ("word/document.xml", "<w:document/>")), none = Type.Missing;
+        var document = new Microsoft.Office.Interop.Word.Application().Documents.OpenNoRepairDialog(ref path,
+            ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none);
+        string png = Path.Combine(dir, "P00001.isf.png");
+        File.WriteAllBytes(png, new byte[] { 0 });
+
+        new ConvertWord().AddPicture(document, png);
+        new ConvertWord().AddPicture(document, png);
+        Assert.Equal((100f, 50f), (document.InlineShapes[2].Width, document.InlineShapes[2].Height));
+    }
+
+    [Fact]
     public void PowerPointDocumentInfo_ComesFromThePresentation()
     {
         string pptx = Zip("a.pptx", ("ppt/presentation.xml", "<p:presentation><p:sldIdLst><p:sldId id=\"256\"/><p:sldId id=\"257\"/></p:sldIdLst><p:sldSz cx=\"9144000\" cy=\"6858000\"/></p:presentation>"));

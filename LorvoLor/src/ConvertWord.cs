@@ -1853,10 +1853,10 @@ namespace LorvoLor
             // right after this call.
             object SaveWithDocument = true;  
             object Anchor = wordDocument.Application.Selection.Range;
-            wordDocument.Application.ActiveDocument.InlineShapes.AddPicture(FileName, ref LinkToFile, ref SaveWithDocument, ref Anchor);
-            wordDocument.Application.ActiveDocument.InlineShapes[1].Width = 100;//image width  
-            wordDocument.Application.ActiveDocument.InlineShapes[1].Height = 50;//image height
-            Microsoft.Office.Interop.Word.Shape s = wordDocument.Application.ActiveDocument.InlineShapes[1].ConvertToShape();
+            Microsoft.Office.Interop.Word.InlineShape picture = wordDocument.Application.ActiveDocument.InlineShapes.AddPicture(FileName, ref LinkToFile, ref SaveWithDocument, ref Anchor);
+            picture.Width = 100;//image width
+            picture.Height = 50;//image height
+            Microsoft.Office.Interop.Word.Shape s = picture.ConvertToShape();
             // No wrapping is applied and the position is page-relative, so the shape keeps these
             // exact coordinates.
             s.WrapFormat.Type = Microsoft.Office.Interop.Word.WdWrapType.wdWrapNone;

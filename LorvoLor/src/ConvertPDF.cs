@@ -1538,13 +1538,14 @@ namespace LorvoLor
                         imgRect.Height = rect.Height * HRatio;
 
                         // The picture goes through a temporary PNG beside the ISF file, deleted
-                        // right after it is added.
+                        // right after it is added. Its box is already in page units, so the
+                        // page is its frame.
                         String imgpath = s + ".png";
                         cv.SavePng(imgpath, imgRect.Width, imgRect.Height);
 
                         //添加picture
                         Error_InsertImage imgRes = Error_InsertImage.Error_Unknow;
-                        imgRes = AddPicture(pdfhandle, imgpath, imgRect, ISFWidth, ISFHeight, i + 1);
+                        imgRes = AddPicture(pdfhandle, imgpath, imgRect, cx, cy, i + 1);
 
                         File.Delete(imgpath);
 

@@ -149,8 +149,11 @@ namespace Sharp.TouchAndTray.TrayControls
                         }
                     }
                 }
-                if (ShowFilesFromMonitoredFolder)
+                // UnLoad detached the list handler, including the constructor's, so it is attached
+                // again here, and only once when both flags are set.
+                if (ShowFilesFromMonitoredFolder || DisplayAllShetsInWA)
                 {
+                    ItemDataSource.CollectionChanged -= ItemDataSource_CollectionChanged;
                     ItemDataSource.CollectionChanged += new NotifyCollectionChangedEventHandler(ItemDataSource_CollectionChanged);
                 }
             }

@@ -207,8 +207,8 @@ namespace Sharp.TouchAndTray.TrayControls
             {
                 return;
             }
-            // If the lock is not obtained within the interval, the add is silently dropped.
-            if (Monitor.TryEnter(_LockObj, _CheckAccessInterval))
+            // Waits for a running check, however slow, so the add is never dropped.
+            if (Monitor.TryEnter(_LockObj, Timeout.Infinite))
             {
                 try
                 {
@@ -261,8 +261,8 @@ namespace Sharp.TouchAndTray.TrayControls
         public void AddWatch(object sender)
         {
             RemoveWatch(sender);
-            // If the lock is not obtained within the interval, the add is silently dropped.
-            if (Monitor.TryEnter(_LockObj, _CheckAccessInterval))
+            // Waits for a running check, however slow, so the add is never dropped.
+            if (Monitor.TryEnter(_LockObj, Timeout.Infinite))
             {
                 try
                 {
@@ -285,8 +285,8 @@ namespace Sharp.TouchAndTray.TrayControls
         /// <param name="sender"></param>
         public void RemoveWatch(object sender)
         {
-            // If the lock is not obtained within the interval, the removal is silently dropped.
-            if (Monitor.TryEnter(_LockObj, _CheckAccessInterval))
+            // Waits for a running check, however slow, so the removal is never dropped.
+            if (Monitor.TryEnter(_LockObj, Timeout.Infinite))
             {
                 try
                 {
